@@ -278,7 +278,7 @@ namespace Tripod_invasion
             Vector3 pos = new Vector3(f[0], f[1], f[2]);
             bool uber = count > 8 && f[8] > 0.5f && !Main.QuestMode;
             TripodController t = Main.SpawnNetPuppet(pos, f[4], f[5] > 0.5f,
-                uber ? PodKind.Uber : PodKind.Standard);
+                uber ? PodKind.Uberpod : PodKind.Tripod);
             if (t == null) return;
             t.NetId = id;
             t.MakePuppet(f[3], (AIState)f[6], f[7]);

@@ -322,7 +322,7 @@ namespace Tripod_invasion
             if (pod == null) return;
             // An alerted Tripod may come from as far as Range, but a calm one only from within 75
             // m.
-            if (pod.Alert == AlertState.None && best > 75f) return;
+            if (pod.Alert == TripodAlert.Patrolling && best > 75f) return;
             if (UnityEngine.Random.value > Chance) return;
 
             // Plan fills _ctrl, _opening and _stand. If it fails, no state changes apart from the
