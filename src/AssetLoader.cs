@@ -1243,7 +1243,7 @@ namespace Tripod_invasion
         }
 
         /// <summary>Kicks a background parse for <paramref name="fileName"/>.</summary>
-        public static void PrefetchObj(string fileName, bool topFolderOnly)
+        public static void PrefetchObj(string fileName, bool topFolderOnly = false)
         {
             // A failed lookup gives null, which PrefetchObjPath ignores.
             string path = topFolderOnly ? FindFileExact(fileName) : FindFileAnywhere(fileName);
@@ -1358,7 +1358,7 @@ namespace Tripod_invasion
 
         /// <summary>Finishes background textures whose decode is done (or all of them if
         /// <paramref name="all"/>). Main thread only: the GPU upload is what cannot be threaded.</summary>
-        public static void PumpWarmup(bool all)
+        public static void PumpWarmup(bool all = false)
         {
             // Iterates backwards so RemoveAt does not skip entries. With all false it makes one
             // pass and returns; with all true it repeats until the list is empty, waiting up to 50
@@ -1486,7 +1486,7 @@ namespace Tripod_invasion
             }
         }
 
-        public static Material[] GetMaterialsFor(Mesh mesh, Color fallbackTint, string fallbackTextureBase, bool useProcedural)
+        public static Material[] GetMaterialsFor(Mesh mesh, Color fallbackTint, string fallbackTextureBase, bool useProcedural = false)
         {
             // A null mesh yields an empty array rather than null.
             if (mesh == null) return new Material[0];

@@ -158,7 +158,7 @@ namespace Tripod_invasion
         // ==================================================================== held-fire emitters (no particle system involved)
 
         /// <summary>Muzzle flash + powder smoke at the barrel, a ground-dust bloom at the feet when it is low to the ground.</summary>
-        public static void MuzzleBlast(Vector3 pos, Vector3 dir, float scale, bool withGroundDust, float groundY)
+        public static void MuzzleBlast(Vector3 pos, Vector3 dir, float scale, bool withGroundDust = false, float groundY = float.NaN)
         {
             if (!EnsureBuilt()) return;
             if (Far(pos)) return;
@@ -254,7 +254,7 @@ namespace Tripod_invasion
 
         /// <summary>A char-lined ground scar where a charge detonated: dust, a brief flash,
         /// a scorched ring, flying dirt, and a little lingering smoke that thins out on its own.</summary>
-        public static void Explosion(Vector3 pos, float radius, bool nuke, float groundY)
+        public static void Explosion(Vector3 pos, float radius, bool nuke = false, float groundY = float.NaN)
         {
             if (!EnsureBuilt()) return;
             // Only a nuclear detonation is worth the cost of a blast far from the player's head.

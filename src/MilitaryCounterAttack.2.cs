@@ -304,7 +304,7 @@ namespace Tripod_invasion
             go.transform.localPosition = localPos;
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             var mr = go.AddComponent<MeshRenderer>();
-            mr.sharedMaterials = AssetLoader.GetMaterialsFor(mesh, new Color(0.55f, 0.48f, 0.36f), "Abrams", applyMapTextures: false);
+            mr.sharedMaterials = AssetLoader.GetMaterialsFor(mesh, new Color(0.55f, 0.48f, 0.36f), "Abrams", false);
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             v.Renderers.Add(mr);
             return go.transform;
@@ -608,7 +608,7 @@ namespace Tripod_invasion
                 : v.T.position + v.T.up * 4.2f + v.T.forward * 7f;
             // Without an Abrams gun, the muzzle sits 4.2 up and 7 forward along the hull axes.
             // Those axes are unit vectors, so the offset is not scaled by VehicleScale.
-            Vector3 aim = LeadPoint(muzzle, ShellSpeed, laser: true, maxRange: 3.5f);
+            Vector3 aim = LeadPoint(muzzle, ShellSpeed, true, 3.5f);
             Vector3 dir = (aim - muzzle).normalized;
             var p = SpawnProjectile(ProjectileKind.TankShell, muzzle, dir * ShellSpeed, 7f, ShellDamage, ShellRadius,
                                     new Vector3(0.8f, 0.8f, 5f), _matShell, 0.9f, 0.5f, new Color(1f, 0.7f, 0.3f));
@@ -617,7 +617,7 @@ namespace Tripod_invasion
             if (p != null)
             {
                 Vector3 n; float g = GroundAt(v.BasePos, out n);   // muzzle flash on the hull that fired
-                BattleFX.MuzzleBlast(muzzle, v.IsAbrams && v.Gun != null ? v.Gun.forward : v.T.forward, 1.6f, aloft: true, terrainY: g);
+                BattleFX.MuzzleBlast(muzzle, v.IsAbrams && v.Gun != null ? v.Gun.forward : v.T.forward, 1.6f, true, g);
                 v.RecoilT = 1f;                                     // jolt + the M1 gun's own animated kick
                 PlaySound(v.Src, "tankfire", 1f, UnityEngine.Random.Range(0.92f, 1.05f));
             }
