@@ -377,7 +377,7 @@ namespace Tripod_invasion
             {
                 // Only a baked hood with a loadable bake qualifies; reading Available also runs
                 // the one-time load.
-                if (p == null || p.MainHood == null || p.Kind != TripodParts.MeshKind.Baked || !HoodArms.Available) return null;
+                if (p == null || p.MainHood == null || p.Kind != PodKind.Tripod || !HoodArms.Available) return null;
                 ArmBake b = HoodArms.Load();
                 UnityEngine.MeshFilter hoodMF = p.MainHood.GetComponent<MeshFilter>();
                 UnityEngine.MeshRenderer hoodR = p.MainHood.GetComponent<MeshRenderer>();

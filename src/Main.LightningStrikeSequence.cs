@@ -90,7 +90,7 @@ namespace Tripod_invasion
         public bool IsFinished => _dead;
 
         public static LightningStrikeSequence StartAt(Vector3 groundPos, int boltCount,
-            float interval, Action onComplete)
+            float interval, Action onComplete = null)
         {
             try
             {

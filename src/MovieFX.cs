@@ -42,6 +42,9 @@ namespace Tripod_invasion
         // LightBlend (see TickSearchlights).
         public static bool LightsOn => FlashlightMode == 1 || (FlashlightMode == 0 && _isDark);
 
+        // Tripods whose lights a scripted scene keeps off until it releases them.
+        public static readonly HashSet<TripodController> LightsHeld = new HashSet<TripodController>();
+
         // Effect pool
         private static bool _built;
         private static bool _failed;
@@ -587,7 +590,7 @@ namespace Tripod_invasion
             // Without a head position every tripod counts as near. Lamps turn off beyond 900 m,
             // which is farther than MaxEffectDistance.
             bool near = !_haveHead || (t.GroundPosition - _head).sqrMagnitude < 900f * 900f;
-            bool want = LightsOn && alive && near;
+            bool want = LightsOn && alive && near && !LightsHeld.Contains(t);
             // Each tripod's LightBlend moves by dt/1.5 per frame, so a full fade in or out takes
             // 1.5 s. Example: 0.5 s after dark falls the blend is about 0.33.
             d.LightBlend = Mathf.MoveTowards(d.LightBlend, want ? 1f : 0f, dt / 1.5f);

@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using MelonLoader;
 using UnityEngine;
 
 namespace Tripod_invasion;

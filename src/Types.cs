@@ -17,7 +17,8 @@ namespace Tripod_invasion
         Emerging,
         Walking,
         Attacking,
-        Dying
+        Dying,
+        Idle
     }
 
     public enum AttackPhase

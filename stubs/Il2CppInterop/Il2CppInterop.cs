@@ -36,6 +36,8 @@ namespace Il2CppInterop.Runtime.InteropTypes
     {
         public T Cast<T>() where T : class => (T)(object)this;
         public T TryCast<T>() where T : class => this as T;
+        /// <summary>No native object stands behind a managed stand-in.</summary>
+        public IntPtr Pointer => IntPtr.Zero;
     }
 }
 

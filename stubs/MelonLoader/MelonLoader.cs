@@ -23,6 +23,15 @@ namespace MelonLoader
         }
     }
 
+    public sealed class MelonInfoAttribute : Attribute
+    {
+        public MelonInfoAttribute(Type type, string name, string version, string author) { SystemType = type; Name = name; Version = version; Author = author; }
+        public Type SystemType { get; }
+        public string Name { get; }
+        public string Version { get; }
+        public string Author { get; }
+    }
+
     public abstract class MelonBase
     {
         private static readonly List<MelonBase> _all = new List<MelonBase>();
@@ -30,11 +39,12 @@ namespace MelonLoader
         public string Author { get; set; } = "";
         public MelonLogger.Instance LoggerInstance { get; } = new MelonLogger.Instance();
         public HarmonyLib.Harmony HarmonyInstance { get; private set; }
+        public MelonInfoAttribute Info { get; private set; }
 
         /// <summary>Registers the melon under its name and author, gives it its Harmony instance.</summary>
         public void Register(string name, string author)
         {
-            Name = name; Author = author;
+            Name = name; Author = author; Info = new MelonInfoAttribute(GetType(), name, "", author);
             HarmonyInstance = new HarmonyLib.Harmony(author + "." + name);
             _all.Add(this);
             MelonTypeBase<MelonMod>.Refresh(_all);

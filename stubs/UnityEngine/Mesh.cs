@@ -26,6 +26,7 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Vector2[] uv2 { get; set; } = new Vector2[0];
         public Color[] colors { get; set; } = new Color[0];
+        public Color32[] colors32 { get => colors.Select(c => (Color32)c).ToArray(); set => colors = value == null ? new Color[0] : value.Select(c => (Color)c).ToArray(); }
         public Vector4[] tangents { get; set; } = new Vector4[0];
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];

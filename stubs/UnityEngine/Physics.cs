@@ -54,6 +54,7 @@ namespace UnityEngine
             return transform.TransformPoint(l + LocalCenter);
         }
         public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
+        public bool Raycast(Ray ray, out RaycastHit hit, float max) => Cast(ray.origin, ray.direction.normalized, max, out hit);
         /// <summary>Ray against the collider's local box (spheres use their radius).</summary>
         internal virtual bool Cast(Vector3 origin, Vector3 dir, float max, out RaycastHit hit)
         {

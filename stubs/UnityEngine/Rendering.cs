@@ -150,6 +150,16 @@ namespace UnityEngine
                     : bpp == 3 ? new Color32(data[o], data[o + 1], data[o + 2], 255) : new Color32(255, 255, 255, data[o]);
             }
         }
+        public void LoadRawTextureData(IntPtr data, int size) { var b = new byte[size]; System.Runtime.InteropServices.Marshal.Copy(data, b, 0, size); LoadRawTextureData(b); }
+        /// <summary>Copies from the active render texture (the last Blit into it), scaled to the read size.</summary>
+        public void ReadPixels(Rect src, int dx, int dy)
+        {
+            var rt = RenderTexture.active; Texture2D from = rt?.Source;
+            if (from == null) return;
+            for (int y = 0; y < (int)src.height; y++)
+                for (int x = 0; x < (int)src.width; x++)
+                    SetPixel(dx + x, dy + y, from.GetPixel((int)((src.x + x) * from.width / rt.width), (int)((src.y + y) * from.height / rt.height)));
+        }
         public byte[] GetRawTextureData() { var b = new byte[_pixels.Length * 4]; for (int i = 0; i < _pixels.Length; i++) { b[i * 4] = _pixels[i].r; b[i * 4 + 1] = _pixels[i].g; b[i * 4 + 2] = _pixels[i].b; b[i * 4 + 3] = _pixels[i].a; } return b; }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
@@ -158,10 +168,14 @@ namespace UnityEngine
         internal void SetSize(int w, int h, Color32[] px) { width = w; height = h; _pixels = px; }
     }
 
+    public enum RenderTextureFormat { ARGB32, Default }
+
     public class RenderTexture : Texture
     {
         public RenderTexture(int w, int h, int depth) { width = w; height = h; }
         public static RenderTexture GetTemporary(int w, int h) => new RenderTexture(w, h, 0);
+        public static RenderTexture GetTemporary(int w, int h, int depth, RenderTextureFormat f) => new RenderTexture(w, h, depth);
+        internal Texture2D Source;
         public static void ReleaseTemporary(RenderTexture t) { }
         public static RenderTexture active { get; set; }
         public void Release() { }
@@ -170,7 +184,7 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        public static void Blit(Texture src, RenderTexture dst) { }
+        public static void Blit(Texture src, RenderTexture dst) { if (dst != null) dst.Source = src as Texture2D; }
     }
 
     public class Renderer : Component
@@ -300,6 +314,7 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
+        public int targetDisplay { get; set; }
         public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = Color.black;

@@ -1,0 +1,97 @@
+// Example host: does MelonLoader's part and no more. It registers the mod, gives it a scene with
+// a ground and the player's rig, runs frames (the mod's hooks and the live components'), and
+// presses or sets BoneMenu entries by path ("Tripod Invasion/Settings/Tripod Health").
+using System;
+using System.IO;
+using System.Linq;
+using BoneLib.BoneMenu;
+using Il2CppSLZ.Marrow;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Tripod_invasion.Example
+{
+    public class Host
+    {
+        public Main Mod { get; private set; }
+
+        /// <summary>Loads the mod and its first scene; UserData is the folder given, else ./UserData.</summary>
+        public void Start(string userData = null)
+        {
+            Environment.SetEnvironmentVariable("TRIPOD_USERDATA", userData ?? Path.Combine(Directory.GetCurrentDirectory(), "UserData"));
+            Engine.Reset();
+            Page.ResetRoot();
+            Mod = new Main();
+            Mod.Register("Tripod Invasion", "Tripod Invasion");
+            Mod.OnInitializeMelon();
+            LoadScene("Ground", 1);
+        }
+
+        /// <summary>A new scene: a flat 4 km ground at y = 0 and the player's rig at the origin.</summary>
+        public void LoadScene(string name, int buildIndex)
+        {
+            SceneManager.SetActiveForHost(name, buildIndex);
+            var ground = new GameObject("Ground");
+            var box = ground.AddComponent<BoxCollider>();
+            box.size = new Vector3(4000f, 1f, 4000f);
+            box.center = new Vector3(0f, -0.5f, 0f);
+            BoneLib.Player.RigManager = RigManager.Build(Vector3.zero);
+            Mod.OnSceneWasInitialized(buildIndex, name);
+            Mod.OnSceneWasLoaded(buildIndex, name);
+        }
+
+        /// <summary>One frame at 60 fps, in the engine's order.</summary>
+        public void Frame()
+        {
+            Engine.Update(1f / 60f);
+            Mod.OnUpdate();
+            Engine.FixedUpdate();
+            Mod.OnFixedUpdate();
+            Engine.LateUpdate();
+            Mod.OnLateUpdate();
+            Engine.EndFrame();
+        }
+
+        public void Run(int frames) { for (int i = 0; i < frames; i++) Frame(); }
+
+        /// <summary>The element at "Page/Sub/Entry" under the root page; null if there is none.</summary>
+        public static Element Find(string path)
+        {
+            string[] parts = path.Split('/');
+            Page page = Page.Root;
+            for (int i = 0; i < parts.Length - 1 && page != null; i++)
+                page = page.SubPages.FirstOrDefault(p => p.Name == parts[i]);
+            return page?.Elements.FirstOrDefault(e => e.Name == parts[^1]);
+        }
+
+        /// <summary>Presses a button (or opens a page link); false if the path names no button.</summary>
+        public static bool Press(string path)
+        {
+            if (Find(path) is FunctionElement f) { f.Press(); return true; }
+            return false;
+        }
+
+        /// <summary>Sets a value entry from text: on/off, a number or an enum value's name.</summary>
+        public static bool Set(string path, string value)
+        {
+            switch (Find(path))
+            {
+                case BoolElement b: b.SetValue(value == "on" || value == "true" || value == "1"); return true;
+                case IntElement n: n.SetValue(int.Parse(value)); return true;
+                case FloatElement f: f.SetValue(float.Parse(value, System.Globalization.CultureInfo.InvariantCulture)); return true;
+                case EnumElement e: e.SetValue((Enum)Enum.Parse(e.Value.GetType(), value, true)); return true;
+                default: return false;
+            }
+        }
+
+        public static void PrintMenu(Page page, string indent = "")
+        {
+            foreach (Element e in page.Elements)
+            {
+                string value = e switch { BoolElement b => " = " + b.Value, IntElement n => " = " + n.Value, FloatElement f => " = " + f.Value, EnumElement en => " = " + en.Value, _ => "" };
+                Console.WriteLine(indent + e.Name + value);
+                if (e is PageLinkElement link) PrintMenu(link.LinkedPage, indent + "  ");
+            }
+        }
+    }
+}
