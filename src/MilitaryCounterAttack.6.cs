@@ -711,7 +711,7 @@ namespace Tripod_invasion
                     float ang = tankAngles[i];
                     float dist = 320f + 18f * i;
                     if ((i & 1) == 1 && VehicleAvailable("Leopard2"))
-                        SpawnModelAt("Leopard2", tp, ang, dist);
+                        SpawnModelAt("Leopard2", tp, ang, dist, 0);
                     else
                         SpawnVehicle(true, tp, ang, dist);
                 }

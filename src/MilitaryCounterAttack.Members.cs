@@ -87,5 +87,43 @@ namespace Tripod_invasion
         /// Cancel.
         /// </summary>
         private static readonly Dictionary<AircraftKind, Material> AircraftMats = new Dictionary<AircraftKind, Material>();
+        public static bool UseAbrams = true;
+        public static bool UseSplitHelis = true;
+        public static float AbramsStanceAngle = 25.0f;
+        public static float AbramsTurretSpeed = 40.0f;
+        public static float AbramsGunSpeed = 12.0f;
+        public static float HeliAttackRange = 700.0f;
+        public static float HeliTargetChance = 0.35f;
+        public static float HeliBeamHitRadius = 18.0f;
+        public static float HeliAirExplodeChance = 0.5f;
+        public static float HeliWreckSeconds = 40.0f;
+        public static float TailRotorMaxDegPerSec = 3000.0f;
+        public static int CarpetBombs = 24;
+        public static float CarpetLength = 120.0f;
+        public static float CarpetDamage = 500.0f;
+        public static float CarpetRadius = 30.0f;
+        public static float JdamDamage = 1200.0f;
+        public static float JdamRadius = 40.0f;
+        public static float HellfireDamage = 200.0f;
+        public static float HellfireRadius = 14.0f;
+        public static float ReaperRange = 600.0f;
+        public static float MoabDescent = 20.0f;
+        public static float LastResortRadius = 100.0f;
+        public static float LastResortScale = 2.0f;
+        public static float NoGroundVehiclesWaterSpan = 300.0f;
+        /// <summary>Abrams layout defaults; Abrams_layout.json may replace each.</summary>
+        private static Vector3 _abTurretPivot = new Vector3(0f, 2.0f, -0.3f);
+        private static Vector3 _abGunPivot = new Vector3(0f, 0.35f, 1.6f);
+        private static Vector3 _abMuzzle = new Vector3(0f, 0f, 5.5f);
+        private static float _abGunMin = -8.0f;
+        private static float _abGunMax = 20.0f;
+        private static float _abTrackScroll = 0.1f;
+        private static readonly List<AbramsWheelDef> _abWheels = new List<AbramsWheelDef>();
+        private static readonly Dictionary<AircraftKind, HeliPartDef> _heliDefs = new Dictionary<AircraftKind, HeliPartDef>();
+        private static readonly Dictionary<string, VehicleDef> _vdefs = new Dictionary<string, VehicleDef>();
+        /// <summary>Airstrikes from BeginStrike, kept apart from Main.ActiveMilitary.</summary>
+        private static readonly List<MilitaryCounterAttack> Strikes = new List<MilitaryCounterAttack>();
+        private static readonly Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<RaycastHit> _groundBuf =
+            new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<RaycastHit>(64L);
     }
 }
