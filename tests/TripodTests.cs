@@ -52,7 +52,8 @@ namespace Tripod_invasion.Tests
             Assert.NotEmpty(Main.ActiveLightning);
             Assert.Empty(Main.ActiveTripods);
 
-            RunUntil(() => Main.ActiveTripods.Count > 0, 60 * 10);  // 5 bolts × 0.9 s + 4 s of storm
+            RunUntil(() => Main.ActiveTripods.Count > 0, 60 * 10);   // it rises after the last bolt
+            Assert.Equal(Main.FullSequenceBolts, UnityEngine.Object.FindObjectsOfType<Transform>().Count(t => t.gameObject.name == "BoltScorch"));
             var first = Assert.Single(Main.ActiveTripods);
             Assert.Empty(Main.ActiveMilitary);
             Host.Run(60 * 3);                               // the countdown
@@ -193,7 +194,7 @@ namespace Tripod_invasion.Tests
             Assert.True(Host.Set("Tripod Invasion/Movie Effects/Black Tripod", "off"));
             Color normal = hull.color;
             Assert.True(Host.Set("Tripod Invasion/Movie Effects/Black Tripod", "on"));
-            Assert.True(hull.color.r < normal.r || hull.mainTexture != null && hull.mainTexture.name.EndsWith("_black"));
+            Assert.Equal(normal.r * TripodBuilder.BlackHullShade, hull.color.r, 3);
         }
     }
 }
