@@ -1,0 +1,119 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using Tripod_invasion.Example;
+using UnityEngine;
+using Xunit;
+
+namespace Tripod_invasion.Tests
+{
+    /// <summary>
+    /// Like HostTest, but the asset folder is filled before the mod starts (the mod reads it on its
+    /// first scene), and the once-per-process caches are emptied so each test sees its own files.
+    /// </summary>
+    public abstract class AssetHostTest : IDisposable
+    {
+        protected readonly Host Host = new Host();
+        protected readonly string UserData = Path.Combine(Path.GetTempPath(), "tripod-test-" + Guid.NewGuid().ToString("N"));
+        protected string Assets => Path.Combine(UserData, AssetLoader.FolderName);
+        protected StringWriter Log;
+
+        protected void Start(params (string name, byte[] data)[] files)
+        {
+            Directory.CreateDirectory(Assets);
+            foreach (var f in files) File.WriteAllBytes(Path.Combine(Assets, f.name), f.data);
+            AssetLoader.ClearCache();
+            typeof(Main).GetField("_prewarmed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            Log = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(Log));
+            Host.Start(UserData);
+        }
+
+        public void Dispose()
+        {
+            Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+            Host.Mod?.OnDeinitializeMelon();
+            try { Directory.Delete(UserData, true); } catch (IOException) { }
+        }
+
+        protected static byte[] Text(string s) => System.Text.Encoding.ASCII.GetBytes(s);
+
+        // An RGBA8 PNG, every pixel the given colour.
+        protected static byte[] Png(int w, int h, byte r, byte g, byte b)
+        {
+            var raw = new MemoryStream();
+            for (int y = 0; y < h; y++) { raw.WriteByte(0); for (int x = 0; x < w; x++) raw.Write(new[] { r, g, b, (byte)255 }); }
+            var z = new MemoryStream();
+            using (var zs = new ZLibStream(z, CompressionLevel.Optimal, true)) raw.WriteTo(zs);
+            var f = new MemoryStream();
+            f.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+            void Chunk(string type, byte[] d)
+            {
+                f.Write(new[] { (byte)(d.Length >> 24), (byte)(d.Length >> 16), (byte)(d.Length >> 8), (byte)d.Length });
+                f.Write(Text(type)); f.Write(d); f.Write(new byte[4]);
+            }
+            var ihdr = new byte[13]; ihdr[3] = (byte)w; ihdr[7] = (byte)h; ihdr[8] = 8; ihdr[9] = 6;
+            Chunk("IHDR", ihdr); Chunk("IDAT", z.ToArray()); Chunk("IEND", new byte[0]);
+            return f.ToArray();
+        }
+
+        // A 16-bit mono PCM WAV holding the given samples.
+        protected static byte[] Wav(int rate, params short[] samples)
+        {
+            var m = new MemoryStream(); var w = new BinaryWriter(m);
+            w.Write(Text("RIFF")); w.Write(36 + samples.Length * 2); w.Write(Text("WAVE"));
+            w.Write(Text("fmt ")); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+            w.Write(Text("data")); w.Write(samples.Length * 2); foreach (short s in samples) w.Write(s);
+            return m.ToArray();
+        }
+    }
+
+    public class AssetTests : AssetHostTest
+    {
+        // A box 2 wide, 1 high and 4 deep with one material, its .mtl and a red PNG texture.
+        private static readonly (string, byte[])[] Hood =
+        {
+            ("TripodHood.obj", Text("mtllib TripodHood.mtl\nv -1 0 -2\nv 1 0 -2\nv 1 1 -2\nv -1 1 -2\nv -1 0 2\nv 1 0 2\nv 1 1 2\nv -1 1 2\n" +
+                "vt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\nusemtl Hull\nf 1/1 2/2 3/3 4/4\nf 5/1 8/4 7/3 6/2\nf 1/1 5/2 6/3 2/4\nf 4/1 3/2 7/3 8/4\nf 1/1 4/2 8/3 5/4\nf 2/1 6/2 7/3 3/4\n")),
+            ("TripodHood.mtl", Text("newmtl Hull\nKd 1 1 1\nmap_Kd TripodHood.png\n")),
+            ("TripodHood.png", Png(4, 4, 200, 10, 10)),
+        };
+
+        [Fact]
+        public void Hood_model_in_the_folder_is_used_by_the_next_tripod()
+        {
+            Start(Hood);
+            Assert.True(Host.Press("Tripod Invasion/Spawn Tripod Now"));
+            Host.Run(5);
+            var t = Assert.Single(Main.ActiveTripods);
+            Assert.True(t.Parts.UsesCustomHood);
+            var mf = t.Parts.MainHood.GetComponent<MeshFilter>();
+            Vector3 size = mf.sharedMesh.bounds.size;
+            Assert.Equal(AssetLoader.HoodTargetSize, size.z, 1);
+            Assert.Equal(AssetLoader.HoodTargetSize / 2f, size.x, 1);
+            var tex = (Texture2D)t.Parts.MainHood.GetComponent<MeshRenderer>().sharedMaterial.mainTexture;
+            Assert.Equal(4, tex.width);
+            Assert.Equal(new Color32(200, 10, 10, 255), tex.GetPixels32()[0]);
+        }
+
+        [Fact]
+        public void Horn_wav_in_the_folder_is_what_the_tripod_sounds()
+        {
+            Start(("horn.wav", Wav(8000, 16384, -16384, 8192)));
+            AudioSource.PlayLog.Clear();
+            Host.Press("Tripod Invasion/Spawn Tripod Now");
+            var t = Assert.Single(Main.ActiveTripods);
+            AudioClip clip = t.Parts.HornAudio.clip;
+            Assert.Equal(("horn", 3, 1, 8000), (clip.name, clip.samples, clip.channels, clip.frequency));
+            var data = new float[3];
+            clip.GetData(data, 0);
+            Assert.Equal(new[] { 0.5f, -0.5f, 0.25f }, data);
+            for (int i = 0; i < 60 * 60 && !AudioSource.PlayLog.Contains("horn"); i++) Host.Frame();
+            Assert.Contains("horn", AudioSource.PlayLog);
+            // The other sounds the warm-up looks for are missing: skipped without a word.
+            Assert.DoesNotContain("nuke.wav not found", Log.ToString());
+        }
+    }
+}
