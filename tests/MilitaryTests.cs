@@ -14,8 +14,9 @@ namespace Tripod_invasion.Tests
         {
             Assert.True(Host.Set("Tripod Invasion/Energy Shields", "off"));
             Assert.True(Host.Press("Tripod Invasion/Spawn Tripod Now"));
-            Host.Run(30);
-            return Assert.Single(Main.ActiveTripods);
+            var t = Assert.Single(Main.ActiveTripods);
+            for (int f = 0; t.State == AIState.Emerging && f < 2000; f++) Host.Frame();
+            return t;
         }
 
         [Fact]
@@ -40,6 +41,144 @@ namespace Tripod_invasion.Tests
             // A second press on the same tripod does not stack a second attack.
             Host.Press("Tripod Invasion/Fight Back (Military Assault)");
             Assert.Single(Main.ActiveMilitary);
+        }
+            [Fact]
+        public void Call_support_lands_by_the_player_waits_and_leaves()
+        {
+            float wait = SupportHeli.WaitSeconds;
+            SupportHeli.WaitSeconds = 3f;
+            try
+            {
+                Assert.True(Host.Press("Tripod Invasion/CALL SUPPORT"));
+                Assert.True(SupportHeli.Active);
+                int f = 0;
+                while (!SupportHeli.Status().Contains("Waiting") && f++ < 3000) Host.Frame();
+                Assert.Contains("Waiting", SupportHeli.Status());
+                Vector3 p = Engine.LiveObjects.Single(g => g.name == "Support_UH60").transform.position;
+                Assert.InRange(new Vector2(p.x, p.z).magnitude, 0f, 40f);
+                Assert.InRange(p.y, -1f, 10f);
+
+                f = 0;
+                while (SupportHeli.Active && f++ < 3000) Host.Frame();
+                Assert.False(SupportHeli.Active);
+                Assert.Equal(0, Live("Support_UH60"));
+            }
+            finally { SupportHeli.WaitSeconds = wait; }
+        }
+
+        [Fact]
+        public void Last_resort_unlocks_after_the_kills_nukes_the_tripods_and_blocks_spawns_until_clear()
+        {
+            const string nuke = "Tripod Invasion/THE LAST RESORT (B-52 Nuke)";
+            var first = SpawnTripod();
+            for (int k = 0; k < Main.KillsForNuke; k++)
+            {
+                Assert.Null(Host.Find(nuke));
+                var t = k == 0 ? first : SpawnTripodAlongside();
+                t.TakeDamage(t.MaxHealth * 10f, true);
+                for (int i = 0; Main.TripodKills <= k && i < 2000; i++) Host.Frame();
+            }
+            Assert.NotNull(Host.Find(nuke));
+            SpawnTripodAlongside(); SpawnTripodAlongside();
+            var alive = Main.ActiveTripods.Where(t => !t.IsDead).ToList();
+            Assert.Equal(2, alive.Count);
+
+            Assert.True(Host.Press(nuke));
+            Assert.True(NukeStrike.IsActive);
+            Assert.Equal(0, Main.TripodKills);
+            int f = 0;
+            while (!Main.NukeUsed && f++ < 3000) Host.Frame();
+            Assert.True(Main.NukeUsed);
+            Host.Run(600);
+            Assert.All(alive, t => Assert.True(t.IsDead));
+
+            int before = Main.ActiveTripods.Count;
+            Host.Press("Tripod Invasion/Spawn Tripod Now");
+            Assert.Equal(before, Main.ActiveTripods.Count);
+
+            Assert.True(Host.Press("Tripod Invasion/Stop & Clear All"));
+            Host.Run(2);
+            Assert.False(Main.NukeUsed);
+            SpawnTripodAlongside();
+            // The button stays, but the kill count starts over: the call is refused.
+            Assert.True(Host.Press(nuke));
+            Assert.False(NukeStrike.IsActive);
+        }
+
+        TripodController SpawnTripodAlongside()
+        {
+            int n = Main.ActiveTripods.Count;
+            Assert.True(Host.Press("Tripod Invasion/Spawn Tripod Now"));
+            Host.Run(30);
+            Assert.Equal(n + 1, Main.ActiveTripods.Count);
+            return Main.ActiveTripods[^1];
+        }
+
+        [Fact]
+        public void Radio_chatter_plays_lines_on_events_and_clears_when_turned_off()
+        {
+            // The radio lines are files the player installs before the game starts.
+            string dir = Path.Combine(UserData, "radio", "TripodInvasion");
+            Directory.CreateDirectory(dir);
+            WriteWav(Path.Combine(dir, "radio_air_inbound.wav"), 20f);
+            Host.Mod.OnDeinitializeMelon();
+            Host.Start(Path.Combine(UserData, "radio"));
+            // Lines said in an earlier test are still throttled by time; this is a new game.
+            ((System.Collections.IDictionary)typeof(Radio).GetField("_last", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+            SpawnTripod();
+            AudioSource.PlayLog.Clear();
+            Assert.True(Host.Press("Tripod Invasion/Fight Back (Military Assault)"));
+            Host.Run(60);
+            Assert.Contains(AudioSource.PlayLog, n => n.Contains("radio_air_inbound"));
+            var radio = Engine.LiveObjects.Single(g => g.name == "TripodRadio").GetComponent<AudioSource>();
+            Assert.True(radio.isPlaying);
+
+            Assert.True(Host.Set("Tripod Invasion/Combat/Radio Chatter", "off"));
+            Assert.False(radio.isPlaying);
+            Assert.False(Radio.Enabled);
+            Radio.Enabled = true;
+        }
+
+        static void WriteWav(string path, float seconds)
+        {
+            int rate = 8000, n = (int)(rate * seconds);
+            using var w = new BinaryWriter(File.Create(path));
+            w.Write("RIFF".ToCharArray()); w.Write(36 + n * 2); w.Write("WAVE".ToCharArray());
+            w.Write("fmt ".ToCharArray()); w.Write(16); w.Write((short)1); w.Write((short)1);
+            w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+            w.Write("data".ToCharArray()); w.Write(n * 2);
+            for (int i = 0; i < n; i++) w.Write((short)(3000 * System.Math.Sin(i * 0.1)));
+        }
+
+        [Theory]
+        [InlineData("F-22 Raptor (missiles)")]
+        [InlineData("B-2 Spirit (heavy bomb)")]
+        [InlineData("HIMARS Rocket Barrage")]
+        [InlineData("Apache Hellfire Run")]
+        [InlineData("AC-130 Gunship (orbits and fires)")]
+        public void Called_airstrike_hits_its_tripod(string strike)
+        {
+            var t = SpawnTripod();
+            float before = t.Health;
+            Assert.True(Host.Press("Tripod Invasion/CALL AIRSTRIKE/" + strike));
+            int f = 0;
+            while (t.Health >= before && f++ < 2400) Host.Frame();
+            Assert.True(t.Health < before, strike + " did no damage");
+        }
+
+        [Fact]
+        public void C17_airdrop_lands_its_vehicles_under_chutes()
+        {
+            SpawnTripod();
+            Assert.True(Host.Press("Tripod Invasion/MORE MILITARY/C-17 Airdrop (Tanks + Humvees)"));
+            int f = 0;
+            while (Live("CargoChute") == 0 && f++ < 3000) Host.Frame();
+            Assert.True(Live("CargoChute") > 0);
+            Host.Run(5);
+            Assert.Contains(Engine.LiveObjects, g => g.name == "MilTank" && g.transform.position.y > 50f);
+            while (Live("CargoChute") > 0 && f++ < 8000) Host.Frame();
+            Assert.Equal(0, Live("CargoChute"));
+            Assert.Contains(Engine.LiveObjects, g => g.name == "MilTank" && g.transform.position.y < 3f);
         }
     }
 }
