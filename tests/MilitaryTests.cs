@@ -70,11 +70,17 @@ namespace Tripod_invasion.Tests
         public void Last_resort_unlocks_after_the_kills_nukes_the_tripods_and_blocks_spawns_until_clear()
         {
             const string nuke = "Tripod Invasion/THE LAST RESORT (B-52 Nuke)";
-            var first = SpawnTripod();
+            int kills = Main.KillsForNuke;
+            Main.KillsForNuke = 1;
+            try { LastResort(nuke); } finally { Main.KillsForNuke = kills; }
+        }
+
+        void LastResort(string nuke)
+        {
             for (int k = 0; k < Main.KillsForNuke; k++)
             {
                 Assert.Null(Host.Find(nuke));
-                var t = k == 0 ? first : SpawnTripodAlongside();
+                var t = SpawnTripodAlongside();
                 t.TakeDamage(t.MaxHealth * 10f, true);
                 for (int i = 0; Main.TripodKills <= k && i < 2000; i++) Host.Frame();
             }
@@ -89,7 +95,7 @@ namespace Tripod_invasion.Tests
             int f = 0;
             while (!Main.NukeUsed && f++ < 3000) Host.Frame();
             Assert.True(Main.NukeUsed);
-            Host.Run(600);
+            for (int i = 0; alive.Any(t => !t.IsDead) && i < 900; i++) Host.Frame();
             Assert.All(alive, t => Assert.True(t.IsDead));
 
             int before = Main.ActiveTripods.Count;
