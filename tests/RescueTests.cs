@@ -21,7 +21,7 @@ namespace Tripod_invasion.Tests
         private void RestartWithModels(params string[] names)
         {
             string userData = Path.Combine(UserData, "WithModels");
-            string dir = Path.Combine(userData, "TripodInvasion", "Rescue");
+            string dir = Path.Combine(userData, "TripodInvasion");
             Directory.CreateDirectory(dir);
             foreach (string name in names)
                 File.WriteAllText(Path.Combine(dir, name), Box);
@@ -62,6 +62,33 @@ namespace Tripod_invasion.Tests
             Assert.True(RunUntil(() => !RescueMission.HoldingPlayer, 60 * 240), RescueMission.Status());
             Assert.True(new Vector2(Feet.x, Feet.z).magnitude > 150f, "dropped at " + Feet);
             Assert.True(RunUntil(() => !RescueMission.Active, 60 * 60), RescueMission.Status());
+        }
+
+        [Fact]
+        public void Uberpod_cages_the_player_and_the_cage_rescue_frees_them()
+        {
+            RestartWithModels("TripodHood.obj", "UberpodCageA.obj", "UberpodCageB.obj");
+            Assert.True(Host.Set("Tripod Invasion/Combat/Uberpods Grab You Into Cages", "on"));
+            float chance = Main.UberpodChance;
+            Main.UberpodChance = 1f;   // the second walker is an Uberpod
+            try
+            {
+                Main.SpawnTripod(new Vector3(300f, 0f, 300f));
+                TripodController pod = Main.SpawnTripod(new Vector3(25f, 0f, 0f));
+                Assert.True(pod.IsUberpod && pod.HasCages);
+                Assert.True(RunUntil(() => UberpodCage.IsCaged, 60 * 60), "held by " + UberpodCage.HeldBy);
+            }
+            finally { Main.UberpodChance = chance; }
+            Assert.Same(UberpodCage.HeldBy, Main.ActiveTripods[1]);
+            Host.Run(30);
+            Assert.True(UberpodCage.TryGetCageCentre(out Vector3 centre));
+            Assert.True(UberpodCage.InAnyCage(Feet + Vector3.up * 0.5f), "feet " + Feet + ", cage " + centre);
+
+            Assert.True(Host.Press("Tripod Invasion/GET OUT OF UBERPOD CAGE"));
+            Assert.True(CageRescue.Active);
+            Assert.True(RunUntil(() => !UberpodCage.IsHeld, 60 * 60), "still caged");
+            Assert.Contains("[UberpodCage] Released: the Black Hawk shot the cage open", _log.ToString());
+            Assert.False(Main.ActiveTripods[1].IsDead);
         }
 
         [Fact]
