@@ -10,6 +10,14 @@ namespace Tripod_invasion.Tests
 {
     public class AtmosphereTests : HostTest
     {
+        // The host's Engine.Reset destroys the effect roots a game keeps for its whole session
+        // (DontDestroyOnLoad); the mod's statics still say "built", so they are built again here.
+        public AtmosphereTests()
+        {
+            foreach (Type t in new[] { typeof(MovieFX), typeof(BattleFX) })
+                t.GetField("_built", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+        }
+
         // "DAY / NIGHT" holds a slash, so its entries are looked up by page, not by path.
         static Element Entry(string page, string name) =>
             Page.Root.SubPages.Single(p => p.Name == "Tripod Invasion").SubPages.Single(p => p.Name == page).Elements.Single(e => e.Name == name);
@@ -68,6 +76,55 @@ namespace Tripod_invasion.Tests
             Set("DAY / NIGHT", "Day/Night Cycle Runs", false);
             Host.Run(60);
             Assert.InRange(DayNight.Hour, 12.75f, 12.85f);
+        }
+            // Each toggle, off and then on, through a running full sequence (the tripod walks after
+        // its ~28 s emergence): the effect's particles or objects are absent off, present on.
+        [Theory]
+        [InlineData("Storm Cloud")]
+        [InlineData("Wind Toward The Storm")]
+        [InlineData("Smoke On The Horizon")]
+        [InlineData("Ground Bursts")]
+        [InlineData("Visible Light Beams")]
+        [InlineData("Birds When Shield Is Down")]
+        [InlineData("EMP Kills Nearby Lights")]
+        [InlineData("Silent Lightning (like the movie)")]
+        public void Movie_effect_toggles_switch_their_effect_in_a_running_invasion(string toggle)
+        {
+            var lamp = new GameObject("StreetLamp").AddComponent<Light>();
+            lamp.transform.position = new Vector3(5f, 3f, 0f);
+            lamp.intensity = 2f;
+            Set("Movie Effects", "Searchlights: 0 Auto 1 On 2 Off", 1);
+            Assert.True(Host.Set("Tripod Invasion/Energy Shields", "off"));
+            Func<float> effect = toggle switch
+            {
+                "Storm Cloud" => () => Particles("BattleFX_StormCloud"),
+                "Wind Toward The Storm" => () => Particles("MovieFX_StormWind"),
+                "Smoke On The Horizon" => () => Particles("MovieFX_HorizonSmoke"),
+                "Ground Bursts" => () => Particles("MovieFX_Debris"),
+                "Visible Light Beams" => () => Engine.LiveObjects.Count(g => g.name == "SearchlightCone" && g.activeInHierarchy),
+                "Birds When Shield Is Down" => () => Engine.LiveObjects.Count(g => g.name == "TripodBird" && g.activeInHierarchy),
+                "EMP Kills Nearby Lights" => () => 2f - lamp.intensity,
+                // the storm's thunder, heard before the tripod (whose rise thunders too) is up
+                _ => () => Main.ActiveTripods.Count > 0 ? 0 : AudioSource.PlayLog.Count(c => c.Contains("thunder")),
+            };
+            float Run(bool on)
+            {
+                Set("Movie Effects", toggle, on);
+                AudioSource.PlayLog.Clear();
+                Assert.True(Host.Press("Tripod Invasion/Start Full Sequence"));
+                float most = 0f;
+                for (int s = 0; s < 36; s++) { Host.Run(60); most = Math.Max(most, effect()); }
+                Assert.True(Host.Press("Tripod Invasion/Stop & Clear All"));
+                Host.Run(1);
+                return most;
+            }
+            float off = Run(false), on = Run(true);
+            Set("Movie Effects", "Searchlights: 0 Auto 1 On 2 Off", 0);
+            Assert.True(Host.Set("Tripod Invasion/Energy Shields", "on"));
+            Set("Movie Effects", toggle, toggle.StartsWith("Silent") ? false : true);
+            if (toggle.StartsWith("Silent")) (off, on) = (on, off); // on silences the thunder
+            Assert.Equal(0f, off);
+            Assert.True(on > 0f);
         }
     }
 }
