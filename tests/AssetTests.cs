@@ -115,5 +115,54 @@ namespace Tripod_invasion.Tests
             // The other sounds the warm-up looks for are missing: skipped without a word.
             Assert.DoesNotContain("nuke.wav not found", Log.ToString());
         }
+
+        [Fact]
+        public void Broken_model_and_sound_fall_back_to_procedural_ones()
+        {
+            Start(("TripodHood.obj", Text("v 0 0 0\nv 1 0 0\n# no faces\n")), ("horn.wav", Text("RIFF....not a wave")),
+                ("TripodHood.jpg", Text("not a jpeg")));
+            Assert.True(Host.Press("Tripod Invasion/Spawn Tripod Now"));
+            Host.Run(5);
+            var t = Assert.Single(Main.ActiveTripods);
+            Assert.False(t.Parts.UsesCustomHood);
+            Assert.NotNull(t.Parts.MainHood.GetComponent<MeshFilter>().sharedMesh);
+            Assert.Equal("proc_horn", t.Parts.HornAudio.clip.name);
+            Assert.Contains("Unsupported WAV format: horn.wav", Log.ToString());
+            Assert.Contains("Could not decode TripodHood.jpg", Log.ToString());
+        }
+
+        [Fact]
+        public void Log_status_lists_the_asset_folder_and_what_it_found()
+        {
+            Start(("TripodHood.obj", Hood[0].Item2));
+            Log.GetStringBuilder().Clear();
+            Assert.True(Host.Press("Tripod Invasion/Settings/Log Status"));
+            string log = Log.ToString();
+            Assert.Contains("asset status (" + Assets + ")", log);
+            Assert.Matches(@"mesh\s+TripodHood\.obj\s+FOUND", log);
+            Assert.Matches(@"mesh\s+F22\.obj\s+procedural fallback", log);
+            Assert.Contains("Tripods: 0 alive", log);
+            Assert.True(File.Exists(Path.Combine(Assets, "README.txt")));
+        }
+
+        [Fact]
+        public void Aircraft_model_gets_a_material_per_part_from_its_mtl()
+        {
+            Start(("F22.obj", Text("mtllib jet.mtl\nv 0 0 0\nv 1 0 0\nv 1 0 6\nv 0 1 6\nvt 0 0\nvt 1 0\nvt 1 1\n" +
+                    "usemtl Skin\nf 1/1 2/2 3/3\nusemtl Glass\nf 1/1 3/3 4/2\n")),
+                ("jet.mtl", Text("newmtl Skin\nKd 1 1 1\nmap_Kd camo.png\nnewmtl Glass\nKd 0 0 1\n")),
+                ("camo.png", Png(2, 2, 20, 120, 30)));
+            Host.Press("Tripod Invasion/Spawn Tripod Now");
+            Host.Run(30);
+            Assert.True(Host.Press("Tripod Invasion/CALL AIRSTRIKE/F-22 Raptor (missiles)"));
+            Host.Run(120);
+            var jet = GameObject.Find("Mil_F22");
+            Assert.Equal(2, jet.GetComponent<MeshFilter>().sharedMesh.subMeshCount);
+            Material[] mats = jet.GetComponent<MeshRenderer>().sharedMaterials;
+            var camo = (Texture2D)mats[0].mainTexture;
+            Assert.Equal(new Color32(20, 120, 30, 255), camo.GetPixels32()[0]);
+            Assert.Null(mats[1].mainTexture);
+            Assert.Equal(Color.blue, mats[1].color);
+        }
     }
 }
