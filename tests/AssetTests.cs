@@ -164,5 +164,19 @@ namespace Tripod_invasion.Tests
             Assert.Null(mats[1].mainTexture);
             Assert.Equal(Color.blue, mats[1].color);
         }
+
+        [Fact]
+        public void Jpg_hood_texture_goes_through_the_engine_loader()
+        {
+            // An 8x8 JPEG of RGB (30, 60, 200).
+            byte[] jpg = Convert.FromBase64String("/9j/4AAQSkZJRgABAQAAAQABAAD/2wCEAAMCAgMCAgMDAwMEAwMEBQgFBQQEBQoHBwYIDAoMDAsKCwsNDhIQDQ4RDgsLEBYQERMUFRUVDA8XGBYUGBIUFRQBAwQEBQQFCQUFCRQNCw0UFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFP/AABEIAAgACAMBIgACEQEDEQH/xAGiAAABBQEBAQEBAQAAAAAAAAAAAQIDBAUGBwgJCgsQAAIBAwMCBAMFBQQEAAABfQECAwAEEQUSITFBBhNRYQcicRQygZGhCCNCscEVUtHwJDNicoIJChYXGBkaJSYnKCkqNDU2Nzg5OkNERUZHSElKU1RVVldYWVpjZGVmZ2hpanN0dXZ3eHl6g4SFhoeIiYqSk5SVlpeYmZqio6Slpqeoqaqys7S1tre4ubrCw8TFxsfIycrS09TV1tfY2drh4uPk5ebn6Onq8fLz9PX29/j5+gEAAwEBAQEBAQEBAQAAAAAAAAECAwQFBgcICQoLEQACAQIEBAMEBwUEBAABAncAAQIDEQQFITEGEkFRB2FxEyIygQgUQpGhscEJIzNS8BVictEKFiQ04SXxFxgZGiYnKCkqNTY3ODk6Q0RFRkdISUpTVFVWV1hZWmNkZWZnaGlqc3R1dnd4eXqCg4SFhoeIiYqSk5SVlpeYmZqio6Slpqeoqaqys7S1tre4ubrCw8TFxsfIycrS09TV1tfY2dri4+Tl5ufo6ery8/T19vf4+fr/2gAMAwEAAhEDEQA/APlyiiiv7IPzk//Z");
+            Start(Hood[0], ("TripodHood.jpg", jpg));
+            Host.Press("Tripod Invasion/Spawn Tripod Now");
+            var t = Assert.Single(Main.ActiveTripods);
+            var tex = (Texture2D)t.Parts.MainHood.GetComponent<MeshRenderer>().sharedMaterial.mainTexture;
+            Assert.Equal((8, 8), (tex.width, tex.height));
+            Color32 c = tex.GetPixels32()[0];
+            Assert.InRange(c.b - c.r, 150, 190);
+        }
     }
 }

@@ -365,9 +365,24 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        /// <summary>Holds the engine's own JPG/PNG decoder, which this stand-in does not have: it fails for any data.</summary>
         public static bool LoadImage(Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable) => false;
+        /// <summary>The engine's JPG/PNG decoder (here StbImageSharp's): resizes the texture to the image, rows bottom-up; false for data it can't decode.</summary>
+        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            StbImageSharp.ImageResult img;
+            try { img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
+            catch (Exception) { return false; }
+            int w = img.Width, h = img.Height;
+            var px = new Color32[w * h];
+            for (int i = 0; i < px.Length; i++)
+            {
+                int o = ((h - 1 - i / w) * w + i % w) * 4;
+                px[i] = new Color32(img.Data[o], img.Data[o + 1], img.Data[o + 2], img.Data[o + 3]);
+            }
+            tex.Reinitialize(w, h);
+            tex.SetPixels32(px);
+            return true;
+        }
         public static byte[] EncodeToPNG(Texture2D tex) => new byte[0];
     }
 
