@@ -159,9 +159,10 @@ namespace Tripod_invasion.Tests
             {
                 Assert.True(Host.Press("Tripod Invasion/Start Full Sequence"));
                 SpawnNow();
-                Host.Run(30);
+                Host.Run(60);                               // the first bolt strikes at 0.7 s
                 Assert.NotEmpty(Main.ActiveLightning);
                 Assert.NotEmpty(TripodHitbox.All);
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name == "BoltScorch");
             }
             void AssertClear()
             {
@@ -170,6 +171,7 @@ namespace Tripod_invasion.Tests
                 Assert.Empty(TripodHitbox.All);
                 Assert.False(Main.InvasionActive);
                 Assert.Empty(UnityEngine.Object.FindObjectsOfType<TripodController>());
+                Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name.StartsWith("Bolt") || t.name == "TripodLightningStorm");
             }
             Fill(); Assert.True(Host.Press("Tripod Invasion/Stop & Clear All")); AssertClear();
             Fill(); Host.LoadScene("Other", 2); AssertClear();
