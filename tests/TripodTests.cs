@@ -143,8 +143,10 @@ namespace Tripod_invasion.Tests
                 Assert.Null(Host.Find("Tripod Invasion/THE LAST RESORT (B-52 Nuke)"));
                 var t = SpawnNow();
                 Host.Run(2);
-                t.TakeDamage(t.MaxHealth + 1f, true);
-                Assert.True(t.IsDead);
+                var eye = TripodHitbox.All.Single(h => h.Controller == t && h.Zone == HitZone.Eye);
+                Assert.Equal(0f, TripodHitbox.HitCollider(eye.Col, 500f, eye.transform.position, Vector3.up, heavy: false));
+                Assert.Equal(t.MaxHealth, t.Health);            // the shield takes a light round
+                RunUntil(() => { TripodHitbox.HitCollider(eye.Col, 1000f, eye.transform.position, Vector3.up, heavy: true); return t.IsDead; }, 10);
                 RunUntil(() => Main.TripodKills == i + 1, 60 * 20);   // counted when the wreck hits the ground
             }
             Assert.Equal(Main.KillsForNuke, Main.TripodKills);
