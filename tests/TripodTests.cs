@@ -83,6 +83,7 @@ namespace Tripod_invasion.Tests
                 attacked |= t.State == AIState.Attacking;
             }
             Assert.True(walked);
+            Assert.True(Vector3.Distance(start, t.GroundPosition) > 5f);
             Assert.True(attacked);
             Assert.True(health.curr_Health < health.max_Health);
         }
