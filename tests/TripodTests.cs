@@ -112,6 +112,9 @@ namespace Tripod_invasion.Tests
             Assert.All(Main.ActiveTripods, t => Assert.False(t.ShieldEnabledNow));
             Assert.True(Host.Set("Tripod Invasion/Energy Shields", "on"));
             Assert.All(Main.ActiveTripods, t => Assert.True(t.ShieldActive));
+
+            Main.ActiveTripods[0].TakeDamage(1e6f, true);   // a dead tripod no longer counts
+            Assert.NotNull(SpawnNow());
         }
 
         [Fact]
