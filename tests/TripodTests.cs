@@ -21,6 +21,8 @@ namespace Tripod_invasion.Tests
             Main.MaxActiveTripods = 0; Main.ShieldEnabled = true;
             Host.Set("Tripod Invasion/Difficulty", "Movie");
             TripodBuilder.FogClarity = _fog; TripodBuilder.HoodLightsEnabled = _hoodLights; TripodBuilder.BlackHull = _black;
+            // The mod offers the nuke button once per process; a fresh host's menu must be able to get it again.
+            typeof(Main).GetField("_nukeMenuAdded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             Dispose();
         }
 
@@ -83,6 +85,7 @@ namespace Tripod_invasion.Tests
                 attacked |= t.State == AIState.Attacking;
             }
             Assert.True(walked);
+            Assert.True(Vector3.Distance(start, t.GroundPosition) > 5f);
             Assert.True(attacked);
             Assert.True(health.curr_Health < health.max_Health);
         }
@@ -111,6 +114,9 @@ namespace Tripod_invasion.Tests
             Assert.All(Main.ActiveTripods, t => Assert.False(t.ShieldEnabledNow));
             Assert.True(Host.Set("Tripod Invasion/Energy Shields", "on"));
             Assert.All(Main.ActiveTripods, t => Assert.True(t.ShieldActive));
+
+            Main.ActiveTripods[0].TakeDamage(1e6f, true);   // a dead tripod no longer counts
+            Assert.NotNull(SpawnNow());
         }
 
         [Fact]
@@ -143,8 +149,10 @@ namespace Tripod_invasion.Tests
                 Assert.Null(Host.Find("Tripod Invasion/THE LAST RESORT (B-52 Nuke)"));
                 var t = SpawnNow();
                 Host.Run(2);
-                t.TakeDamage(t.MaxHealth + 1f, true);
-                Assert.True(t.IsDead);
+                var eye = TripodHitbox.All.Single(h => h.Controller == t && h.Zone == HitZone.Eye);
+                Assert.Equal(0f, TripodHitbox.HitCollider(eye.Col, 500f, eye.transform.position, Vector3.up, heavy: false));
+                Assert.Equal(t.MaxHealth, t.Health);            // the shield takes a light round
+                RunUntil(() => { TripodHitbox.HitCollider(eye.Col, 1000f, eye.transform.position, Vector3.up, heavy: true); return t.IsDead; }, 10);
                 RunUntil(() => Main.TripodKills == i + 1, 60 * 20);   // counted when the wreck hits the ground
             }
             Assert.Equal(Main.KillsForNuke, Main.TripodKills);
@@ -159,9 +167,10 @@ namespace Tripod_invasion.Tests
             {
                 Assert.True(Host.Press("Tripod Invasion/Start Full Sequence"));
                 SpawnNow();
-                Host.Run(30);
+                Host.Run(60);                               // the first bolt strikes at 0.7 s
                 Assert.NotEmpty(Main.ActiveLightning);
                 Assert.NotEmpty(TripodHitbox.All);
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name == "BoltScorch");
             }
             void AssertClear()
             {
@@ -170,6 +179,7 @@ namespace Tripod_invasion.Tests
                 Assert.Empty(TripodHitbox.All);
                 Assert.False(Main.InvasionActive);
                 Assert.Empty(UnityEngine.Object.FindObjectsOfType<TripodController>());
+                Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name.StartsWith("Bolt") || t.name == "TripodLightningStorm");
             }
             Fill(); Assert.True(Host.Press("Tripod Invasion/Stop & Clear All")); AssertClear();
             Fill(); Host.LoadScene("Other", 2); AssertClear();
