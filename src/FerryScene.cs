@@ -435,7 +435,7 @@ namespace Tripod_invasion
                     break;
                 case Phase.Train:
                     // Without a train the phase is skipped and the gates go straight back up.
-                    if (_train == null) { Go(Phase.GatesUp); break; }
+                    if (_train == null) { _gateTarget = 0f; Go(Phase.GatesUp); break; }
                     if (_trainDist < 0f) { _trainDist = 0f; StartTrainSound(); }
                     // At the default 34 m/s, a 600 m rail gives the horn at 160 m and the train
                     // ends its run at 860 m, about 25 s.

@@ -168,6 +168,34 @@ namespace Tripod_invasion.Tests
         }
 
         [Fact]
+        public void Ferry_scene_runs_its_phases_on_the_ferry_map()
+        {
+            // The Ferry Landing map, reduced to what the scene looks up: the ferry and its markers
+            // (no train: the gates go back up without one).
+            var map = new GameObject("FerryMap");
+            var ferry = new GameObject("FerryBoat_Root");
+            ferry.transform.SetParent(map.transform, false);
+            ferry.transform.position = new Vector3(0f, 0f, 90f);
+            ferry.AddComponent<BoxCollider>().size = new Vector3(12f, 1f, 30f);
+            void Marker(string name, float x, float z)
+            {
+                var m = new GameObject("MK_" + name);
+                m.transform.SetParent(map.transform, false);
+                m.transform.position = new Vector3(x, 0f, z);
+            }
+            Marker("PlayerSpawn", 0f, 0f); Marker("CrowdArea", 0f, 30f); Marker("FerryBoardPoint", 0f, 75f);
+            Marker("FerryCapsize", 0f, 250f); Marker("SwimShore", 60f, 40f); Marker("TripodWater_2", -60f, 200f);
+            Marker("TripodHill_1", 150f, -150f); Marker("TripodHill_2", -150f, -150f); Marker("TripodHill_3", 0f, -200f);
+            Host.Run(150);
+            Assert.True(FerryScene.OnFerryMap);
+
+            Assert.True(Host.Press("Tripod Invasion/FERRY SCENE MOVIE"));
+            Assert.True(FerryScene.Running);
+            Assert.True(RunUntil(() => _log.ToString().Contains("[FERRY] The ferry left without you."), 60 * 200), "ferry never left");
+            Assert.True(RunUntil(() => _log.ToString().Contains("[FERRY] Swim for the shore!"), 60 * 200), "ferry never capsized");
+        }
+
+        [Fact]
         public void FluidLab_toggle_reports_that_the_water_mod_is_not_installed()
         {
             Host.Run(60 * 61);   // every detection try (six, ten seconds apart) finds nothing
