@@ -158,18 +158,12 @@ namespace Tripod_invasion.Tests
         }
 
         [Fact]
-        public void Ferry_scene_off_the_ferry_map_says_the_map_is_invalid()
+        public void Ferry_scene_needs_the_ferry_map_and_runs_its_phases_there()
         {
-            Host.Run(120);
             Assert.True(Host.Press("Tripod Invasion/FERRY SCENE MOVIE"));
             Assert.Contains("Map invalid. Load the Ferry Landing map", _log.ToString());
-            Assert.True(Host.Press("Tripod Invasion/Restart Ferry Scene"));
             Assert.False(FerryScene.Running);
-        }
 
-        [Fact]
-        public void Ferry_scene_runs_its_phases_on_the_ferry_map()
-        {
             // The Ferry Landing map, reduced to what the scene looks up: the ferry and its markers
             // (no train: the gates go back up without one).
             var map = new GameObject("FerryMap");
@@ -189,7 +183,7 @@ namespace Tripod_invasion.Tests
             Host.Run(150);
             Assert.True(FerryScene.OnFerryMap);
 
-            Assert.True(Host.Press("Tripod Invasion/FERRY SCENE MOVIE"));
+            Assert.True(Host.Press("Tripod Invasion/Restart Ferry Scene"));
             Assert.True(FerryScene.Running);
             Assert.True(RunUntil(() => _log.ToString().Contains("[FERRY] The ferry left without you."), 60 * 200), "ferry never left");
             Assert.True(RunUntil(() => _log.ToString().Contains("[FERRY] Swim for the shore!"), 60 * 200), "ferry never capsized");
