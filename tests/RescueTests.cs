@@ -15,7 +15,7 @@ namespace Tripod_invasion.Tests
 
         public RescueTests() { Console.SetOut(_log); }
 
-        public new void Dispose() { Console.SetOut(_oldOut); base.Dispose(); }
+        void IDisposable.Dispose() { Console.SetOut(_oldOut); Dispose(); }
 
         /// <summary>Restarts the mod on a UserData folder holding these models (2 x 2 x 2 m boxes).</summary>
         private void RestartWithModels(params string[] names)
