@@ -15,7 +15,7 @@ namespace Tripod_invasion.Tests
 
         public RescueTests() { Console.SetOut(_log); }
 
-        public new void Dispose() { Console.SetOut(_oldOut); base.Dispose(); }
+        void IDisposable.Dispose() { Console.SetOut(_oldOut); Dispose(); }
 
         /// <summary>Restarts the mod on a UserData folder holding these models (2 x 2 x 2 m boxes).</summary>
         private void RestartWithModels(params string[] names)
@@ -158,13 +158,35 @@ namespace Tripod_invasion.Tests
         }
 
         [Fact]
-        public void Ferry_scene_off_the_ferry_map_says_the_map_is_invalid()
+        public void Ferry_scene_needs_the_ferry_map_and_runs_its_phases_there()
         {
-            Host.Run(120);
             Assert.True(Host.Press("Tripod Invasion/FERRY SCENE MOVIE"));
             Assert.Contains("Map invalid. Load the Ferry Landing map", _log.ToString());
-            Assert.True(Host.Press("Tripod Invasion/Restart Ferry Scene"));
             Assert.False(FerryScene.Running);
+
+            // The Ferry Landing map, reduced to what the scene looks up: the ferry and its markers
+            // (no train: the gates go back up without one).
+            var map = new GameObject("FerryMap");
+            var ferry = new GameObject("FerryBoat_Root");
+            ferry.transform.SetParent(map.transform, false);
+            ferry.transform.position = new Vector3(0f, 0f, 90f);
+            ferry.AddComponent<BoxCollider>().size = new Vector3(12f, 1f, 30f);
+            void Marker(string name, float x, float z)
+            {
+                var m = new GameObject("MK_" + name);
+                m.transform.SetParent(map.transform, false);
+                m.transform.position = new Vector3(x, 0f, z);
+            }
+            Marker("PlayerSpawn", 0f, 0f); Marker("CrowdArea", 0f, 30f); Marker("FerryBoardPoint", 0f, 75f);
+            Marker("FerryCapsize", 0f, 250f); Marker("SwimShore", 60f, 40f); Marker("TripodWater_2", -60f, 200f);
+            Marker("TripodHill_1", 150f, -150f); Marker("TripodHill_2", -150f, -150f); Marker("TripodHill_3", 0f, -200f);
+            Host.Run(150);
+            Assert.True(FerryScene.OnFerryMap);
+
+            Assert.True(Host.Press("Tripod Invasion/Restart Ferry Scene"));
+            Assert.True(FerryScene.Running);
+            Assert.True(RunUntil(() => _log.ToString().Contains("[FERRY] The ferry left without you."), 60 * 200), "ferry never left");
+            Assert.True(RunUntil(() => _log.ToString().Contains("[FERRY] Swim for the shore!"), 60 * 200), "ferry never capsized");
         }
 
         [Fact]
