@@ -54,14 +54,18 @@ namespace Tripod_invasion.Example
 
         public void Run(int frames) { for (int i = 0; i < frames; i++) Frame(); }
 
-        /// <summary>The element at "Page/Sub/Entry" under the root page; null if there is none.</summary>
+        /// <summary>The element at "Page/Sub/Entry" under the root page (names may hold "/"); null if there is none.</summary>
         public static Element Find(string path)
         {
-            string[] parts = path.Split('/');
             Page page = Page.Root;
-            for (int i = 0; i < parts.Length - 1 && page != null; i++)
-                page = page.SubPages.FirstOrDefault(p => p.Name == parts[i]);
-            return page?.Elements.FirstOrDefault(e => e.Name == parts[^1]);
+            while (page != null)
+            {
+                var e = page.Elements.FirstOrDefault(x => x.Name == path);
+                if (e != null) return e;
+                page = page.SubPages.FirstOrDefault(p => path.StartsWith(p.Name + "/"));
+                if (page != null) path = path.Substring(page.Name.Length + 1);
+            }
+            return null;
         }
 
         /// <summary>Presses a button (or opens a page link); false if the path names no button.</summary>

@@ -23,6 +23,8 @@ namespace Tripod_invasion.Tests
         public void Dispose()
         {
             Host.Mod.OnDeinitializeMelon();
+            // The mod offers the nuke button once per process; the next test's fresh menu must be able to get it again.
+            typeof(Main).GetField("_nukeMenuAdded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             try { Directory.Delete(UserData, true); } catch (IOException) { }
         }
     }

@@ -21,8 +21,6 @@ namespace Tripod_invasion.Tests
             Main.MaxActiveTripods = 0; Main.ShieldEnabled = true;
             Host.Set("Tripod Invasion/Difficulty", "Movie");
             TripodBuilder.FogClarity = _fog; TripodBuilder.HoodLightsEnabled = _hoodLights; TripodBuilder.BlackHull = _black;
-            // The mod offers the nuke button once per process; a fresh host's menu must be able to get it again.
-            typeof(Main).GetField("_nukeMenuAdded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             Dispose();
         }
 
