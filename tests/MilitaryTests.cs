@@ -43,27 +43,35 @@ namespace Tripod_invasion.Tests
             Assert.Single(Main.ActiveMilitary);
         }
             [Fact]
-        public void Call_support_lands_by_the_player_waits_and_leaves()
+        public void Call_support_lands_by_the_player_flies_them_and_puts_them_down_then_leaves()
         {
-            float wait = SupportHeli.WaitSeconds;
-            SupportHeli.WaitSeconds = 3f;
-            try
-            {
-                Assert.True(Host.Press("Tripod Invasion/CALL SUPPORT"));
-                Assert.True(SupportHeli.Active);
-                int f = 0;
-                while (!SupportHeli.Status().Contains("Waiting") && f++ < 3000) Host.Frame();
-                Assert.Contains("Waiting", SupportHeli.Status());
-                Vector3 p = Engine.LiveObjects.Single(g => g.name == "Support_UH60").transform.position;
-                Assert.InRange(new Vector2(p.x, p.z).magnitude, 0f, 40f);
-                Assert.InRange(p.y, -1f, 10f);
+            Assert.True(Host.Press("Tripod Invasion/CALL SUPPORT"));
+            int f = 0;
+            while (!SupportHeli.Status().Contains("Waiting") && f++ < 3000) Host.Frame();
+            Assert.Contains("Waiting", SupportHeli.Status());
+            Transform heli = Engine.LiveObjects.Single(g => g.name == "Support_UH60").transform;
+            Assert.InRange(new Vector2(heli.position.x, heli.position.z).magnitude, 0f, 40f);
 
-                f = 0;
-                while (SupportHeli.Active && f++ < 3000) Host.Frame();
-                Assert.False(SupportHeli.Active);
-                Assert.Equal(0, Live("Support_UH60"));
-            }
-            finally { SupportHeli.WaitSeconds = wait; }
+            // The player walks up to the door.
+            var door = (Vector3)typeof(SupportHeli).GetField("_boardLocal", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Vector3 at = heli.TransformPoint(door);
+            BoneLib.Player.RigManager.Teleport(new Vector3(at.x, 0f, at.z), true);
+            Host.Run(5);
+            Assert.True(SupportHeli.PlayerAboard);
+            Host.Run(900);
+            Assert.Contains("Orbit", SupportHeli.Status());
+            Assert.True(BoneLib.Player.RigManager.physicsRig.rbFeet.position.y > 20f);
+
+            // Calling again takes the player back down.
+            Assert.True(Host.Press("Tripod Invasion/CALL SUPPORT"));
+            f = 0;
+            while (SupportHeli.PlayerAboard && f++ < 6000) Host.Frame();
+            Assert.False(SupportHeli.PlayerAboard);
+            Assert.InRange(BoneLib.Player.RigManager.physicsRig.rbFeet.position.y, -1f, 3f);
+            f = 0;
+            while (SupportHeli.Active && f++ < 3000) Host.Frame();
+            Assert.False(SupportHeli.Active);
+            Assert.Equal(0, Live("Support_UH60"));
         }
 
         [Fact]
