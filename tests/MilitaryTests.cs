@@ -1,4 +1,5 @@
 using System.IO;
+using BoneLib.BoneMenu;
 using System.Linq;
 using Tripod_invasion.Example;
 using UnityEngine;
@@ -166,6 +167,11 @@ namespace Tripod_invasion.Tests
 
         [Theory]
         [InlineData("F-22 Raptor (missiles)")]
+        [InlineData("A-10 Warthog (gun run)")]
+        [InlineData("F/A-18 Super Hornets (bombs)")]
+        [InlineData("MQ-9 Reaper (Hellfire)")]
+        [InlineData("B-52 Carpet Bombing")]
+        [InlineData("MOAB (C-130 drop)")]
         [InlineData("B-2 Spirit (heavy bomb)")]
         [InlineData("HIMARS Rocket Barrage")]
         [InlineData("Apache Hellfire Run")]
@@ -174,7 +180,9 @@ namespace Tripod_invasion.Tests
         {
             var t = SpawnTripod();
             float before = t.Health;
-            Assert.True(Host.Press("Tripod Invasion/CALL AIRSTRIKE/" + strike));
+            // Pressed through the page itself: "F/A-18" holds the path separator.
+            var page = Page.Root.SubPages.Single(p => p.Name == "Tripod Invasion").SubPages.Single(p => p.Name == "CALL AIRSTRIKE");
+            ((FunctionElement)page.Elements.Single(e => e.Name == strike)).Press();
             int f = 0;
             while (t.Health >= before && f++ < 2400) Host.Frame();
             Assert.True(t.Health < before, strike + " did no damage");
