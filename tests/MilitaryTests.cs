@@ -202,5 +202,39 @@ namespace Tripod_invasion.Tests
             Assert.Equal(0, Live("CargoChute"));
             Assert.Contains(Engine.LiveObjects, g => g.name == "MilTank" && g.transform.position.y < 3f);
         }
+            [Fact]
+        public void Infantry_squad_moves_up_and_fires_on_the_tripod()
+        {
+            string root = Path.Combine(UserData, "infantry");
+            string dir = Path.Combine(root, "TripodInvasion");
+            Directory.CreateDirectory(dir);
+            WriteSoldier(Path.Combine(dir, "Soldier.vanim"));
+            Host.Mod.OnDeinitializeMelon();
+            Host.Start(root);
+            var t = SpawnTripod();
+            float before = t.Health;
+            Assert.True(Host.Press("Tripod Invasion/MORE MILITARY/Infantry Squad"));
+            Assert.InRange(Soldiers.AliveCount, 1, 8);
+            int f = 0;
+            while (t.Health >= before && f++ < 3000) Host.Frame();
+            Assert.True(t.Health < before);
+        }
+
+        // One triangle, one material slot and the five clips the soldiers need, one frame each.
+        static void WriteSoldier(string path)
+        {
+            using var w = new BinaryWriter(File.Create(path));
+            void Str(string v) { w.Write(v.Length); w.Write(System.Text.Encoding.UTF8.GetBytes(v)); }
+            w.Write("VANM".ToCharArray()); w.Write(1);
+            w.Write(3); for (int i = 0; i < 6; i++) w.Write(0f);
+            w.Write(1); Str("soldier"); w.Write(0.3f); w.Write(0.3f); w.Write(0.2f); w.Write(3); w.Write(0); w.Write(1); w.Write(2);
+            var clips = new[] { "run", "fire", "death_back", "death_burn", "grabbed" };
+            w.Write(clips.Length);
+            foreach (var c in clips)
+            {
+                Str(c); w.Write(10f); w.Write((byte)1); w.Write(1);
+                foreach (var v in new[] { 0f, 0f, 0f, 0.5f, 0f, 0f, 0f, 1.8f, 0f }) w.Write(v);
+            }
+        }
     }
 }
