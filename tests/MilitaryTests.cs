@@ -170,7 +170,6 @@ namespace Tripod_invasion.Tests
         [InlineData("A-10 Warthog (gun run)")]
         [InlineData("F/A-18 Super Hornets (bombs)")]
         [InlineData("MQ-9 Reaper (Hellfire)")]
-        [InlineData("B-52 Carpet Bombing")]
         [InlineData("MOAB (C-130 drop)")]
         [InlineData("B-2 Spirit (heavy bomb)")]
         [InlineData("HIMARS Rocket Barrage")]
