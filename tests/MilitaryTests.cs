@@ -32,11 +32,12 @@ namespace Tripod_invasion.Tests
             Assert.True(Host.Press("Tripod Invasion/Fight Back (Military Assault)"));
             var m = Assert.Single(Main.ActiveMilitary);
             Assert.Same(t, m.LockedTripod);
-            Host.Run(900);
+            Host.Run(120);   // before the tripod's first shot back
             Assert.Equal(1, Live("Mil_AH60"));
             Assert.Equal(2, Live("Mil_UH60"));
             Assert.Equal(3, Live("MilJavelinTeam"));
             Assert.True(Live("MilTank") > 0);
+            Host.Run(780);
             Assert.True(t.Health < before, "health " + t.Health + " / " + before);
 
             // A second press on the same tripod does not stack a second attack.
