@@ -1,4 +1,5 @@
 using System.IO;
+using BoneLib.BoneMenu;
 using System.Linq;
 using Tripod_invasion.Example;
 using UnityEngine;
@@ -31,11 +32,12 @@ namespace Tripod_invasion.Tests
             Assert.True(Host.Press("Tripod Invasion/Fight Back (Military Assault)"));
             var m = Assert.Single(Main.ActiveMilitary);
             Assert.Same(t, m.LockedTripod);
-            Host.Run(900);
+            Host.Run(120);   // before the tripod's first shot back
             Assert.Equal(1, Live("Mil_AH60"));
             Assert.Equal(2, Live("Mil_UH60"));
             Assert.Equal(3, Live("MilJavelinTeam"));
             Assert.True(Live("MilTank") > 0);
+            Host.Run(780);
             Assert.True(t.Health < before, "health " + t.Health + " / " + before);
 
             // A second press on the same tripod does not stack a second attack.
@@ -43,27 +45,35 @@ namespace Tripod_invasion.Tests
             Assert.Single(Main.ActiveMilitary);
         }
             [Fact]
-        public void Call_support_lands_by_the_player_waits_and_leaves()
+        public void Call_support_lands_by_the_player_flies_them_and_puts_them_down_then_leaves()
         {
-            float wait = SupportHeli.WaitSeconds;
-            SupportHeli.WaitSeconds = 3f;
-            try
-            {
-                Assert.True(Host.Press("Tripod Invasion/CALL SUPPORT"));
-                Assert.True(SupportHeli.Active);
-                int f = 0;
-                while (!SupportHeli.Status().Contains("Waiting") && f++ < 3000) Host.Frame();
-                Assert.Contains("Waiting", SupportHeli.Status());
-                Vector3 p = Engine.LiveObjects.Single(g => g.name == "Support_UH60").transform.position;
-                Assert.InRange(new Vector2(p.x, p.z).magnitude, 0f, 40f);
-                Assert.InRange(p.y, -1f, 10f);
+            Assert.True(Host.Press("Tripod Invasion/CALL SUPPORT"));
+            int f = 0;
+            while (!SupportHeli.Status().Contains("Waiting") && f++ < 3000) Host.Frame();
+            Assert.Contains("Waiting", SupportHeli.Status());
+            Transform heli = Engine.LiveObjects.Single(g => g.name == "Support_UH60").transform;
+            Assert.InRange(new Vector2(heli.position.x, heli.position.z).magnitude, 0f, 40f);
 
-                f = 0;
-                while (SupportHeli.Active && f++ < 3000) Host.Frame();
-                Assert.False(SupportHeli.Active);
-                Assert.Equal(0, Live("Support_UH60"));
-            }
-            finally { SupportHeli.WaitSeconds = wait; }
+            // The player walks up to the door.
+            var door = (Vector3)typeof(SupportHeli).GetField("_boardLocal", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Vector3 at = heli.TransformPoint(door);
+            BoneLib.Player.RigManager.Teleport(new Vector3(at.x, 0f, at.z), true);
+            Host.Run(5);
+            Assert.True(SupportHeli.PlayerAboard);
+            Host.Run(900);
+            Assert.Contains("Orbit", SupportHeli.Status());
+            Assert.True(BoneLib.Player.RigManager.physicsRig.rbFeet.position.y > 20f);
+
+            // Calling again takes the player back down.
+            Assert.True(Host.Press("Tripod Invasion/CALL SUPPORT"));
+            f = 0;
+            while (SupportHeli.PlayerAboard && f++ < 6000) Host.Frame();
+            Assert.False(SupportHeli.PlayerAboard);
+            Assert.InRange(BoneLib.Player.RigManager.physicsRig.rbFeet.position.y, -1f, 3f);
+            f = 0;
+            while (SupportHeli.Active && f++ < 3000) Host.Frame();
+            Assert.False(SupportHeli.Active);
+            Assert.Equal(0, Live("Support_UH60"));
         }
 
         [Fact]
@@ -158,6 +168,10 @@ namespace Tripod_invasion.Tests
 
         [Theory]
         [InlineData("F-22 Raptor (missiles)")]
+        [InlineData("A-10 Warthog (gun run)")]
+        [InlineData("F/A-18 Super Hornets (bombs)")]
+        [InlineData("MQ-9 Reaper (Hellfire)")]
+        [InlineData("MOAB (C-130 drop)")]
         [InlineData("B-2 Spirit (heavy bomb)")]
         [InlineData("HIMARS Rocket Barrage")]
         [InlineData("Apache Hellfire Run")]
@@ -166,7 +180,9 @@ namespace Tripod_invasion.Tests
         {
             var t = SpawnTripod();
             float before = t.Health;
-            Assert.True(Host.Press("Tripod Invasion/CALL AIRSTRIKE/" + strike));
+            // Pressed through the page itself: "F/A-18" holds the path separator.
+            var page = Page.Root.SubPages.Single(p => p.Name == "Tripod Invasion").SubPages.Single(p => p.Name == "CALL AIRSTRIKE");
+            ((FunctionElement)page.Elements.Single(e => e.Name == strike)).Press();
             int f = 0;
             while (t.Health >= before && f++ < 2400) Host.Frame();
             Assert.True(t.Health < before, strike + " did no damage");
@@ -185,6 +201,40 @@ namespace Tripod_invasion.Tests
             while (Live("CargoChute") > 0 && f++ < 8000) Host.Frame();
             Assert.Equal(0, Live("CargoChute"));
             Assert.Contains(Engine.LiveObjects, g => g.name == "MilTank" && g.transform.position.y < 3f);
+        }
+            [Fact]
+        public void Infantry_squad_moves_up_and_fires_on_the_tripod()
+        {
+            string root = Path.Combine(UserData, "infantry");
+            string dir = Path.Combine(root, "TripodInvasion");
+            Directory.CreateDirectory(dir);
+            WriteSoldier(Path.Combine(dir, "Soldier.vanim"));
+            Host.Mod.OnDeinitializeMelon();
+            Host.Start(root);
+            var t = SpawnTripod();
+            float before = t.Health;
+            Assert.True(Host.Press("Tripod Invasion/MORE MILITARY/Infantry Squad"));
+            Assert.InRange(Soldiers.AliveCount, 1, 8);
+            int f = 0;
+            while (t.Health >= before && f++ < 3000) Host.Frame();
+            Assert.True(t.Health < before);
+        }
+
+        // One triangle, one material slot and the five clips the soldiers need, one frame each.
+        static void WriteSoldier(string path)
+        {
+            using var w = new BinaryWriter(File.Create(path));
+            void Str(string v) { w.Write(v.Length); w.Write(System.Text.Encoding.UTF8.GetBytes(v)); }
+            w.Write("VANM".ToCharArray()); w.Write(1);
+            w.Write(3); for (int i = 0; i < 6; i++) w.Write(0f);
+            w.Write(1); Str("soldier"); w.Write(0.3f); w.Write(0.3f); w.Write(0.2f); w.Write(3); w.Write(0); w.Write(1); w.Write(2);
+            var clips = new[] { "run", "fire", "death_back", "death_burn", "grabbed" };
+            w.Write(clips.Length);
+            foreach (var c in clips)
+            {
+                Str(c); w.Write(10f); w.Write((byte)1); w.Write(1);
+                foreach (var v in new[] { 0f, 0f, 0f, 0.5f, 0f, 0f, 0f, 1.8f, 0f }) w.Write(v);
+            }
         }
     }
 }
