@@ -126,5 +126,67 @@ namespace Tripod_invasion.Tests
             Assert.Equal(0f, off);
             Assert.True(on > 0f);
         }
+            // Auto turns the tripod's searchlights on when the map is dark: no sun up and a dim
+        // ambient light (RenderSettings); On and Off ignore the map.
+        [Fact]
+        public void Searchlights_auto_follow_the_maps_light_and_on_off_override_it()
+        {
+            Assert.True(Host.Press("Tripod Invasion/Spawn Tripod Now"));
+            int Cones() { Host.Run(200); return Engine.LiveObjects.Count(g => g.name == "SearchlightCone" && g.activeInHierarchy); }
+            Color ambient = RenderSettings.ambientLight;
+            try
+            {
+                Assert.Equal(0, Cones());                       // Auto, grey ambient 0.2: bright
+                RenderSettings.ambientLight = new Color(0.05f, 0.05f, 0.08f);
+                Assert.True(Cones() > 0);                       // Auto, dim: dark
+                var sun = new GameObject("Sun").AddComponent<Light>();
+                sun.type = LightType.Directional;
+                sun.transform.rotation = Quaternion.Euler(50f, 0f, 0f);
+                RenderSettings.sun = sun;
+                Assert.Equal(0, Cones());                       // a sun up is day whatever the ambient
+                sun.transform.rotation = Quaternion.Euler(-30f, 0f, 0f);
+                Assert.True(Cones() > 0);                       // sun below the horizon
+                Set("Movie Effects", "Searchlights: 0 Auto 1 On 2 Off", 2);
+                Assert.Equal(0, Cones());
+                RenderSettings.ambientLight = ambient;
+                Set("Movie Effects", "Searchlights: 0 Auto 1 On 2 Off", 1);
+                Assert.True(Cones() > 0);
+            }
+            finally
+            {
+                RenderSettings.ambientLight = ambient;
+                RenderSettings.sun = null;
+                Set("Movie Effects", "Searchlights: 0 Auto 1 On 2 Off", 0);
+            }
+        }
+
+        // Each scene schedules the GPU warm-up (it runs once a session, some seconds later), and
+        // a busy minute prints the performance line with the heaviest SpikeTrace sections.
+        [Fact]
+        public void Gpu_warm_up_runs_after_a_scene_and_a_busy_minute_logs_the_perf_line()
+        {
+            typeof(Main).Assembly.GetType("Tripod_invasion.GpuWarmup").GetField("_done", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            var log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                Host.LoadScene("Second", 2);
+                Host.Run(60);
+                Assert.Null(Live("TripodGpuWarmup"));          // not in the scene's first seconds
+                Host.Run(200);
+                Assert.Contains("[Perf] GPU warm-up: drew", log.ToString());
+                Host.Run(5);
+                Assert.Null(Live("TripodGpuWarmup"));          // drawn for a few frames, then gone
+
+                Assert.True(Host.Press("Tripod Invasion/Spawn Tripod Now"));
+                Host.Run(3600);
+            }
+            finally { Console.SetOut(console); }
+            string perf = log.ToString().Split('\n').Single(l => l.StartsWith("[Perf] last minute"));
+            Assert.Contains("Tripods 1", perf);
+            string top = perf.Substring(perf.IndexOf("heaviest parts per frame: "));
+            Assert.Equal(6, System.Text.RegularExpressions.Regex.Matches(top, @"\d+\.\d\d ms").Count);
+        }
     }
 }
