@@ -710,7 +710,7 @@ namespace Tripod_invasion
             // Copies the flag into each class that keeps its own switch, so the single menu toggle
             // controls all of their logging.
             TripodController.Verbose = on; TripodBuilder.Verbose = on; TripodHitbox.Verbose = on;
-            ExplosionVFX.Verbose = on; MilitaryCounterAttack.Verbose = on;
+            ExplosionVFX.Verbose = on; MilitaryCounterAttack.Verbose = on; LightningStrikeSequence.Verbose = on;
             LoggerInstance.Msg("Verbose logging " + (on ? "ON" : "OFF"));
         }
         private void LogStatus()

@@ -188,5 +188,65 @@ namespace Tripod_invasion.Tests
             string top = perf.Substring(perf.IndexOf("heaviest parts per frame: "));
             Assert.Equal(6, System.Text.RegularExpressions.Regex.Matches(top, @"\d+\.\d\d ms").Count);
         }
+            // One storm with the settings as they start, one with flashing reduced, effects at the
+        // lowest quality, haptics off and verbose logging on.
+        [Fact]
+        public void Settings_change_the_storms_flashes_particles_haptics_and_log()
+        {
+            (float flash, int wind, int pulses, string log) Storm()
+            {
+                UnityEngine.XR.InputDevices.Impulses.Clear();
+                var log = new StringWriter();
+                TextWriter console = Console.Out;
+                Console.SetOut(log);
+                float flash = 0f;
+                try
+                {
+                    Assert.True(Host.Press("Tripod Invasion/Start Full Sequence"));
+                    for (int i = 0; i < 180; i++)
+                    {
+                        Host.Frame();
+                        flash = Math.Max(flash, Live("StormSkyLight")?.GetComponent<Light>().intensity ?? 0f);
+                    }
+                }
+                finally { Console.SetOut(console); }
+                int wind = Particles("MovieFX_StormWind");
+                Assert.True(Host.Press("Tripod Invasion/Stop & Clear All"));
+                Host.Run(1);
+                return (flash, wind, UnityEngine.XR.InputDevices.Impulses.Count, log.ToString());
+            }
+            var normal = Storm();
+            Set("Settings", "Reduce Lightning Flashing", true);
+            Set("Settings", "Effects Quality", 0.25f);
+            Set("Settings", "Controller Haptics", false);
+            Set("Settings", "Verbose Logging", true);
+            var changed = Storm();
+            Set("Settings", "Reduce Lightning Flashing", false);
+            Set("Settings", "Effects Quality", 1f);
+            Set("Settings", "Controller Haptics", true);
+            Set("Settings", "Verbose Logging", false);
+
+            Assert.True(changed.flash < normal.flash * 0.6f);
+            Assert.True(changed.wind < normal.wind / 2);
+            Assert.True(normal.pulses > 0);
+            Assert.Equal(0, changed.pulses);
+            Assert.DoesNotContain("[Lightning] storm at", normal.log);
+            Assert.Contains("[Lightning] storm at", changed.log);
+        }
+
+        [Fact]
+        public void Cinematic_cam_films_the_tripod_on_the_monitor_until_turned_off()
+        {
+            Assert.True(Host.Press("Tripod Invasion/Spawn Tripod Now"));
+            Set("Settings", "Cinematic Spectator Cam (monitor only)", true);
+            Host.Run(120);
+            Camera cam = Live("TripodInvasion_CinematicCam").GetComponent<Camera>();
+            Assert.Equal(StereoTargetEyeMask.None, cam.stereoTargetEye);
+            Vector3 toTripod = Main.ActiveTripods[0].GroundPosition - cam.transform.position;
+            Assert.True(Vector3.Dot(cam.transform.forward, toTripod.normalized) > 0.5f);
+            Set("Settings", "Cinematic Spectator Cam (monitor only)", false);
+            Host.Run(1);
+            Assert.Null(Live("TripodInvasion_CinematicCam"));
+        }
     }
 }

@@ -183,13 +183,21 @@ namespace UnityEngine.Rendering
 namespace UnityEngine.XR
 {
     public enum XRNode { LeftEye, RightEye, CenterEye, Head, LeftHand, RightHand }
+    /// <summary>The rig's two controllers are the valid devices; impulses sent to them are kept in InputDevices.Impulses.</summary>
     public struct InputDevice
     {
-        public bool isValid => false;
-        public bool SendHapticImpulse(uint channel, float amplitude, float duration) => false;
+        internal XRNode? Node;
+        public bool isValid => Node == XRNode.LeftHand || Node == XRNode.RightHand;
+        public bool SendHapticImpulse(uint channel, float amplitude, float duration)
+        {
+            if (!isValid) return false;
+            InputDevices.Impulses.Add((Node.Value, amplitude, duration));
+            return true;
+        }
     }
     public static class InputDevices
     {
-        public static InputDevice GetDeviceAtXRNode(XRNode node) => new InputDevice();
+        public static readonly System.Collections.Generic.List<(XRNode node, float amplitude, float duration)> Impulses = new();
+        public static InputDevice GetDeviceAtXRNode(XRNode node) => new InputDevice { Node = node };
     }
 }
