@@ -215,6 +215,10 @@ namespace Tripod_invasion.Tests
                 Host.Run(1);
                 return (flash, wind, UnityEngine.XR.InputDevices.Impulses.Count, log.ToString());
             }
+            // the map's marker brings the first storm close enough for the bolts to shake the hands
+            var marker = new GameObject("MK_FirstTripod");
+            marker.transform.SetParent(new GameObject("BayonneMap").transform, false);
+            marker.transform.position = new Vector3(0f, 0f, 120f);
             var normal = Storm();
             Set("Settings", "Reduce Lightning Flashing", true);
             Set("Settings", "Effects Quality", 0.25f);
@@ -247,6 +251,36 @@ namespace Tripod_invasion.Tests
             Set("Settings", "Cinematic Spectator Cam (monitor only)", false);
             Host.Run(1);
             Assert.Null(Live("TripodInvasion_CinematicCam"));
+        }
+            // A map's "MK_FirstTripod" marker places the sequence's tripod; once it walks, a player
+        // hiding in a building near it gets a probe sent in through the gap in the roof.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Probe_searches_the_building_the_player_hides_in(bool enabled)
+        {
+            void Box(Vector3 centre, Vector3 size) { var b = new GameObject("Wall").AddComponent<BoxCollider>(); b.transform.position = centre; b.size = size; }
+            Box(new Vector3(10f, 2.5f, 0f), new Vector3(0.5f, 5f, 20f));
+            Box(new Vector3(-10f, 2.5f, 0f), new Vector3(0.5f, 5f, 20f));
+            Box(new Vector3(0f, 2.5f, 10f), new Vector3(20f, 5f, 0.5f));
+            Box(new Vector3(0f, 2.5f, -10f), new Vector3(20f, 5f, 0.5f));
+            Box(new Vector3(-2f, 5.25f, 0f), new Vector3(16f, 0.5f, 20f));   // roof, open over x 6..8
+            Box(new Vector3(9f, 5.25f, 0f), new Vector3(2f, 0.5f, 20f));
+            var marker = new GameObject("MK_FirstTripod");
+            marker.transform.SetParent(new GameObject("BayonneMap").transform, false);
+            marker.transform.position = new Vector3(35f, 0f, -25f);
+            UnityEngine.Random.InitState(7);
+            Probe.Chance = 1f;                                               // every check may start one
+            Set("Movie Effects", "Probe Searches Buildings You Hide In", enabled);
+            Assert.True(Host.Press("Tripod Invasion/Start Full Sequence"));
+            Host.Run(360);
+            Vector3 g = Main.ActiveTripods.Single().GroundPosition;
+            Assert.InRange(new Vector2(g.x - 35f, g.z + 25f).magnitude, 0f, 5f);
+            bool probed = false;
+            for (int s = 0; s < 90 && !probed; s++) { Host.Run(60); probed = Live("TripodProbe") != null; }
+            Set("Movie Effects", "Probe Searches Buildings You Hide In", true);
+            Probe.Chance = 0.45f;
+            Assert.Equal(enabled, probed);
         }
     }
 }
