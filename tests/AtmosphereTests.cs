@@ -282,5 +282,30 @@ namespace Tripod_invasion.Tests
             Probe.Chance = 0.45f;
             Assert.Equal(enabled, probed);
         }
+            // The B-2's bomb throws the loose props near its blast, unless the setting is off (the
+        // first 20 s: later the heat ray's own push, which this setting leaves alone, joins in).
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Blasts_push_props_only_while_the_setting_is_on(bool push)
+        {
+            var marker = new GameObject("MK_FirstTripod");
+            marker.transform.SetParent(new GameObject("BayonneMap").transform, false);
+            marker.transform.position = new Vector3(0f, 0f, 150f);
+            Set("Settings", "Props Pushed By Blasts", push);
+            Assert.True(Host.Press("Tripod Invasion/Start Full Sequence"));
+            Host.Run(360);
+            var crates = Enumerable.Range(1, 25).Select(i =>
+            {
+                var c = new GameObject("Crate").AddComponent<BoxCollider>();
+                c.transform.position = new Vector3(3f, 0.5f, i * 6f);   // a row from the player to the tripod
+                var r = c.gameObject.AddComponent<Rigidbody>(); r.useGravity = false; return r;
+            }).ToList();
+            Assert.True(Host.Press("Tripod Invasion/CALL AIRSTRIKE/B-2 Spirit (heavy bomb)"));
+            float fastest = 0f;
+            for (int s = 0; s < 20; s++) { Host.Run(60); fastest = Math.Max(fastest, crates.Max(r => new Vector2(r.velocity.x, r.velocity.z).magnitude)); }
+            Set("Settings", "Props Pushed By Blasts", true);
+            Assert.Equal(push, fastest > 1f);
+        }
     }
 }
