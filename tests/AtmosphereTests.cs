@@ -126,5 +126,186 @@ namespace Tripod_invasion.Tests
             Assert.Equal(0f, off);
             Assert.True(on > 0f);
         }
+            // Auto turns the tripod's searchlights on when the map is dark: no sun up and a dim
+        // ambient light (RenderSettings); On and Off ignore the map.
+        [Fact]
+        public void Searchlights_auto_follow_the_maps_light_and_on_off_override_it()
+        {
+            Assert.True(Host.Press("Tripod Invasion/Spawn Tripod Now"));
+            int Cones() { Host.Run(200); return Engine.LiveObjects.Count(g => g.name == "SearchlightCone" && g.activeInHierarchy); }
+            Color ambient = RenderSettings.ambientLight;
+            try
+            {
+                Assert.Equal(0, Cones());                       // Auto, grey ambient 0.2: bright
+                RenderSettings.ambientLight = new Color(0.05f, 0.05f, 0.08f);
+                Assert.True(Cones() > 0);                       // Auto, dim: dark
+                var sun = new GameObject("Sun").AddComponent<Light>();
+                sun.type = LightType.Directional;
+                sun.transform.rotation = Quaternion.Euler(50f, 0f, 0f);
+                RenderSettings.sun = sun;
+                Assert.Equal(0, Cones());                       // a sun up is day whatever the ambient
+                sun.transform.rotation = Quaternion.Euler(-30f, 0f, 0f);
+                Assert.True(Cones() > 0);                       // sun below the horizon
+                Set("Movie Effects", "Searchlights: 0 Auto 1 On 2 Off", 2);
+                Assert.Equal(0, Cones());
+                RenderSettings.ambientLight = ambient;
+                Set("Movie Effects", "Searchlights: 0 Auto 1 On 2 Off", 1);
+                Assert.True(Cones() > 0);
+            }
+            finally
+            {
+                RenderSettings.ambientLight = ambient;
+                RenderSettings.sun = null;
+                Set("Movie Effects", "Searchlights: 0 Auto 1 On 2 Off", 0);
+            }
+        }
+
+        // Each scene schedules the GPU warm-up (it runs once a session, some seconds later), and
+        // a busy minute prints the performance line with the heaviest SpikeTrace sections.
+        [Fact]
+        public void Gpu_warm_up_runs_after_a_scene_and_a_busy_minute_logs_the_perf_line()
+        {
+            typeof(Main).Assembly.GetType("Tripod_invasion.GpuWarmup").GetField("_done", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            var log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                Host.LoadScene("Second", 2);
+                Host.Run(60);
+                Assert.Null(Live("TripodGpuWarmup"));          // not in the scene's first seconds
+                Host.Run(200);
+                Assert.Contains("[Perf] GPU warm-up: drew", log.ToString());
+                Host.Run(5);
+                Assert.Null(Live("TripodGpuWarmup"));          // drawn for a few frames, then gone
+
+                Assert.True(Host.Press("Tripod Invasion/Spawn Tripod Now"));
+                Host.Run(3600);
+            }
+            finally { Console.SetOut(console); }
+            string perf = log.ToString().Split('\n').Single(l => l.StartsWith("[Perf] last minute"));
+            Assert.Contains("Tripods 1", perf);
+            string top = perf.Substring(perf.IndexOf("heaviest parts per frame: "));
+            Assert.Equal(6, System.Text.RegularExpressions.Regex.Matches(top, @"\d+\.\d\d ms").Count);
+        }
+            // One storm with the settings as they start, one with flashing reduced, effects at the
+        // lowest quality, haptics off and verbose logging on.
+        [Fact]
+        public void Settings_change_the_storms_flashes_particles_haptics_and_log()
+        {
+            (float flash, int wind, int pulses, string log) Storm()
+            {
+                UnityEngine.XR.InputDevices.Impulses.Clear();
+                var log = new StringWriter();
+                TextWriter console = Console.Out;
+                Console.SetOut(log);
+                float flash = 0f;
+                try
+                {
+                    Assert.True(Host.Press("Tripod Invasion/Start Full Sequence"));
+                    for (int i = 0; i < 180; i++)
+                    {
+                        Host.Frame();
+                        flash = Math.Max(flash, Live("StormSkyLight")?.GetComponent<Light>().intensity ?? 0f);
+                    }
+                }
+                finally { Console.SetOut(console); }
+                int wind = Particles("MovieFX_StormWind");
+                Assert.True(Host.Press("Tripod Invasion/Stop & Clear All"));
+                Host.Run(1);
+                return (flash, wind, UnityEngine.XR.InputDevices.Impulses.Count, log.ToString());
+            }
+            // the map's marker brings the first storm close enough for the bolts to shake the hands
+            var marker = new GameObject("MK_FirstTripod");
+            marker.transform.SetParent(new GameObject("BayonneMap").transform, false);
+            marker.transform.position = new Vector3(0f, 0f, 120f);
+            var normal = Storm();
+            Set("Settings", "Reduce Lightning Flashing", true);
+            Set("Settings", "Effects Quality", 0.25f);
+            Set("Settings", "Controller Haptics", false);
+            Set("Settings", "Verbose Logging", true);
+            var changed = Storm();
+            Set("Settings", "Reduce Lightning Flashing", false);
+            Set("Settings", "Effects Quality", 1f);
+            Set("Settings", "Controller Haptics", true);
+            Set("Settings", "Verbose Logging", false);
+
+            Assert.True(changed.flash < normal.flash * 0.6f);
+            Assert.True(changed.wind < normal.wind / 2);
+            Assert.True(normal.pulses > 0);
+            Assert.Equal(0, changed.pulses);
+            Assert.DoesNotContain("[Lightning] storm at", normal.log);
+            Assert.Contains("[Lightning] storm at", changed.log);
+        }
+
+        [Fact]
+        public void Cinematic_cam_films_the_tripod_on_the_monitor_until_turned_off()
+        {
+            Assert.True(Host.Press("Tripod Invasion/Spawn Tripod Now"));
+            Set("Settings", "Cinematic Spectator Cam (monitor only)", true);
+            Host.Run(120);
+            Camera cam = Live("TripodInvasion_CinematicCam").GetComponent<Camera>();
+            Assert.Equal(StereoTargetEyeMask.None, cam.stereoTargetEye);
+            Vector3 toTripod = Main.ActiveTripods[0].GroundPosition - cam.transform.position;
+            Assert.True(Vector3.Dot(cam.transform.forward, toTripod.normalized) > 0.5f);
+            Set("Settings", "Cinematic Spectator Cam (monitor only)", false);
+            Host.Run(1);
+            Assert.Null(Live("TripodInvasion_CinematicCam"));
+        }
+            // A map's "MK_FirstTripod" marker places the sequence's tripod; once it walks, a player
+        // hiding in a building near it gets a probe sent in through the gap in the roof.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Probe_searches_the_building_the_player_hides_in(bool enabled)
+        {
+            void Box(Vector3 centre, Vector3 size) { var b = new GameObject("Wall").AddComponent<BoxCollider>(); b.transform.position = centre; b.size = size; }
+            Box(new Vector3(10f, 2.5f, 0f), new Vector3(0.5f, 5f, 20f));
+            Box(new Vector3(-10f, 2.5f, 0f), new Vector3(0.5f, 5f, 20f));
+            Box(new Vector3(0f, 2.5f, 10f), new Vector3(20f, 5f, 0.5f));
+            Box(new Vector3(0f, 2.5f, -10f), new Vector3(20f, 5f, 0.5f));
+            Box(new Vector3(-2f, 5.25f, 0f), new Vector3(16f, 0.5f, 20f));   // roof, open over x 6..8
+            Box(new Vector3(9f, 5.25f, 0f), new Vector3(2f, 0.5f, 20f));
+            var marker = new GameObject("MK_FirstTripod");
+            marker.transform.SetParent(new GameObject("BayonneMap").transform, false);
+            marker.transform.position = new Vector3(35f, 0f, -25f);
+            UnityEngine.Random.InitState(7);
+            Probe.Chance = 1f;                                               // every check may start one
+            Set("Movie Effects", "Probe Searches Buildings You Hide In", enabled);
+            Assert.True(Host.Press("Tripod Invasion/Start Full Sequence"));
+            Host.Run(360);
+            Vector3 g = Main.ActiveTripods.Single().GroundPosition;
+            Assert.InRange(new Vector2(g.x - 35f, g.z + 25f).magnitude, 0f, 5f);
+            bool probed = false;
+            for (int s = 0; s < 90 && !probed; s++) { Host.Run(60); probed = Live("TripodProbe") != null; }
+            Set("Movie Effects", "Probe Searches Buildings You Hide In", true);
+            Probe.Chance = 0.45f;
+            Assert.Equal(enabled, probed);
+        }
+            // The B-2's bomb throws the loose props near its blast, unless the setting is off (the
+        // first 20 s: later the heat ray's own push, which this setting leaves alone, joins in).
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Blasts_push_props_only_while_the_setting_is_on(bool push)
+        {
+            var marker = new GameObject("MK_FirstTripod");
+            marker.transform.SetParent(new GameObject("BayonneMap").transform, false);
+            marker.transform.position = new Vector3(0f, 0f, 150f);
+            Set("Settings", "Props Pushed By Blasts", push);
+            Assert.True(Host.Press("Tripod Invasion/Start Full Sequence"));
+            Host.Run(360);
+            var crates = Enumerable.Range(1, 25).Select(i =>
+            {
+                var c = new GameObject("Crate").AddComponent<BoxCollider>();
+                c.transform.position = new Vector3(3f, 0.5f, i * 6f);   // a row from the player to the tripod
+                var r = c.gameObject.AddComponent<Rigidbody>(); r.useGravity = false; return r;
+            }).ToList();
+            Assert.True(Host.Press("Tripod Invasion/CALL AIRSTRIKE/B-2 Spirit (heavy bomb)"));
+            float fastest = 0f;
+            for (int s = 0; s < 20; s++) { Host.Run(60); fastest = Math.Max(fastest, crates.Max(r => new Vector2(r.velocity.x, r.velocity.z).magnitude)); }
+            Set("Settings", "Props Pushed By Blasts", true);
+            Assert.Equal(push, fastest > 1f);
+        }
     }
 }
