@@ -8,6 +8,9 @@ using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using LabFusion.Network;
+using LabFusion.SDK.Modules;
+using MelonLoader;
 
 namespace Tripod_invasion.Example
 {
@@ -15,12 +18,18 @@ namespace Tripod_invasion.Example
     {
         public Main Mod { get; private set; }
 
-        /// <summary>Loads the mod and its first scene; UserData is the folder given, else ./UserData.</summary>
-        public void Start(string userData = null)
+        /// <summary>Loads the mod and its first scene; UserData is the folder given, else ./UserData.
+        /// With fusion, a stand-in melon "LabFusion" by "Lakatrazz" is loaded first, as the game
+        /// would load that mod; without it no LabFusion is loaded and no session runs.</summary>
+        public void Start(string userData = null, bool fusion = false)
         {
             Environment.SetEnvironmentVariable("TRIPOD_USERDATA", userData ?? Path.Combine(Directory.GetCurrentDirectory(), "UserData"));
             Engine.Reset();
             Page.ResetRoot();
+            MelonBase.FindMelon("LabFusion", "Lakatrazz")?.Unregister();
+            ModuleManager.UnregisterModule<TripodFusionModule>();
+            NetworkInfo.EndSession();
+            if (fusion) new LabFusionMelon().Register("LabFusion", "Lakatrazz");
             Mod = new Main();
             Mod.Register("Tripod Invasion", "Tripod Invasion");
             Mod.OnInitializeMelon();
@@ -94,4 +103,7 @@ namespace Tripod_invasion.Example
             }
         }
     }
+
+    /// <summary>The stand-in LabFusion mod: only there to be found by name and author.</summary>
+    public sealed class LabFusionMelon : MelonBase { }
 }

@@ -1,4 +1,5 @@
-// Example host's command line: --frames N, --press "Path[@frame]", --set "Path=value[@frame]", --menu.
+// Example host's command line: --frames N, --press "Path[@frame]", --set "Path=value[@frame]", --menu,
+// --fusion (LabFusion stand-in loaded, this machine hosting a session).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +11,7 @@ namespace Tripod_invasion.Example
     {
         public static int Main(string[] args)
         {
-            int frames = 0; bool menu = false;
+            int frames = 0; bool menu = false, fusion = false;
             var actions = new List<(int frame, string kind, string arg)>();
             for (int i = 0; i < args.Length; i++)
             {
@@ -18,6 +19,7 @@ namespace Tripod_invasion.Example
                 {
                     case "--frames": frames = int.Parse(args[++i]); break;
                     case "--menu": menu = true; break;
+                    case "--fusion": fusion = true; break;
                     case "--press": case "--set":
                         string kind = args[i], arg = args[++i]; int at = 0, cut = arg.LastIndexOf('@');
                         if (cut > 0 && int.TryParse(arg.Substring(cut + 1), out at)) arg = arg.Substring(0, cut);
@@ -26,7 +28,8 @@ namespace Tripod_invasion.Example
                 }
             }
             var host = new Host();
-            host.Start();
+            host.Start(fusion: fusion);
+            if (fusion) LabFusion.Network.NetworkInfo.StartSession(isHost: true);
             if (menu) Host.PrintMenu(BoneLib.BoneMenu.Page.Root);
             for (int f = 0; f <= frames; f++)
             {

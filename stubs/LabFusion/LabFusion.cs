@@ -2,7 +2,8 @@
 // the session state (NetworkInfo), module message handlers and the send path (MessageRelay), and
 // the byte-level serializer (NetWriter / NetReader). No real network: with no session (the default,
 // single player) a sent message goes nowhere; in a session it is serialised and looped back to the
-// local registered handler, read back through a NetReader as the receiving side would.
+// local registered handler, read back through a NetReader as the receiving side would, and kept in
+// MessageRelay.Sent (cleared when a session starts) for the other side to receive.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -77,6 +78,7 @@ namespace LabFusion.Network
         public static void StartSession(bool isHost, byte localPlayerId = 0)
         {
             HasServer = true;
+            MessageRelay.Sent.Clear();
             IsHost = isHost;
             LocalPlayerId = localPlayerId;
         }
@@ -139,6 +141,10 @@ namespace LabFusion.Network
 
     public static class MessageRelay
     {
+        /// <summary>Every message sent in the session, as it went over the wire, in order; a host
+        /// (or test) can hand these to the other side's handler.</summary>
+        public static readonly List<ReceivedMessage> Sent = new List<ReceivedMessage>();
+
         /// <summary>
         /// Serialises the data; with no session it goes nowhere, in a session it is delivered
         /// (loopback) to the registered handler of type THandler. Returns whether it was delivered.
@@ -153,6 +159,7 @@ namespace LabFusion.Network
             byte[] bytes = writer.ToArray();
 
             if (!NetworkInfo.HasServer) return false;
+            Sent.Add(new ReceivedMessage(bytes, route, NetworkInfo.LocalPlayerId));
             THandler handler = ModuleMessageManager.GetHandler<THandler>();
             if (handler == null) return false;
             handler.Handle(new ReceivedMessage(bytes, route, NetworkInfo.LocalPlayerId));

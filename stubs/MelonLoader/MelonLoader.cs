@@ -50,6 +50,13 @@ namespace MelonLoader
             MelonTypeBase<MelonMod>.Refresh(_all);
         }
 
+        /// <summary>Takes the melon off the registered list again (a host unloading it).</summary>
+        public void Unregister()
+        {
+            _all.Remove(this);
+            MelonTypeBase<MelonMod>.Refresh(_all);
+        }
+
         public static MelonBase FindMelon(string name, string author) =>
             _all.Find(m => m.Name == name && m.Author == author);
 
