@@ -63,8 +63,8 @@ namespace Tripod_invasion.Tests
         {
             RigManager rig = BoneLib.Player.RigManager;
             TripodController t = SpawnUnshielded();
-            Vector3 g = t.GroundPosition;
-            rig.Teleport(g - new Vector3(g.x, 0f, g.z).normalized * 80f, true);
+            // the player stands 80 m ahead of it, in its sight
+            rig.Teleport(t.GroundPosition + t.Forward * 80f, true);
             for (int f = 0; f < 6000 && rig.health.curr_Health >= rig.health.max_Health; f += 60) Host.Run(60);
             Assert.True(rig.health.curr_Health < rig.health.max_Health);
         }
@@ -79,7 +79,9 @@ namespace Tripod_invasion.Tests
             var heads = new System.Collections.Generic.List<Vector3>();
             try
             {
-                Assert.Equal(2, PlayerTargets.Get(heads));
+                // the other players are looked up once a second
+                for (int f = 0; f < 20000 && PlayerTargets.Get(heads) < 2; f += 60) Host.Run(60);
+                Assert.Equal(2, heads.Count);
                 Assert.Contains(heads, h => (h - new Vector3(50f, 1.7f, 0f)).sqrMagnitude < 0.01f);
             }
             finally { LabFusion.Network.NetworkInfo.EndSession(); }
