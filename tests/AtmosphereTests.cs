@@ -132,7 +132,8 @@ namespace Tripod_invasion.Tests
         public void Searchlights_auto_follow_the_maps_light_and_on_off_override_it()
         {
             Assert.True(Host.Press("Tripod Invasion/Spawn Tripod Now"));
-            int Cones() { Host.Run(200); return Engine.LiveObjects.Count(g => g.name == "SearchlightCone" && g.activeInHierarchy); }
+            // A light check runs every 2 s and the cones fade over 1.5 s, so each look waits 4 s.
+            int Cones() { Host.Run(240); return Engine.LiveObjects.Count(g => g.name == "SearchlightCone" && g.activeInHierarchy); }
             Color ambient = RenderSettings.ambientLight;
             try
             {
