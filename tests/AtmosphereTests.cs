@@ -308,5 +308,39 @@ namespace Tripod_invasion.Tests
             Set("Settings", "Props Pushed By Blasts", true);
             Assert.Equal(push, fastest > 1f);
         }
+
+        // A heat ray sweeping the ground in a running invasion (its hit points fed to the mod's
+        // own impact hook, as the tripod's beam does each frame): lasting fires with ash and
+        // embers, and now and then red weed that grows; each absent while its toggle is off.
+        [Theory]
+        [InlineData("Red Weed")]
+        [InlineData("Ash, Embers & Fires")]
+        public void Heat_ray_hits_leave_red_weed_and_fires_only_while_their_toggle_is_on(string toggle)
+        {
+            float Run(bool on)
+            {
+                Set("Movie Effects", toggle, on);
+                Assert.True(Host.Press("Tripod Invasion/Spawn Tripod Now"));
+                Host.Run(30);
+                UnityEngine.Random.InitState(11);
+                for (int patch = 0; patch < 16; patch++)                    // a new 8 m patch every 10 frames
+                    for (int f = 0; f < 10; f++)
+                    {
+                        MovieFX.OnHeatRayImpact(new Vector3(patch * 8f - 60f, 0f, 40f), Vector3.up, 1f, 1f / 60f);
+                        Host.Frame();
+                    }
+                Host.Run(120);                                              // the beam's own bursts have died down
+                float seen = toggle == "Red Weed"
+                    ? Engine.LiveObjects.Where(g => g.name == "RedWeed").Sum(g => g.transform.localScale.x - 0.05f)   // grown past the seed
+                    : Particles("MovieFX_Flame") + Particles("MovieFX_Ash");  // flames only come from the fires
+                Assert.True(Host.Press("Tripod Invasion/Stop & Clear All"));
+                Host.Run(1);
+                return seen;
+            }
+            float off = Run(false), on = Run(true);
+            Set("Movie Effects", toggle, true);
+            Assert.Equal(0f, off);
+            Assert.True(on > 0f);
+        }
     }
 }
