@@ -198,6 +198,7 @@ namespace Tripod_invasion
             // The LabFusion bridge loads only when that mod is found by name and author; otherwise
             // the game stays single-player.
             if (MelonBase.FindMelon("LabFusion", "Lakatrazz") != null) LoadFusion();
+            else LoggerInstance.Msg("LabFusion not loaded: the invasion is single-player.");
             try { GunHook.Install(HarmonyInstance); }
             catch (Exception ex) { LoggerInstance.Warning("Gun hook failed: " + ex.Message); }
             CaptureMovieDefaults();

@@ -40,6 +40,7 @@ namespace Tripod_invasion.Tests
             string log = Restart(fusion: false);
             Assert.DoesNotContain(ModuleManager.LoadedModules, m => m is TripodFusionModule);
             Assert.DoesNotContain("[TripodNet]", log);
+            Assert.Contains("LabFusion not loaded: the invasion is single-player.", log);
 
             // even with a session running, nothing goes out and the tripod is the game's own
             TripodController t = HostSpawns();

@@ -44,7 +44,7 @@ namespace Tripod_invasion.Tests
             Host.Press("Tripod Invasion/Fight Back (Military Assault)");
             Assert.Single(Main.ActiveMilitary);
         }
-            [Fact]
+        [Fact]
         public void Call_support_lands_by_the_player_flies_them_and_puts_them_down_then_leaves()
         {
             Assert.True(Host.Press("Tripod Invasion/CALL SUPPORT"));
@@ -202,7 +202,7 @@ namespace Tripod_invasion.Tests
             Assert.Equal(0, Live("CargoChute"));
             Assert.Contains(Engine.LiveObjects, g => g.name == "MilTank" && g.transform.position.y < 3f);
         }
-            [Fact]
+        [Fact]
         public void Infantry_squad_moves_up_and_fires_on_the_tripod()
         {
             string root = Path.Combine(UserData, "infantry");
