@@ -2633,6 +2633,7 @@ namespace Tripod_invasion
         private void OnFootLanded(int i)
         {
             var p = _footPos[i];
+            Soldiers.OnFootfall(p);
             // Body follows under load: the landing foot sinks the body a little and the hood
             // dips forward and tips toward the landing side.
             if (!IsPuppet && _state != AIState.Dying)

@@ -220,6 +220,27 @@ namespace Tripod_invasion.Tests
             Assert.True(t.Health < before);
         }
 
+        [Fact]
+        public void A_tripods_foot_crushes_the_soldier_it_lands_on()
+        {
+            string root = Path.Combine(UserData, "stomp");
+            Directory.CreateDirectory(Path.Combine(root, "TripodInvasion"));
+            WriteSoldier(Path.Combine(root, "TripodInvasion", "Soldier.vanim"));
+            Host.Mod.OnDeinitializeMelon();
+            Host.Start(root);
+            var t = SpawnTripod();
+            Transform foot = t.Parts.Feet[0];
+            var under = Soldiers.SpawnCivilian(foot.position, foot.position, 1f, Color.white);
+            var far = Soldiers.SpawnCivilian(foot.position + new Vector3(60f, 0f, 0f), foot.position, 0f, Color.white);
+            for (int f = 0; under.State != SoldierState.Dead && f < 1200; f++)
+            {
+                under.Pos = new Vector3(foot.position.x, under.Pos.y, foot.position.z);
+                Host.Frame();
+            }
+            Assert.Equal(SoldierState.Dead, under.State);
+            Assert.NotEqual(SoldierState.Dead, far.State);
+        }
+
         // One triangle, one material slot and the five clips the soldiers need, one frame each.
         static void WriteSoldier(string path)
         {
