@@ -1,6 +1,8 @@
 // Example host: does MelonLoader's part and no more. It registers the mod, gives it a scene with
 // a ground and the player's rig, runs frames (the mod's hooks and the live components'), and
-// presses or sets BoneMenu entries by path ("Tripod Invasion/Settings/Tripod Health").
+// presses or sets BoneMenu entries by path ("Tripod Invasion/Settings/Tripod Health"); it does the
+// player's, the map's and another machine's part: fires the gun, moves the rig, places water, and
+// plays a session's client.
 using System;
 using System.IO;
 using System.Linq;
@@ -95,6 +97,50 @@ namespace Tripod_invasion.Example
                 case EnumElement e: e.SetValue((Enum)Enum.Parse(e.Value.GetType(), value, true)); return true;
                 default: return false;
             }
+        }
+
+        /// <summary>The player's gun, in the right hand, aimed at that zone ("Hood", "Eye", "Leg",
+        /// "Foot") of the first living tripod, fires once; false if there is no such tripod or zone.
+        /// The tripod's health before and after the shot comes back.</summary>
+        public static bool Fire(string zone, out float before, out float after)
+        {
+            before = after = 0f;
+            TripodController t = Main.ActiveTripods.FirstOrDefault(x => x != null && !x.IsDead);
+            TripodHitbox box = t == null || !Enum.TryParse(zone, true, out HitZone z) ? null
+                : TripodHitbox.All.FirstOrDefault(h => h != null && h.Controller == t && h.Zone == z);
+            if (box == null) return false;
+            Transform hand = BoneLib.Player.RigManager.physicsRig.rightHand.transform;
+            Gun gun = hand.GetComponentInChildren<Gun>();
+            if (gun == null)
+            {
+                gun = new GameObject("Gun").AddComponent<Gun>();
+                gun.transform.SetParent(hand, false);
+                gun.firePointTransform = gun.transform;
+            }
+            gun.transform.LookAt(box.Col.bounds.center);
+            before = t.Health;
+            gun.Fire();
+            after = t.Health;
+            return true;
+        }
+
+        /// <summary>The player's rig stands at the point, as if they walked or swam there.</summary>
+        public static void Move(Vector3 feet) => BoneLib.Player.RigManager.Teleport(feet, true);
+
+        /// <summary>Loads the FluidLab stand-in, as the game would load that mod, and places one
+        /// water volume with that centre and size in the scene.</summary>
+        public static void AddWater(Vector3 center, Vector3 size) =>
+            FluidLab.LiquidCreator.CreateLiquid(center, size, FluidLab.CommonDensities.Water, null);
+
+        /// <summary>The mod starts again as client 1 of the session and its handler receives the
+        /// messages the host sent, in order.</summary>
+        public void StartClient()
+        {
+            var sent = MessageRelay.Sent.ToList();
+            Mod.OnDeinitializeMelon();
+            Start(Environment.GetEnvironmentVariable("TRIPOD_USERDATA"), fusion: true);
+            NetworkInfo.StartSession(isHost: false, localPlayerId: 1);
+            sent.ForEach(ModuleMessageManager.GetHandler<TripodNetMessage>().Handle);
         }
 
         public static void PrintMenu(Page page, string indent = "")

@@ -429,6 +429,15 @@ namespace Tripod_invasion
         }
 
         /// <summary>
+        /// An effect destroyed unfinished (a scene unload, before ClearAll runs) still hands its
+        /// pooled particles back.
+        /// </summary>
+        public void OnDestroy()
+        {
+            Finish();
+        }
+
+        /// <summary>
         /// Finish is idempotent. Particles go back to the pool here because they are separate
         /// DontDestroyOnLoad objects, not children, so destroying this GameObject would not remove
         /// them. Lights and the AudioSource go with the GameObject.

@@ -468,7 +468,7 @@ namespace Tripod_invasion
         /// <summary>
         /// The stumble comes before the damage, and IsDead is checked again afterwards because the
         /// blast itself can kill the Tripod. Crippling it and zeroing DamageFloorFraction then
-        /// apply only to a Tripod that survived.
+        /// apply only to a Tripod that survived; in MovieLoss the floor stays, so it survives.
         /// </summary>
         private void BombImpact(Vector3 point)
         {
@@ -485,7 +485,8 @@ namespace Tripod_invasion
             if (!Cosmetic && _lockedTripod != null && !_lockedTripod.IsDead)
             {
                 _lockedTripod.SetCrippled();
-                _lockedTripod.DamageFloorFraction = 0f;
+                if (_mode != BattleMode.MovieLoss)
+                    _lockedTripod.DamageFloorFraction = 0f;
             }
 
             ExplosionVFX.ShakeFromDistance(point, 1500f, 1f, 1.6f);

@@ -385,8 +385,8 @@ namespace Tripod_invasion
                 GameObject ch = GameObject.CreatePrimitive(PrimitiveType.Sphere);
                 Collider cc = ch.GetComponent<Collider>();
                 // The sphere's collider is removed so the canopy takes no part in physics queries
-                // such as the ground probe.
-                if (cc != null) UnityEngine.Object.Destroy(cc);
+                // such as the ground probe; disabled first, as Destroy waits for the frame's end.
+                if (cc != null) { cc.enabled = false; UnityEngine.Object.Destroy(cc); }
                 ch.name = "ParaChute";
                 // Parented to the figure, so the canopy moves with him and is cleaned up when he
                 // is destroyed.
