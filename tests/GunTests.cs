@@ -35,16 +35,17 @@ namespace Tripod_invasion.Tests
         public void My_guns_hit_the_tripod_takes_bullet_damage_when_on_and_nothing_when_off()
         {
             Host.Set("Tripod Invasion/Combat/Bullet Damage", "40");
+            Assert.False(Host.Fire("Hood", out _, out _));   // no tripod yet
             TripodController t = SpawnUnshielded();
-            Gun gun = GunAimedAtHood(t, new Vector3(0.3f, 1.5f, 0.3f));
+            Assert.False(Host.Fire("Nose", out _, out _));
 
-            float before = t.Health;
-            gun.Fire();
-            Assert.Equal(before - 40f, t.Health, 3);
+            // the host's gun, in the player's right hand, aimed at the hood
+            Assert.True(Host.Fire("Hood", out float before, out float after));
+            Assert.Equal(before - 40f, after, 3);
 
             Host.Set("Tripod Invasion/Combat/My Guns Hit The Tripod", "off");
             Host.Run(2);
-            gun.Fire();
+            Assert.True(Host.Fire("Hood", out _, out _));
             Assert.Equal(before - 40f, t.Health, 3);
         }
 
