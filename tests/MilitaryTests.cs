@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using BoneLib.BoneMenu;
 using System.Linq;
@@ -44,6 +45,27 @@ namespace Tripod_invasion.Tests
             Host.Press("Tripod Invasion/Fight Back (Military Assault)");
             Assert.Single(Main.ActiveMilitary);
         }
+        [Fact]
+        public void Movie_counterattack_B2_impact_leaves_the_tripod_standing()
+        {
+            // MovieLoss keeps the tripod's damage floor: the B-2 sent at 100 s cripples it, no more.
+            var t = SpawnTripod();
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                Assert.True(Host.Press("Tripod Invasion/Movie Counterattack (Humanity Loses)"));
+                int f = 0;
+                while (!log.ToString().Contains("B-2 bomb impact") && f++ < 9000) Host.Frame();
+                Assert.Contains("[Military] B-2 bomb impact.", log.ToString());
+                for (int i = 0; i < 300 && !t.IsDead; i++) Host.Frame();
+            }
+            finally { Console.SetOut(console); }
+            Assert.False(t.IsDead, "health " + t.Health);
+            Assert.Equal(0, Main.TripodKills);
+        }
+
         [Fact]
         public void Call_support_lands_by_the_player_flies_them_and_puts_them_down_then_leaves()
         {
@@ -189,16 +211,33 @@ namespace Tripod_invasion.Tests
         }
 
         [Fact]
-        public void C17_airdrop_lands_its_vehicles_under_chutes()
+        public void C17_airdrop_lands_its_vehicles_and_troopers_under_chutes()
         {
+            string root = Path.Combine(UserData, "airdrop");
+            Directory.CreateDirectory(Path.Combine(root, "TripodInvasion"));
+            WriteSoldier(Path.Combine(root, "TripodInvasion", "Soldier.vanim"));
+            Host.Mod.OnDeinitializeMelon();
+            Host.Start(root);
             SpawnTripod();
+            var troopers = (System.Collections.Generic.List<Soldier>)typeof(Soldiers).GetField("_all", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
             Assert.True(Host.Press("Tripod Invasion/MORE MILITARY/C-17 Airdrop (Tanks + Humvees)"));
             int f = 0;
             while (Live("CargoChute") == 0 && f++ < 3000) Host.Frame();
             Assert.True(Live("CargoChute") > 0);
             Host.Run(5);
             Assert.Contains(Engine.LiveObjects, g => g.name == "MilTank" && g.transform.position.y > 50f);
-            while (Live("CargoChute") > 0 && f++ < 8000) Host.Frame();
+            bool highUnderChute = false;
+            while (Live("CargoChute") > 0 && f++ < 8000)
+            {
+                Host.Frame();
+                // A trooper leaves his chute only on the ground, not on his own canopy.
+                foreach (var s in troopers)
+                {
+                    Assert.True(s.State == SoldierState.Parachute || s.Pos.y < 3f, s.State + " at y " + s.Pos.y);
+                    highUnderChute |= s.State == SoldierState.Parachute && s.Pos.y > 100f;
+                }
+            }
+            Assert.True(highUnderChute);
             Assert.Equal(0, Live("CargoChute"));
             Assert.Contains(Engine.LiveObjects, g => g.name == "MilTank" && g.transform.position.y < 3f);
         }
