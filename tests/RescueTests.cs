@@ -100,6 +100,48 @@ namespace Tripod_invasion.Tests
         }
 
         [Fact]
+        public void Rescue_boat_comes_over_the_lake_and_takes_the_player_away_from_its_ladder()
+        {
+            // The bridge's detection is once per process: let it find the water mod on the first frame.
+            void Bridge(int tries)
+            {
+                typeof(FluidLabBridge).GetProperty("Present").SetValue(null, false);
+                foreach (var (name, value) in new (string, object)[] { ("_detected", false), ("_detectTries", tries), ("_detectTimer", 0f) })
+                    typeof(FluidLabBridge).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+            }
+            // A hull the size of the boat's layout (16 x 6 m, deck 1.28 m up), so its deck is under the player.
+            string dir = Path.Combine(UserData, "WithModels", "TripodInvasion");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "CGBoat.obj"), "v -8 0 -3\nv 8 0 -3\nv 8 0 3\nv -8 0 3\n" +
+                "v -8 1.28 -3\nv 8 1.28 -3\nv 8 1.28 3\nv -8 1.28 3\n" + Box.Substring(Box.IndexOf("f ")));
+            RestartWithModels();
+            Bridge(0);
+            try
+            {
+                Host.AddWater(new Vector3(0f, -1f, 130f), new Vector3(280f, 2f, 200f));   // a lake from 30 m ahead
+                Host.Run(120);
+                Assert.True(Host.Press("Tripod Invasion/CALL RESCUE/Rescue Boat (maps with water)"));
+                Assert.True(RunUntil(() => RescueMission.Status() == "Rescue: BoatWait", 60 * 60), RescueMission.Status());
+
+                // The player walks to the foot of its port ladder and is helped up it onto the deck.
+                var t = typeof(RescueMission);
+                var bt = (Transform)t.GetField("_bt", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                var ladder = (Vector3)t.GetField("_lLadBotP", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                Host.Move(bt.TransformPoint(ladder));
+                Host.Run(2);
+                Assert.True(RescueMission.HoldingPlayer, RescueMission.Status());
+                Assert.True(RunUntil(() => RescueMission.Status() == "Rescue: BoatAway", 60 * 10), RescueMission.Status());
+
+                // The deck carries them off across the lake.
+                Vector3 aboard = Feet;
+                Host.Run(60 * 20);
+                Assert.Equal("the rescue boat", DeckRide.CurrentDeckName);
+                Assert.True((Feet - aboard).magnitude > 80f, "carried from " + aboard + " to " + Feet);
+            }
+            finally { Bridge(6); }   // as if six tries found nothing: later tests see no FluidLab, though it stays loaded
+        }
+
+        [Fact]
         public void Take_me_to_a_ship_says_there_are_no_ships_yet()
         {
             Assert.True(Host.Press("Tripod Invasion/TAKE ME TO A SHIP"));
