@@ -213,11 +213,7 @@ namespace Tripod_invasion.Tests
         [Fact]
         public void C17_airdrop_lands_its_vehicles_and_troopers_under_chutes()
         {
-            string root = Path.Combine(UserData, "airdrop");
-            Directory.CreateDirectory(Path.Combine(root, "TripodInvasion"));
-            WriteSoldier(Path.Combine(root, "TripodInvasion", "Soldier.vanim"));
-            Host.Mod.OnDeinitializeMelon();
-            Host.Start(root);
+            RestartWithSoldier();
             SpawnTripod();
             var troopers = (System.Collections.Generic.List<Soldier>)typeof(Soldiers).GetField("_all", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
             Assert.True(Host.Press("Tripod Invasion/MORE MILITARY/C-17 Airdrop (Tanks + Humvees)"));
@@ -244,12 +240,7 @@ namespace Tripod_invasion.Tests
         [Fact]
         public void Infantry_squad_moves_up_and_fires_on_the_tripod()
         {
-            string root = Path.Combine(UserData, "infantry");
-            string dir = Path.Combine(root, "TripodInvasion");
-            Directory.CreateDirectory(dir);
-            WriteSoldier(Path.Combine(dir, "Soldier.vanim"));
-            Host.Mod.OnDeinitializeMelon();
-            Host.Start(root);
+            RestartWithSoldier();
             var t = SpawnTripod();
             float before = t.Health;
             Assert.True(Host.Press("Tripod Invasion/MORE MILITARY/Infantry Squad"));
@@ -262,11 +253,7 @@ namespace Tripod_invasion.Tests
         [Fact]
         public void A_tripods_foot_crushes_the_soldier_it_lands_on()
         {
-            string root = Path.Combine(UserData, "stomp");
-            Directory.CreateDirectory(Path.Combine(root, "TripodInvasion"));
-            WriteSoldier(Path.Combine(root, "TripodInvasion", "Soldier.vanim"));
-            Host.Mod.OnDeinitializeMelon();
-            Host.Start(root);
+            RestartWithSoldier();
             var t = SpawnTripod();
             Transform foot = t.Parts.Feet[0];
             var under = Soldiers.SpawnCivilian(foot.position, foot.position, 1f, Color.white);
@@ -281,6 +268,16 @@ namespace Tripod_invasion.Tests
         }
 
         // One triangle, one material slot and the five clips the soldiers need, one frame each.
+        // Starts the mod again on a UserData folder holding a soldier model.
+        void RestartWithSoldier()
+        {
+            string dir = Path.Combine(UserData, "soldier", "TripodInvasion");
+            Directory.CreateDirectory(dir);
+            WriteSoldier(Path.Combine(dir, "Soldier.vanim"));
+            Host.Mod.OnDeinitializeMelon();
+            Host.Start(Path.GetDirectoryName(dir));
+        }
+
         static void WriteSoldier(string path)
         {
             using var w = new BinaryWriter(File.Create(path));
