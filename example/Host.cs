@@ -4,6 +4,7 @@
 // player's, the map's and another machine's part: fires the gun, moves the rig, places water, and
 // plays a session's client.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BoneLib.BoneMenu;
@@ -20,6 +21,9 @@ namespace Tripod_invasion.Example
     {
         public Main Mod { get; private set; }
 
+        // How many messages the session had sent after each frame, so a client gets them frame by frame.
+        private readonly List<int> sentByFrame = new List<int>();
+
         /// <summary>Loads the mod and its first scene; UserData is the folder given, else ./UserData.
         /// With fusion, a stand-in melon "LabFusion" by "Lakatrazz" is loaded first, as the game
         /// would load that mod; without it no LabFusion is loaded and no session runs.</summary>
@@ -27,6 +31,7 @@ namespace Tripod_invasion.Example
         {
             Environment.SetEnvironmentVariable("TRIPOD_USERDATA", userData ?? Path.Combine(Directory.GetCurrentDirectory(), "UserData"));
             Engine.Reset();
+            sentByFrame.Clear();
             Page.ResetRoot();
             MelonBase.FindMelon("LabFusion", "Lakatrazz")?.Unregister();
             ModuleManager.UnregisterModule<TripodFusionModule>();
@@ -61,6 +66,7 @@ namespace Tripod_invasion.Example
             Engine.LateUpdate();
             Mod.OnLateUpdate();
             Engine.EndFrame();
+            sentByFrame.Add(MessageRelay.Sent.Count);
         }
 
         public void Run(int frames) { for (int i = 0; i < frames; i++) Frame(); }
@@ -133,14 +139,21 @@ namespace Tripod_invasion.Example
             FluidLab.LiquidCreator.CreateLiquid(center, size, FluidLab.CommonDensities.Water, null);
 
         /// <summary>The mod starts again as client 1 of the session and its handler receives the
-        /// messages the host sent, in order.</summary>
+        /// messages the host sent, in order: each host frame's messages, then one client frame.</summary>
         public void StartClient()
         {
             var sent = MessageRelay.Sent.ToList();
+            var ends = sentByFrame.Append(sent.Count).ToList();
             Mod.OnDeinitializeMelon();
             Start(Environment.GetEnvironmentVariable("TRIPOD_USERDATA"), fusion: true);
             NetworkInfo.StartSession(isHost: false, localPlayerId: 1);
-            sent.ForEach(ModuleMessageManager.GetHandler<TripodNetMessage>().Handle);
+            var handler = ModuleMessageManager.GetHandler<TripodNetMessage>();
+            int next = 0;
+            foreach (int end in ends)
+            {
+                for (; next < Math.Min(end, sent.Count); next++) handler.Handle(sent[next]);
+                Frame();
+            }
         }
 
         public static void PrintMenu(Page page, string indent = "")

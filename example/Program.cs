@@ -64,12 +64,18 @@ namespace Tripod_invasion.Example
                 Console.WriteLine("  " + g.Count() + " x " + g.Key);
             if (fusion && client)
             {
+                PrintTripods("[host] tripod ");
                 host.StartClient();
-                foreach (TripodController t in Tripod_invasion.Main.ActiveTripods)
-                    Console.WriteLine("[host] client tripod " + t.NetId + " at " + t.GroundPosition + ", health " + t.Health.ToString("0") + ", " + (t.IsDead ? "dead" : "alive"));
+                PrintTripods("[host] client tripod ");
             }
             host.Mod.OnDeinitializeMelon();
             return 0;
+        }
+
+        private static void PrintTripods(string line)
+        {
+            foreach (TripodController t in Tripod_invasion.Main.ActiveTripods)
+                Console.WriteLine(line + t.NetId + " at " + t.GroundPosition + ", health " + t.Health.ToString("0") + ", " + (t.IsDead ? "dead" : "alive"));
         }
 
         private static float[] Floats(string s) => s.Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();

@@ -71,31 +71,31 @@ namespace Tripod_invasion.Tests
         }
 
         [Fact]
-        public void A_client_builds_and_updates_the_hosts_tripod_from_its_messages()
+        public void A_client_builds_the_hosts_tripod_and_follows_it_frame_by_frame()
         {
             Restart(fusion: true);
             TripodController host = HostSpawns();
-            Host.Run(30);
+            Vector3 spawn = host.GroundPosition;
+            Host.Run(1800);
             host.TakeDamage(300f, true);
             Host.Run(30);
             int id = host.NetId;
             Vector3 at = host.GroundPosition;
             float health = host.Health;
-            var life = MessageRelay.Sent.ToList();
+            Assert.True((at - spawn).magnitude > 5f);
+            int life = MessageRelay.Sent.Count;
             host.TakeDamage(host.Health + 1f, true);
-            var death = MessageRelay.Sent.Skip(life.Count).ToList();
+            var death = MessageRelay.Sent.Skip(life).ToList();
+            MessageRelay.Sent.RemoveRange(life, death.Count);
 
-            Restart(fusion: true);
-            NetworkInfo.StartSession(isHost: false, localPlayerId: 1);
-            var handler = ModuleMessageManager.GetHandler<TripodNetMessage>();
-            life.ForEach(handler.Handle);
+            Host.StartClient();
             TripodController copy = Assert.Single(Main.ActiveTripods);
             Assert.True(copy.IsPuppet);
             Assert.Equal(id, copy.NetId);
-            Assert.True((copy.GroundPosition - at).magnitude < 0.5f);
+            Assert.True((copy.GroundPosition - at).magnitude < 1f);
             Assert.Equal(health, copy.Health, 3);
 
-            death.ForEach(handler.Handle);
+            death.ForEach(ModuleMessageManager.GetHandler<TripodNetMessage>().Handle);
             Assert.True(copy.IsDead);
         }
     }
