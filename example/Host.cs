@@ -151,7 +151,7 @@ namespace Tripod_invasion.Example
             int next = 0;
             foreach (int end in ends)
             {
-                for (; next < Math.Min(end, sent.Count); next++) handler.Handle(sent[next]);
+                for (; next < end; next++) handler.Handle(sent[next]);
                 Frame();
             }
         }

@@ -267,7 +267,6 @@ namespace Tripod_invasion.Tests
             Assert.NotEqual(SoldierState.Dead, far.State);
         }
 
-        // One triangle, one material slot and the five clips the soldiers need, one frame each.
         // Starts the mod again on a UserData folder holding a soldier model.
         void RestartWithSoldier()
         {
@@ -278,6 +277,7 @@ namespace Tripod_invasion.Tests
             Host.Start(Path.GetDirectoryName(dir));
         }
 
+        // One triangle, one material slot and the five clips the soldiers need, one frame each.
         static void WriteSoldier(string path)
         {
             using var w = new BinaryWriter(File.Create(path));
