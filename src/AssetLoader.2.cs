@@ -116,8 +116,14 @@ namespace Tripod_invasion
         /// <summary>Call when the mod shuts down or assets are re-imported.</summary>
         public static void ClearCache()
         {
-            // Only objects held in these three caches are destroyed. Clearing _missingLogged lets
-            // missing-file messages appear again after a re-import.
+            // Only objects held in these caches and the per-mesh material sets are destroyed.
+            // Clearing _missingLogged lets missing-file messages appear again after a re-import.
+            foreach (KeyValuePair<int, Material[]> kv in _meshMaterials)
+                if (kv.Value != null)
+                    foreach (Material m in kv.Value)
+                        if (m != null) UnityEngine.Object.Destroy(m);
+            _meshMaterials.Clear();
+            _meshMaterialInfo.Clear();
             foreach (KeyValuePair<string, Mesh> kv in _meshCache)
                 if (kv.Value != null) UnityEngine.Object.Destroy(kv.Value);
             foreach (KeyValuePair<string, Texture2D> kv in _textureCache)
@@ -1732,12 +1738,12 @@ namespace Tripod_invasion
             private readonly List<Vector2> _uv = new();
             private readonly List<int> _t = new();
 
-            /// <summary>Adds a triangle, flipping winding so it faces away from `outward`.</summary>
+            /// <summary>Adds a triangle, flipping winding so it faces toward `outward`.</summary>
             private void AddTri(int a, int b, int c, Vector3 outward)
             {
                 // Only the sign of the dot product matters, so outward need not be normalised. A
                 // zero-area triangle keeps its order.
-                if (Vector3.Dot(Vector3.Cross(_v[b] - _v[a], _v[c] - _v[a]), outward) > 0f)
+                if (Vector3.Dot(Vector3.Cross(_v[b] - _v[a], _v[c] - _v[a]), outward) < 0f)
                 {
                     int tmp = b; b = c; c = tmp;
                 }
