@@ -187,7 +187,15 @@ namespace Tripod_invasion
             // Destroys every cached mesh, texture and clip before emptying the dictionaries,
             // because Persist marked them so Unity does not unload them on its own. Anything still
             // holding one of these objects sees a destroyed object afterwards, and the next
-            // request reloads from disk or rebuilds.
+            // request reloads from disk or rebuilds. The material sets built for cached meshes are
+            // destroyed and dropped with them.
+            foreach (KeyValuePair<int, Material[]> kv in _meshMaterials)
+            {
+                if (kv.Value == null) continue;
+                foreach (Material m in kv.Value) if (m != null) UnityEngine.Object.Destroy(m);
+            }
+            _meshMaterials.Clear();
+            _meshMaterialInfo.Clear();
             foreach (KeyValuePair<string, Mesh> kv in _meshCache)
             {
                 if (kv.Value != null) UnityEngine.Object.Destroy(kv.Value);
@@ -2810,7 +2818,7 @@ namespace Tripod_invasion
             private readonly List<Vector2> _uv = new List<Vector2>();
             private readonly List<int> _t = new List<int>();
 
-            /// <summary>Appends a triangle, swapping two corners when its winding normal points along
+            /// <summary>Appends a triangle, swapping two corners when its winding normal points against
             /// <paramref name="outward"/>.</summary>
             private void AddTri(int a, int b, int c, Vector3 outward)
             {
@@ -2818,7 +2826,7 @@ namespace Tripod_invasion
                 // winding agree with the outward hint, so all triangles of a shape end up wound
                 // the same way.
                 Vector3 n = Vector3.Cross(_v[b] - _v[a], _v[c] - _v[a]);
-                if (Vector3.Dot(n, outward) > 0f)
+                if (Vector3.Dot(n, outward) < 0f)
                 {
                     int tmp = b;
                     b = c;
