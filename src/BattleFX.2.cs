@@ -462,6 +462,7 @@ namespace Tripod_invasion
             }
             if (_ripples.Count >= MaxShieldRipples)
             {
+                if (_ripples.Count == 0) return null;
                 // Reuse the one closest to finishing.
                 Ripple oldest = _ripples[0];
                 for (int i = 1; i < _ripples.Count; i++)
