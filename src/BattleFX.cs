@@ -703,7 +703,7 @@ namespace Tripod_invasion
         {
             if (ps == null) return;
             try {
-                ps.main.startColor = new ParticleSystem.MinMaxGradient(a, b);
+                var main = ps.main; main.startColor = new ParticleSystem.MinMaxGradient(a, b);
                 // Recording the pair makes EmitRaw's haze fade blend from this tint and return to
                 // it afterwards.
                 _baseCol[ps.GetInstanceID()] = new[] { a, b };
@@ -807,6 +807,7 @@ namespace Tripod_invasion
             for (int i = 0; i < _ripples.Count; i++) if (!_ripples[i].Active) return _ripples[i];
             if (_ripples.Count >= MaxShieldRipples)
             {
+                if (_ripples.Count == 0) return null;
                 // Reuse the oldest still-animating ripple rather than skipping the hit entirely.
                 Ripple oldest = _ripples[0];
                 // Compared by Age / Life, so a long ripple early in its life is kept over a short
@@ -1093,7 +1094,7 @@ namespace Tripod_invasion
                 main.startSize     = new ParticleSystem.MinMaxCurve(sizeMin, Mathf.Max(sizeMin, sizeMax));
                 main.startSpeed    = new ParticleSystem.MinMaxCurve(speedMin, Mathf.Max(speedMin, speedMax));
                 main.startLifetime = new ParticleSystem.MinMaxCurve(lifeMin, Mathf.Max(lifeMin, lifeMax));
-                ps.shape.radius = Mathf.Max(0.01f, shapeRadius);
+                var sh = ps.shape; sh.radius = Mathf.Max(0.01f, shapeRadius);
                 // Moving the shared transform leaves earlier particles where they were, because
                 // Make puts every system in world simulation space.
                 var t = ps.transform; t.position = pos; t.rotation = rot;
@@ -1273,7 +1274,7 @@ namespace Tripod_invasion
                         // camera.
                         if (scr != null) scr.renderMode = ParticleSystemRenderMode.HorizontalBillboard;
                         // 0 to 6.283 radians is a full turn.
-                        _scorch.main.startRotation = new ParticleSystem.MinMaxCurve(0f, 6.283f);
+                        var scm = _scorch.main; scm.startRotation = new ParticleSystem.MinMaxCurve(0f, 6.283f);
                         // Fade in quickly, hold until 85%, then fade out (slow dissolve at end)
                         FadeOverLife(_scorch, 0.02f, 0.85f);
                     }
@@ -1314,7 +1315,7 @@ namespace Tripod_invasion
             // The texture goes onto the system's shared material; with no renderer or material the
             // system keeps its generated texture.
             if (r != null && r.sharedMaterial != null) r.sharedMaterial.mainTexture = tex;
-            ps.main.startRotation = new ParticleSystem.MinMaxCurve(0f, 6.283f);   // puffs do not share an orientation
+            var main = ps.main; main.startRotation = new ParticleSystem.MinMaxCurve(0f, 6.283f);   // puffs do not share an orientation
             // Each puff also spins slowly, between -0.35 and 0.35 rad/s.
             var rot = ps.rotationOverLifetime; rot.enabled = true; rot.z = new ParticleSystem.MinMaxCurve(-0.35f, 0.35f);
 
