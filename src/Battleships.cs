@@ -261,6 +261,7 @@ public static class Battleships
             _target = target;
             _cosmetic = cosmetic;
             _sinceShipAttack = 0f;
+            _destroyerTries = 0;
             Vector3 tp = target.GroundPosition;
             // Reference direction: horizontal from the Tripod toward the player's head. It falls
             // back to world +z when the head is unknown or stands within 1 m of the Tripod's
