@@ -322,8 +322,8 @@ namespace Tripod_invasion
             _offT = 0f;
             _on = find;
             var d = find;
-            // Moved is never reset in this class, so a deck keeps applying its last staged move
-            // each step until Move stages a new one.
+            // Moved is never reset in this class; each staged move is consumed below once it has
+            // been mapped, so a deck carries only once per move that Move stages.
             if (!d.Moved)
             {
                 return;                                  // a deck that never moved does not carry
@@ -336,6 +336,8 @@ namespace Tripod_invasion
             //    the player's whole rig so torso and head follow the feet.
             var pred = d.NewPos + d.NewRot * localPt;
             var delta = pred - feet;
+            d.PrevPos = d.NewPos;
+            d.PrevRot = d.NewRot;
             // 1e-10 is 0.00001 m squared and 4.0 is 2 m squared. A delta of (0,0,0.1), with a
             // squared length of 0.01, passes.
             if (delta.sqrMagnitude < 1e-10f || delta.sqrMagnitude > 4.0f)

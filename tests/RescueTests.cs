@@ -197,6 +197,11 @@ namespace Tripod_invasion.Tests
             }
             Assert.Equal("Test deck", DeckRide.CurrentDeckName);
             Assert.InRange(Feet.x, 2.5f, 3.5f);
+
+            // The deck stops: the player stands still on it.
+            float stopped = Feet.x;
+            Host.Run(60);
+            Assert.Equal(stopped, Feet.x, 2);
         }
 
         [Fact]
