@@ -339,7 +339,7 @@ namespace Tripod_invasion
             // _lifetime covers at least the sound, so the object and its AudioSource are not
             // destroyed mid-playback. This relies on SetupAudio having already set _audioEnd, so
             // SetupAudio must stay above this line in Begin.
-            _lifetime = Mathf.Max(visualLife, _audioEnd);
+            _lifetime = Mathf.Max(Mathf.Max(visualLife, _audioEnd), _hasGround ? (nuke ? 30f : 14f) : 0f);
 
             if (Verbose)
                 MelonLoader.MelonLogger.Msg("[ExplosionVFX] " + (nuke ? "NUKE" : "blast") +
