@@ -43,10 +43,10 @@ namespace Tripod_invasion
         /// </summary>
         private static PropertyInfo _ammoProp;
         /// <summary>
-        /// Time of the last counted shot, shared by all guns; it is used to drop a second Fire that
-        /// comes within 0.02 s.
+        /// Time of the last counted shot for each gun, keyed by instance ID; it is used to drop a
+        /// second Fire from the same gun that comes within 0.02 s.
         /// </summary>
-        private static float _lastShotTime;
+        private static readonly Dictionary<int, float> _lastShotTimes = new Dictionary<int, float>();
         /// <summary>
         /// The muzzle is read from this property, or else from the field of the same name; if both
         /// are null, the gun's own transform is used.
@@ -187,12 +187,13 @@ namespace Tripod_invasion
                     // ignored.
                     if (!_hadRound.TryGetValue(id, out had) || !had) return;
                     // a bool ammo flag that is still set right after a shot means Fire ran twice in one go
+                    float last;
                     if (_ammoProp != null && _ammoProp.PropertyType == typeof(bool) && HasRound(__instance)
-                        && Time.time - _lastShotTime < 0.02f) return;
+                        && _lastShotTimes.TryGetValue(id, out last) && Time.time - last < 0.02f) return;
                 }
-                // Updated for every counted shot from any gun; this is the time the 0.02 s guard
+                // Updated for every counted shot; this per-gun time is what the 0.02 s guard
                 // compares against.
-                _lastShotTime = Time.time;
+                _lastShotTimes[__instance.GetInstanceID()] = Time.time;
 
                 Transform firePoint = null;
                 if (_firePointProp != null)
