@@ -473,6 +473,8 @@ namespace Tripod_invasion
                 return;
             }
 
+            bool wasInvasionActive = InvasionActive;
+            float prevSpawnCheckTimer = _spawnCheckTimer;
             InvasionActive = true;
             // A fresh invasion waits a full SpawnCheckInterval before its first periodic spawn.
             _spawnCheckTimer = SpawnCheckInterval;
@@ -481,9 +483,9 @@ namespace Tripod_invasion
             if (!TryFindFarGroundPoint(out point, SpawnMinDistance, SpawnMaxDistance))
             {
                 MelonLogger.Warning("[Main] Could not find ground near the horizon to spawn on. Try again from a more open spot.");
-                // Rolled back so a failed start does not leave the periodic spawner running with
-                // no Tripod.
-                InvasionActive = false;
+                // Rolled back so a failed start leaves the periodic spawner as it was before.
+                InvasionActive = wasInvasionActive;
+                _spawnCheckTimer = prevSpawnCheckTimer;
                 return;
             }
 
