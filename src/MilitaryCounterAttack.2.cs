@@ -585,11 +585,12 @@ namespace Tripod_invasion
             {
                 // SalvoTimer first counts down the initial 4–7 s wait. When it reaches zero,
                 // TruckSalvoSize rockets are loaded with the timer at 0, so the first rocket goes
-                // on the next frame and each further rocket follows 0.35 s later.
+                // on the next frame and each further rocket follows 0.35 s later. After the last
+                // rocket the timer waits TruckSalvoPause before the next salvo is loaded.
                 if (v.SalvoLeft > 0)
                 {
                     v.SalvoTimer -= dt;
-                    if (v.SalvoTimer <= 0f) { v.SalvoTimer = 0.35f; v.SalvoLeft--; FireRocket(v); }
+                    if (v.SalvoTimer <= 0f) { v.SalvoLeft--; v.SalvoTimer = v.SalvoLeft > 0 ? 0.35f : TruckSalvoPause; FireRocket(v); }
                 }
                 else
                 {

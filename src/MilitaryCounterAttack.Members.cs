@@ -34,6 +34,7 @@ namespace Tripod_invasion
         /// <summary>Yaw correction for the vehicle meshes; bump this by 180 if they end up facing away.</summary>
         public static float VehicleYawOffset = 0.0f;
         public static float TankReload = 6.2f;
+        public static float TruckSalvoPause = 9.5f;
         public static int TruckSalvoSize = 3;
         public static float ShellSpeed = 300.0f;
         public static float ShellDamage = 150.0f;
