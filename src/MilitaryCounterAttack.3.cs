@@ -240,7 +240,7 @@ namespace Tripod_invasion
             try
             {
                 if (s == null || !s.isPlaying || s.clip == null) return;
-                float left = s.clip.length - s.time;
+                float left = (s.clip.length - s.time) / s.pitch;
                 if (left <= 0.05f) return;
                 s.transform.SetParent(transform, true);
                 Destroy(s.gameObject, left + 0.1f);
