@@ -52,7 +52,9 @@ namespace Tripod_invasion
                 if (mr != null) { mr.sharedMaterial = _matChute; mr.shadowCastingMode = ShadowCastingMode.Off; }
                 // The line renderer's eight world-space points are not set here, and it shares the
                 // canopy material.
-                var lr = go.AddComponent<LineRenderer>();
+                var linesGo = new GameObject("MOAB_ChuteLines");
+                linesGo.transform.SetParent(go.transform, false);
+                var lr = linesGo.AddComponent<LineRenderer>();
                 lr.useWorldSpace = true; lr.positionCount = 8; lr.startWidth = 0.08f; lr.endWidth = 0.08f;
                 lr.sharedMaterial = _matChute;
                 // The chute starts inactive, and after this only the projectile holds references
