@@ -479,6 +479,10 @@ public partial class MilitaryCounterAttack : MonoBehaviour
             audioSource.PlayOneShot(audioClip, 0.9f);
             UnityEngine.Object.Destroy(gameObject, audioClip.length + 0.5f);
           }
+          else
+          {
+            UnityEngine.Object.Destroy(gameObject);
+          }
         }
         catch
         {
