@@ -724,7 +724,7 @@ namespace Tripod_invasion
                     v.SalvoTimer -= dt;
                     if (v.SalvoTimer <= 0f)
                     {
-                        v.SalvoTimer = 0.35f;
+                        v.SalvoTimer = v.SalvoLeft > 1 ? 0.35f : TruckSalvoPause;
                         v.SalvoLeft--;
                         FireRocket(v);
                     }
