@@ -132,6 +132,7 @@ namespace Tripod_invasion
             NetSync.OnNuke(_target, _dir);
             PlaySiren();
             SpawnBombers();
+            if (!_active) return false;
             MelonLoader.MelonLogger.Msg("[NukeStrike] B-52 nuclear strike inbound. Take cover.");
             return true;
         }
@@ -152,7 +153,12 @@ namespace Tripod_invasion
         static void SpawnBombers()
         {
             Mesh mesh = AssetLoader.GetAircraftMesh(AircraftKind.B52, BomberLength);
-            if (mesh == null) return;
+            if (mesh == null)
+            {
+                MelonLoader.MelonLogger.Warning("[NukeStrike] B-52 mesh unavailable; strike called off.");
+                Finish();
+                return;
+            }
             var mats = AssetLoader.GetMaterialsFor(mesh, new Color(0.30f, 0.32f, 0.31f), "B52", false);
 
             Vector3 right = Vector3.Cross(Vector3.up, _dir).normalized;
