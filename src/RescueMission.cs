@@ -1246,7 +1246,9 @@ namespace Tripod_invasion
 
                 // The cable is a two-point world-space line from the hoist to the hook, moved each
                 // frame below.
-                _cable = _hook.AddComponent<LineRenderer>();
+                var cableGo = new GameObject("RescueCable");
+                cableGo.transform.SetParent(_hook.transform, false);
+                _cable = cableGo.AddComponent<LineRenderer>();
                 if (_cable != null)
                 {
                     _cable.positionCount = 2;
@@ -2029,7 +2031,8 @@ namespace Tripod_invasion
                     SteerBoat(to.sqrMagnitude > 4f ? AvoidYaw(YawOf(to), to.magnitude, dt) : _byaw, ang, dt);
 
                     // Still aboard: as soon as a ship is there, head for it.
-                    bool boarded = _boatBody != null && DeckRide.CurrentDeck == _boatBody;
+                    bool boarded = (_boatBody != null && DeckRide.CurrentDeck == _boatBody)
+                                   || (_seated && _hold);
                     Transform nextShip; Rigidbody nextBody; string nextName;
                     float sHalfLen, sHalfBeam;
                     // While the player rides the deck, a ship appearing sends the boat to it, and
@@ -2038,6 +2041,14 @@ namespace Tripod_invasion
                     if (boarded && Battleships.TryGetShipToBoard(_bpos, out nextShip, out nextBody,
                                                                  out nextName, out sHalfLen, out sHalfBeam))
                         BeginToShip();
+                    else if (_seated && _hold && to.magnitude <= 40f)
+                    {
+                        // Seated on the raft at the goal with no ship: let them get out.
+                        _seated = false;
+                        LetGo(BoatVelocity());
+                        _phaseT = 0f;
+                        UberpodCage.Notify("RAFT", "No ship to reach. You're clear of the Tripods.");
+                    }
                     else if (boarded) _phaseT = 0f;      // they are still riding it
                     else if (_phaseT > 25f && (!have || Flat(head, _bpos) > 60f))
                         SetPhase(Phase.BoatLeave);
@@ -2736,7 +2747,9 @@ namespace Tripod_invasion
                 if (mr != null && m != null) mr.sharedMaterial = m;
 
                 // The rope.
-                _rope = _ring.AddComponent<LineRenderer>();
+                var ropeGo = new GameObject("LifeRingRope");
+                ropeGo.transform.SetParent(_ring.transform, false);
+                _rope = ropeGo.AddComponent<LineRenderer>();
                 if (_rope != null)
                 {
                     _rope.positionCount = 2;
