@@ -507,6 +507,7 @@ namespace Tripod_invasion
                 if (flat < BurnRadius * BurnRadius) Kill(s, true, point);
                 else if (flat < BlastRadius * BlastRadius && UnityEngine.Random.value < 0.35f) Kill(s, false, point);
             }
+            PruneBodies();
         }
 
         /// A Tripod's foot came down right on someone.
@@ -521,6 +522,7 @@ namespace Tripod_invasion
                 Vector3 d = s.Pos - pos;
                 if (new Vector2(d.x, d.z).sqrMagnitude < StompRadius * StompRadius) Kill(s, false, pos);
             }
+            PruneBodies();
         }
 
         public static void OnExplosion(Vector3 pos, float radius)
@@ -533,6 +535,7 @@ namespace Tripod_invasion
                 // blast counts.
                 if ((s.Pos - pos).sqrMagnitude < radius * radius) Kill(s, false, pos);
             }
+            PruneBodies();
         }
 
         private static void Kill(Soldier s, bool burn, Vector3 from)
@@ -564,8 +567,8 @@ namespace Tripod_invasion
                 }
                 catch { }
             }
-            // Every death can push the body count over MaxBodies, so trimming happens here.
-            PruneBodies();
+            // Every death can push the body count over MaxBodies, so the event methods trim after
+            // their loops.
         }
 
         private static void PruneBodies()
@@ -1080,9 +1083,10 @@ namespace Tripod_invasion
                 for (int i = 0; i < _all.Count; i++)
                 {
                     Soldier s = _all[i];
-                    // Any running, firing, fleeing or swimming figure can be taken, civilians
-                    // included.
+                    // Any running, firing, fleeing or swimming figure not riding a deck can be
+                    // taken, civilians included.
                     if (s.State != SoldierState.Run && s.State != SoldierState.Fire && s.State != SoldierState.Flee && s.State != SoldierState.Swim) continue;
+                    if (s.RideOn != null) continue;
                     float dx = s.Pos.x - tp.x;
                     float dz = s.Pos.z - tp.z;
                     float d2 = dx * dx + dz * dz;

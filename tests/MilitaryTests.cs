@@ -267,6 +267,19 @@ namespace Tripod_invasion.Tests
             Assert.NotEqual(SoldierState.Dead, far.State);
         }
 
+        [Fact]
+        public void A_blast_kills_every_figure_in_range_when_the_bodies_are_at_their_cap()
+        {
+            RestartWithSoldier();
+            var first = new Vector3(40f, 0f, 40f);
+            var second = new Vector3(-40f, 0f, -40f);
+            for (int i = 0; i < Soldiers.MaxBodies; i++) Soldiers.SpawnCivilian(first, first, 0f, Color.white);
+            Soldiers.OnExplosion(first, 5f);
+            var near = Enumerable.Range(0, 4).Select(_ => Soldiers.SpawnCivilian(second, second, 0f, Color.white)).ToList();
+            Soldiers.OnExplosion(second, 5f);
+            Assert.All(near, s => Assert.Equal(SoldierState.Dead, s.State));
+        }
+
         // Starts the mod again on a UserData folder holding a soldier model.
         void RestartWithSoldier()
         {
