@@ -855,7 +855,7 @@ namespace Tripod_invasion
             if (_phase == Phase.None) return;
             try
             {
-                if (_go == null)
+                if (_go == null && _phase != Phase.Exploded)
                 {
                     // The model is already gone here, so only the rig and the phase are reset.
                     Release(false);
