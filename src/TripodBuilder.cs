@@ -1666,7 +1666,7 @@ public static class TripodBuilder
             float rx = ty * bz - tz * by, ry = tz * bx - tx * bz, rz = tx * by - ty * bx;
             float v = (dx * rx + dy * ry + dz * rz) * inv;
             if (v < 0f || u + v > 1f) continue;
-            float d = cx * rx + cy * ry + cz * rz;
+            float d = (cx * rx + cy * ry + cz * rz) * inv;
             if (d <= 0f || d >= best) continue;
             best = d;
             // facing the ray by convention

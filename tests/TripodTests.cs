@@ -192,6 +192,10 @@ namespace Tripod_invasion.Tests
             Assert.True(Host.Set("Tripod Invasion/Movie Effects/Extra Hood Lights (new Tripods)", "on"));
             var lit = SpawnNow();
             Assert.NotEmpty(lit.Parts.HoodLights);
+            // The lights sit on the hood's surface.
+            Bounds hood = lit.Parts.MainHood.GetComponentInChildren<MeshRenderer>().bounds;
+            hood.Expand(1f);
+            Assert.All(lit.Parts.HoodLights, l => Assert.True(hood.Contains(l.R.bounds.center), l.R.bounds + " off " + hood));
 
             var clear = lit.GetComponentsInChildren<Renderer>(true).Where(r => r.gameObject.name == "FogClear").ToList();
             Assert.NotEmpty(clear);
