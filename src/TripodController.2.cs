@@ -690,7 +690,7 @@ namespace Tripod_invasion
 
             GetShieldEllipsoid(out Vector3 c, out Vector3 r);
             BattleFX.ShieldRipple(c, r, worldPoint, strength, ShieldColor());
-            if (strength >= 0.8f) PlayOneShot(_parts.HornAudio, _clipHiss, 0.5f, Random.Range(1.6f, 1.9f));
+            if (strength >= 0.8f) PlayOneShot(_parts.StepAudio, _clipHiss, 0.5f, Random.Range(1.6f, 1.9f));
         }
 
         private Color ShieldColor()
@@ -3060,7 +3060,7 @@ namespace Tripod_invasion
             if (_creakTimer <= 0f)
             {
                 _creakTimer = Random.Range(5f, 11f);
-                PlayOneShot(_parts.AmbienceAudio, _clipCreak, 0.35f, Random.Range(0.85f, 1.05f));
+                PlayOneShot(_parts.StepAudio, _clipCreak, 0.35f, Random.Range(0.85f, 1.05f));
             }
         }
 
