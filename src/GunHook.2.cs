@@ -20,7 +20,7 @@ namespace Tripod_invasion
         static bool _installed;
         static bool _patchedFire;
         static PropertyInfo _ammoProp;
-        static float _lastShotTime;
+        static readonly Dictionary<int, float> _lastShotTimes = new Dictionary<int, float>();
         static PropertyInfo _firePointProp;
         static FieldInfo _firePointField;
 
@@ -162,12 +162,13 @@ namespace Tripod_invasion
                     // If the gun has no record from the prefix, or it was empty before Fire, it
                     // was a dry fire and nothing is cast.
                     if (!_hadRound.TryGetValue(k, out had) || !had) return;
-                    // _lastShotTime is shared by every gun, so this 0.02s window applies across
-                    // all guns.
+                    // _lastShotTimes is kept per gun, so this 0.02s window applies to each gun
+                    // alone.
+                    float last;
                     if (_ammoProp != null && _ammoProp.PropertyType == typeof(bool) &&
-                        HasRound(__instance) && UnityEngine.Time.time - _lastShotTime < 0.02f) return;
+                        HasRound(__instance) && _lastShotTimes.TryGetValue(k, out last) && UnityEngine.Time.time - last < 0.02f) return;
                 }
-                _lastShotTime = UnityEngine.Time.time;
+                _lastShotTimes[__instance.GetInstanceID()] = UnityEngine.Time.time;
                 Transform ft = null;
                 if (_firePointProp != null) ft = _firePointProp.GetValue(__instance, null) as Transform;
                 else if (_firePointField != null) ft = _firePointField.GetValue(__instance) as Transform;
