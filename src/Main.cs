@@ -780,7 +780,7 @@ namespace Tripod_invasion
         /// <summary>
         /// The guards run in order: nuke used, client blocked, sequence already running, types
         /// missing. A map-supplied point is preferred over a random far point. If neither is found,
-        /// InvasionActive is turned back off. If lightning can't start, the tripod spawns at once,
+        /// InvasionActive and the periodic timer go back to what they were. If lightning can't start, the tripod spawns at once,
         /// so the sequence never stalls in Storm.
         /// </summary>
         private static void StartFullSequence()
@@ -789,13 +789,15 @@ namespace Tripod_invasion
             if (NetSync.BlockClientAction()) return;
             if (_stage != SequenceStage.Idle) { MelonLogger.Msg("[Main] The full sequence is already running."); return; }
             if (!_typesRegistered) { MelonLogger.Error("[Main] Types are not registered; cannot start."); return; }
+            bool wasInvasionActive = InvasionActive;
+            float prevSpawnCheckTimer = _spawnCheckTimer;
             InvasionActive = true;
             // Resets the periodic countdown, so no horizon spawn follows straight after this
             // sequence's own tripod.
             _spawnCheckTimer = SpawnCheckInterval;
             Vector3 p;
             if (!MapHooks.TryFirstTripodPoint(out p) && !TryFindFarGroundPoint(out p, SpawnMinDistance, SpawnMaxDistance))
-            { MelonLogger.Warning("[Main] Could not find ground near the horizon to spawn on. Try again from a more open spot."); InvasionActive = false; return; }
+            { MelonLogger.Warning("[Main] Could not find ground near the horizon to spawn on. Try again from a more open spot."); InvasionActive = wasInvasionActive; _spawnCheckTimer = prevSpawnCheckTimer; return; }
             _stage = SequenceStage.Storm;
             MelonLogger.Msg("[Main] Full sequence: storm incoming.");
             MovieFX.SetStorm(p, FullSequenceBolts * BoltInterval + 4f);

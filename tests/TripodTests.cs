@@ -61,6 +61,11 @@ namespace Tripod_invasion.Tests
 
             Host.Run(60 * 20);                              // periodic check + its 6.7 s storm
             Assert.True(Main.CountAliveTripods() >= 2);
+
+            // Started again far off the map, it finds no ground; the running invasion goes on.
+            Host.Move(new Vector3(20000f, 0f, 20000f));
+            Assert.True(Host.Press("Tripod Invasion/Start Full Sequence"));
+            Assert.True(Main.InvasionActive);
         }
 
         [Fact]
