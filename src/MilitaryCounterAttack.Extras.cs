@@ -104,7 +104,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
         for (int i = 0; i < x.Chutes.Count; i++)
         {
             var c = x.Chutes[i];
-            var rope = c != null ? c.GetComponent<LineRenderer>() : null;
+            var rope = c != null ? c.GetComponentInChildren<LineRenderer>() : null;
             if (rope == null) continue;
             rope.SetPosition(0, c.transform.position);
             rope.SetPosition(1, x.Pos);

@@ -776,8 +776,11 @@ public partial class MilitaryCounterAttack : MonoBehaviour
                 r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             }
 
-            // A two-point line in world space for the chute's rope.
-            var rope = sphere.AddComponent<LineRenderer>();
+            // A two-point line in world space for the chute's rope, on a child, since the
+            // sphere's MeshRenderer leaves no room for a second renderer.
+            var ropeGo = new GameObject("CargoChuteRope");
+            ropeGo.transform.SetParent(sphere.transform, false);
+            var rope = ropeGo.AddComponent<LineRenderer>();
             rope.useWorldSpace = true;
             rope.positionCount = 2;
             rope.startWidth = 0.08f;
