@@ -1259,7 +1259,7 @@ namespace Tripod_invasion
             GetShieldEllipsoid(out Vector3 centre, out Vector3 radii);
             BattleFX.ShieldRipple(centre, radii, worldPoint, strength, ShieldColor());
             if (strength >= 0.8f)
-                PlayOneShot(Parts.HornAudio, _clipHiss, 0.5f, UnityEngine.Random.Range(1.6f, 1.9f));
+                PlayOneShot(Parts.StepAudio, _clipHiss, 0.5f, UnityEngine.Random.Range(1.6f, 1.9f));
         }
 
         private Color ShieldColor()
@@ -4583,7 +4583,7 @@ namespace Tripod_invasion
             if (_creakTimer <= 0f)
             {
                 _creakTimer = UnityEngine.Random.Range(5f, 11f);
-                PlayOneShot(Parts.AmbienceAudio, _clipCreak, 0.35f, UnityEngine.Random.Range(0.85f, 1.05f));
+                PlayOneShot(Parts.StepAudio, _clipCreak, 0.35f, UnityEngine.Random.Range(0.85f, 1.05f));
             }
         }
 
