@@ -107,7 +107,7 @@ namespace Tripod_invasion
 
                     ArmBake b = new ArmBake();
                     b.NV = r.ReadInt32();
-                    int triCount = r.ReadInt32();
+                    int indexCount = r.ReadInt32();
 
                     // Rest positions go through HoodFramePoint so they share a frame with the hood
                     // vertices they are later matched against.
@@ -117,9 +117,9 @@ namespace Tripod_invasion
                     b.UV = new Vector2[b.NV];
                     for (int v = 0; v < b.NV; v++)
                         b.UV[v] = new Vector2(r.ReadSingle(), r.ReadSingle());
-                    // triCount is the number of indices, not of triangles.
-                    b.Tris = new int[triCount];
-                    for (int i = 0; i < triCount; i++)
+                    // The file stores the number of indices, not of triangles.
+                    b.Tris = new int[indexCount];
+                    for (int i = 0; i < indexCount; i++)
                         b.Tris[i] = r.ReadInt32();
 
                     b.Fps = r.ReadSingle();
