@@ -241,16 +241,16 @@ public class TripodLegRig
         var ez = toAnkle.y / chord;
 
         // Spline control points in the leg plane: eu outward, ez up.
-        var ey = -ez;
-        // (ey, ex) is the chord turned 90 degrees. Example: a horizontal distance of 10 and a drop
-        // of 10 give chord 14.14, eu 0.707 and ez -0.707. Control point 2 then gets a = 3.96 and o
-        // = 1.20, so it lands at (3.65, -1.95), which is outward and above the chord.
-        var ex = eu;
+        var perpOut = -ez;
+        // (perpOut, perpUp) is the chord turned 90 degrees. Example: a horizontal distance of 10
+        // and a drop of 10 give chord 14.14, eu 0.707 and ez -0.707. Control point 2 then gets a =
+        // 3.96 and o = 1.20, so it lands at (3.65, -1.95), which is outward and above the chord.
+        var perpUp = eu;
         for (var i = 0; i < 6; i++)
         {
             var a = Along[i] * chord;
             var o = Off[i] * chord;
-            _ctrl[i] = new Vector2(eu * a + ey * o, ez * a + ex * o);
+            _ctrl[i] = new Vector2(eu * a + perpOut * o, ez * a + perpUp * o);
         }
 
         // Sample the spline, then offset by the bow.
