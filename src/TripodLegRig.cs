@@ -38,7 +38,7 @@ public class TripodLegRig
     private const int RingCount = UpperSegments + LowerSegments + 1;
 
     // Rings that bound each bone segment.
-    private static readonly int[] BoneRings = { 0, 4, 8, LowerSegments, 24 };
+    private static readonly int[] BoneRings = { 0, 4, 8, 16, 24 };
     /// <summary>
     /// Along places each of the six control points as a fraction of the hip-to-ankle chord, and Off
     /// pushes it sideways by a fraction of the chord length, which gives the leg its bend.
