@@ -260,7 +260,6 @@ namespace Tripod_invasion
             // Despite its name it ends as the lowest y among segment-4 vertices, used as the sole
             // height.
             float soleTop = float.MaxValue;
-            const int FlexBones = 10;
             for (int seg = 0; seg < 5; seg++)
             {
                 string name = prefix + "Leg" + model + "Seg" + seg + ".obj";
@@ -447,7 +446,6 @@ namespace Tripod_invasion
                 if (k == 3 && pr >= AnkleBulgeStart * s) aw = a.SK + (pr - AnkleBulgeStart * s);
             }
             else aw = a.SK + 10f * s;
-            const int FlexBones = 10;
             float em = (a.SK - a.Cum[1]) / FlexBones;
             // Hip weight is 1 below Cum[1] - 0.5 s and fades to 0 by Cum[1] + 0.5 s; foot weight
             // rises from 0 at SK - 0.4 s to 1 at SK + 0.4 s.
