@@ -113,9 +113,9 @@ namespace Tripod_invasion
             /// Per-bone rest head, direction and LookAlong rotation; the bind poses are the inverse
             /// of TRS(head, rot), so bones placed at these values show the mesh undeformed.
             /// </summary>
-            public readonly Vector3[] RestHead = new Vector3[12];
-            public readonly Vector3[] RestDir = new Vector3[12];
-            public readonly Quaternion[] RestRot = new Quaternion[12];
+            public readonly Vector3[] RestHead = new Vector3[BoneCount];
+            public readonly Vector3[] RestDir = new Vector3[BoneCount];
+            public readonly Quaternion[] RestRot = new Quaternion[BoneCount];
         }
         /// <summary>
         /// Fallback joints in layout axes, indexed [model - 1, joint, axis]; rows 1 and 2 mirror
