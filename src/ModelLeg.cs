@@ -876,11 +876,11 @@ namespace Tripod_invasion
             // used instead.
             if (outDir.sqrMagnitude < 0.25f) { outDir = rig.Root.TransformDirection(rig.OutwardLocal); outDir.y = 0f; }
             outDir = outDir.normalized + Vector3.up * KneeLift;
-            Vector3 K3 = outDir - axis * Vector3.Dot(outDir, axis);   // into the chord's normal plane
+            Vector3 outward = outDir - axis * Vector3.Dot(outDir, axis);   // into the chord's normal plane
             // If the outward direction lies along the chord, a perpendicular from the body's right
             // axis is used.
-            if (K3.sqrMagnitude < 1e-6f) K3 = Vector3.Cross(axis, bodyRot * Vector3.right);
-            K3.Normalize();
+            if (outward.sqrMagnitude < 1e-6f) outward = Vector3.Cross(axis, bodyRot * Vector3.right);
+            outward.Normalize();
             // Resets the lean whenever dt is 0, not only on the first call.
             if (!_flexInit || dt <= 0f) { _lastFootPos = rig.Foot.position; _lastHipPos = H; _flex = Vector3.zero; _flexV = Vector3.zero; _flexInit = true; }
 
@@ -910,8 +910,8 @@ namespace Tripod_invasion
 
             // End tangent target: the foot's J3->J4 direction.
             var u = footRot * (a.J[4] - a.J[3]).normalized;
-            Vector3 bowL = _flex - K3 * Vector3.Dot(_flex, K3);
-            float load = Mathf.Max(0f, Vector3.Dot(_flex, K3));   // outward component of the lean
+            Vector3 bowL = _flex - outward * Vector3.Dot(_flex, outward);
+            float load = Mathf.Max(0f, Vector3.Dot(_flex, outward));   // outward component of the lean
 
             // size the bow so the arc keeps the leg's length, then cap it to a fraction of the chord
             Vector3 B, E;
@@ -922,17 +922,17 @@ namespace Tripod_invasion
                 // With the full lean the arc can already be too long; then the lean's scale is
                 // bisected over 0..1 (16 steps) to the largest that still fits.
                 float blendK = 1f;
-                ArcBE(chord, K3 * load + bowL, u, out B, out E);
+                ArcBE(chord, outward * load + bowL, u, out B, out E);
                 if (ArcLen(chord, B, E) > T)
                 {
                     float lo = 0f, hi = 1f;
                     for (int j = 0; j < 16; j++)
                     {
                         float mid = (lo + hi) * 0.5f;
-                        ArcBE(chord, K3 * load * mid + bowL * mid, u, out B, out E);
+                        ArcBE(chord, outward * load * mid + bowL * mid, u, out B, out E);
                         if (ArcLen(chord, B, E) > T) hi = mid; else lo = mid;
                     }
-                    blendK = lo; ArcBE(chord, (K3 * load + bowL) * blendK, u, out B, out E);
+                    blendK = lo; ArcBE(chord, (outward * load + bowL) * blendK, u, out B, out E);
                 }
                 else
                 {
@@ -942,10 +942,10 @@ namespace Tripod_invasion
                     for (int j = 0; j < 20; j++)
                     {
                         float mid = (lo + hi) * 0.5f;
-                        ArcBE(chord, K3 * mid + bowL, u, out B, out E);
+                        ArcBE(chord, outward * mid + bowL, u, out B, out E);
                         if (ArcLen(chord, B, E) > T) hi = mid; else lo = mid;
                     }
-                    ArcBE(chord, K3 * lo + bowL, u, out B, out E);
+                    ArcBE(chord, outward * lo + bowL, u, out B, out E);
                 }
                 // cap the bow; on a short chord keep at least MinLengthKept of the leg's length
                 float cap = BowMaxFraction * chordLen, m = B.magnitude;
