@@ -777,7 +777,7 @@ namespace Tripod_invasion
             var footRot = rig.Foot.rotation;
             // The ankle point K is carried with the foot's rotation relative to the sole.
             var ankle = foot + footRot * (a.K - a.Sole);
-            Vector3 crotchDir = footRot * a.RestDir[11];
+            Vector3 footBoneDir = footRot * a.RestDir[11];
             Vector3 chord = ankle - hip;
             float total = a.SK;
             // The arc pose runs unless the rig's bow is 3 units or more, in which case the whip
@@ -805,7 +805,7 @@ namespace Tripod_invasion
             var u = CL > 1e-4f ? chord / CL : Vector3.down;
             // End direction is the chord blended EndBlend of the way toward the foot bone's rest
             // direction.
-            _dend = Vector3.Lerp(u, crotchDir, EndBlend).normalized;
+            _dend = Vector3.Lerp(u, footBoneDir, EndBlend).normalized;
             _P0 = hip; _A = ankle; _ds = total / NE;
 
             // At or past full reach the leg is a straight line scaled by CL / total so the last
