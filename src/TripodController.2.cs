@@ -2926,7 +2926,7 @@ namespace Tripod_invasion
             float shuddering = 0f;
             // A stumble spreads every foot outward by up to 9 m. At full stumble it is 28 × 0.32 ≈
             // 8.96.
-            float uSag = Mathf.Min(9f, StumbleDrop * 0.32f * stumble);
+            float splay = Mathf.Min(9f, StumbleDrop * 0.32f * stumble);
 
             for (int i = 0; i < 3; i++)
             {
@@ -2936,7 +2936,7 @@ namespace Tripod_invasion
                 outward.y = 0f;
                 outward = outward.sqrMagnitude > 1e-4f ? outward.normalized : Vector3.forward;
 
-                if (uSag > 0f) foot += outward * uSag;
+                if (splay > 0f) foot += outward * splay;
                 if (shuddering > 0f)
                 {
                     Vector3 pinnedWorld = new Vector3(_pos.x, foot.y, _pos.z);
