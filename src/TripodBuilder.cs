@@ -2843,7 +2843,7 @@ public static class TripodBuilder
             var pts = new Vector3[48];
             for (int j = 0; j < 48; j++)
             {
-                float th = Mathf.PI * 2f * j / (float)(BuriedDepth);
+                float th = Mathf.PI * 2f * j / 48f;
                 pts[j] = new Vector3(Mathf.Cos(th) * rr, yy, Mathf.Sin(th) * rr);
             }
             // Rings are closed loops in local space, so they move with the pivot without updating
