@@ -445,9 +445,9 @@ public static class TripodBuilder
         // GetFogClearMaterial returns one.
         AddFogClearCopy(main.transform, p.Hood.Baked, mat, 2903);
         if (p.Kind == PodKind.Uberpod && p.UsesCustomHood) BuildCages(p);
-        var sb = bounds; var sc = sb.center;
+        var sc = bounds.center;
         p.HoodBounds = new Bounds(
-            new Vector3(_hoodSign * sc.x, sc.y + HoodSeatY, _hoodSign * sc.z), sb.extents * 2f);
+            new Vector3(_hoodSign * sc.x, sc.y + HoodSeatY, _hoodSign * sc.z), bounds.extents * 2f);
         if (Verbose) MelonLogger.Msg("[TripodBuilder] hood bounds (pivot space) center "
             + p.HoodBounds.center + " size " + p.HoodBounds.size
             + (p.UsesCustomHood ? " [custom .obj]" : " [procedural]"));
@@ -2770,8 +2770,7 @@ public static class TripodBuilder
             {
                 float t = i / 9f;
                 float r = 0.25f + 1.95f * Mathf.Sin(t * Mathf.PI * 0.5f);
-                float y = ay - 0.4f;
-                pts[i] = dir * r + Vector3.up * Mathf.Max(0.02f, (y) * (1f - t) * (1f - SpearHover * t));
+                pts[i] = dir * r + Vector3.up * Mathf.Max(0.02f, (ay - 0.4f) * (1f - t) * (1f - SpearHover * t));
                 radii[i] = Mathf.Lerp(0.16f, 0.03f, t) * (1f + 0.3f * (i % 3 == 0 ? 1f : 0f));
             }
             g.AddTube(pts, radii, 6, new Color(0.24f, 0.25f, 0.28f), 1f, 0.3f);
