@@ -421,8 +421,8 @@ namespace Tripod_invasion
                 Vector3 mn, mx;
                 GetBounds(data.Vertices, out mn, out mx);
                 Vector3 s = mx - mn;
-                float mx3 = Mathf.Max(s.x, Mathf.Max(s.y, s.z));
-                _hoodFrameScale = targetMaxDimension / Mathf.Max(0.00001f, mx3);
+                float longest = Mathf.Max(s.x, Mathf.Max(s.y, s.z));
+                _hoodFrameScale = targetMaxDimension / Mathf.Max(0.00001f, longest);
                 _hoodFrameOrigin = new Vector3((mn.x + mx.x) * 0.5f, mn.y, (mn.z + mx.z) * 0.5f);
                 _hoodFrameSet = true;
             }
@@ -1477,20 +1477,20 @@ namespace Tripod_invasion
             // Ensures each mesh object is reported once even if it sits under several cache keys.
             var seen = new HashSet<int>();
             // Snapshot first so the callback may touch the cache.
-            var keys = new List<Mesh>();
+            var meshes = new List<Mesh>();
             // Iterating a copy lets the callback load or build assets without changing _meshCache
             // while it is enumerated.
-            foreach (KeyValuePair<string, Mesh> kv in _meshCache) if (kv.Value != null) keys.Add(kv.Value);
-            for (int i = 0; i < keys.Count; i++)
+            foreach (KeyValuePair<string, Mesh> kv in _meshCache) if (kv.Value != null) meshes.Add(kv.Value);
+            for (int i = 0; i < meshes.Count; i++)
             {
-                int iid = keys[i].GetInstanceID();
+                int iid = meshes[i].GetInstanceID();
                 Material[] ms;
                 // Skips meshes that have no built material set yet, or whose set contains a
                 // destroyed material.
                 if (!seen.Add(iid) || !_meshMaterials.TryGetValue(iid, out ms) || ms == null || ms.Length == 0) continue;
                 bool ok = true;
                 for (int k = 0; k < ms.Length; k++) if (ms[k] == null) { ok = false; break; }
-                if (ok) f(keys[i], ms);
+                if (ok) f(meshes[i], ms);
             }
         }
 
@@ -2544,8 +2544,8 @@ namespace Tripod_invasion
             System.Random r = new System.Random(81);
             // 3900 per minute is 65 rounds a second, so each round gets (int)(22050 / 65) = 339
             // samples.
-            float rpm = 3900f / 60f;                // rounds per second
-            int per = (int)(ProceduralRate / rpm);
+            float roundsPerSecond = 3900f / 60f;
+            int per = (int)(ProceduralRate / roundsPerSecond);
             for (int i = 0; i < b.Length; i++)
             {
                 float t = i / (float)ProceduralRate;
@@ -2767,13 +2767,13 @@ namespace Tripod_invasion
                 b.AddTaperedBox(Vector3.zero, new Vector3(4.2f, 4.4f, 29f), new Vector2(0.55f, 0.45f), new Vector2(0.6f, 0.65f));
                 b.AddBox(new Vector3(0f, 2.3f, 1.5f), new Vector3(40f, 0.45f, 4.2f));
                 // Four nacelles, each with a prop disc in front.
-                float[] eZs = { 5.5f, 11f };
-                for (int i = 0; i < eZs.Length; i++)
+                float[] engineXs = { 5.5f, 11f };
+                for (int i = 0; i < engineXs.Length; i++)
                 {
                     for (int sgn = -1; sgn <= 1; sgn += 2)
                     {
-                        b.AddCylinder(new Vector3(sgn * eZs[i], 1.8f, 3.6f), 0.7f, 4.6f, 2, 10);
-                        b.AddCylinder(new Vector3(sgn * eZs[i], 1.8f, 6f), 2f, 0.06f, 2, 12);
+                        b.AddCylinder(new Vector3(sgn * engineXs[i], 1.8f, 3.6f), 0.7f, 4.6f, 2, 10);
+                        b.AddCylinder(new Vector3(sgn * engineXs[i], 1.8f, 6f), 2f, 0.06f, 2, 12);
                     }
                 }
                 // Fin + tailplane.
