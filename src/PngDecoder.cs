@@ -286,13 +286,13 @@ namespace Tripod_invasion
                             if (trns != null && trns.Length >= 2 && gray == ((trns[0] << 8) | trns[1])) a = 0;
                             break;
                         case 2:
-                            int si = Sample(filtered, rowOff, x * 3, bitDepth);
+                            int sr = Sample(filtered, rowOff, x * 3, bitDepth);
                             int sg = Sample(filtered, rowOff, x * 3 + 1, bitDepth);
                             int sb = Sample(filtered, rowOff, x * 3 + 2, bitDepth);
-                            r = (byte)To8(si, bitDepth); g = (byte)To8(sg, bitDepth); b = (byte)To8(sb, bitDepth);
+                            r = (byte)To8(sr, bitDepth); g = (byte)To8(sg, bitDepth); b = (byte)To8(sb, bitDepth);
                             // For RGB, all three samples must equal the three 16-bit keys for the
                             // pixel to become transparent.
-                            if (trns != null && trns.Length >= 6 && si == ((trns[0] << 8) | trns[1])
+                            if (trns != null && trns.Length >= 6 && sr == ((trns[0] << 8) | trns[1])
                                 && sg == ((trns[2] << 8) | trns[3]) && sb == ((trns[4] << 8) | trns[5])) a = 0;
                             break;
                         case 3:
