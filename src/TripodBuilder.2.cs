@@ -995,9 +995,9 @@ namespace Tripod_invasion
             SetArmMaterial(j, want);
             // wrist and finger jitter between 2.5 s and 8 s
             float burst = t > 2.5f && t < 8.0f
-                ? Mathf.Sin(t * 11f) * Mathf.Sin(t * 3.7f) * (1f - Mathf.Clamp01((t - 2.5f) / AnkleHeight))
+                ? Mathf.Sin(t * 11f) * Mathf.Sin(t * 3.7f) * (1f - Mathf.Clamp01((t - 2.5f) / 5.5f))
                 : 0f;
-            // The burst above fades by dividing by AnkleHeight (5.5), so it falls linearly from 1
+            // The burst above fades by dividing by 5.5, so it falls linearly from 1
             // at 2.5 s to 0 at 8 s, where its window ends. go is a smoothstep from 4 s to 8 s.
             float go = Mathf.Clamp01((t - 4.0f) / 4f);
             go = go * go * (3f - 2f * go);
@@ -1066,9 +1066,9 @@ namespace Tripod_invasion
                 // A slight upward bow that peaks mid-length at 0.008 times the length, 0.056 m on
                 // the 7 m upper arm.
                 pts[i] = new Vector3(0f, 0.08f * Mathf.Sin(t * Mathf.PI) * length * 0.1f, t * length);
-                // Two narrow bumps about 0.1 of t wide swell the ends. The base bump is SpearHover
-                // (0.35) and the tip bump 0.25, so at t = 0 the radius is 1.35 r0.
-                float melt = Mathf.Exp(-t * t / 0.01f) * SpearHover + Mathf.Exp(-(t - 1f) * (t - 1f) / 0.01f) * 0.25f;
+                // Two narrow bumps about 0.1 of t wide swell the ends. The base bump is 0.35 and
+                // the tip bump 0.25, so at t = 0 the radius is 1.35 r0.
+                float melt = Mathf.Exp(-t * t / 0.01f) * 0.35f + Mathf.Exp(-(t - 1f) * (t - 1f) / 0.01f) * 0.25f;
                 rr[i] = Mathf.Lerp(r0, r1, t) * (1f + melt);
             }
             geo.AddTube(pts, rr, 8, col, 1f, 0.3f);
@@ -1644,7 +1644,7 @@ namespace Tripod_invasion
             go.transform.localRotation = Quaternion.Euler(35f, 0f, 0f); // aim forward-down
             GameObject glow = new GameObject("NozzleGlow");
             glow.transform.SetParent(go.transform, false);
-            AddMesh(glow, GetBallMesh("nozzle", 0.45f, new Color(SpearHover, 0.95f, 1f), 0f), GetMaterial(MatKind.Eye));
+            AddMesh(glow, GetBallMesh("nozzle", 0.45f, new Color(0.35f, 0.95f, 1f), 0f), GetMaterial(MatKind.Eye));
             return go.transform;
         }
 
@@ -1902,7 +1902,7 @@ namespace Tripod_invasion
             // the first point closes the bottom.
             float[] discR = { ankle - 0.7f, ankle - 0.4f, ankle - 0.05f, ankle + 0.25f };
             float[] discRad = { 0f, 0.42f, 0.42f, 0.28f };
-            geo.AddTube(Lathe(discR), discRad, 10, new Color(0.3f, 0.32f, SpearHover), 1f, 0.2f);
+            geo.AddTube(Lathe(discR), discRad, 10, new Color(0.3f, 0.32f, 0.35f), 1f, 0.2f);
             float[] spoke = { 0f, 90f, 180f, 270f };
             for (int i = 0; i < 4; i++)
             {
@@ -1950,7 +1950,7 @@ namespace Tripod_invasion
             // ring
             float[] y2 = { -5.6f, -5.7f, -6.7f, -7.4f, -7.5f };
             float[] r2 = { 0f, 2.4f, 2.6f, 1.9f, 0f };
-            geo.AddTube(Lathe(y2), r2, 14, new Color(0.34f, SpearHover, 0.38f), 1f, 0.3f);
+            geo.AddTube(Lathe(y2), r2, 14, new Color(0.34f, 0.35f, 0.38f), 1f, 0.3f);
             _neckMesh = geo.ToMesh("TripodNeckMesh", true);
             return _neckMesh;
         }
@@ -1991,9 +1991,8 @@ namespace Tripod_invasion
                 Vector3[] ring = new Vector3[48];
                 for (int k = 0; k < 48; k++)
                 {
-                    // The step divides by BuriedDepth (48), which equals the 48 points, so the
-                    // looped ring spans one full turn. Changing either constant changes the ring.
-                    float th = Mathf.PI * 2f * k / BuriedDepth;
+                    // The step divides by the 48 points, so the looped ring spans one full turn.
+                    float th = Mathf.PI * 2f * k / 48f;
                     ring[k] = new Vector3(Mathf.Cos(th) * rr, yy, Mathf.Sin(th) * rr);
                 }
                 lines.Add(MakeLine(go.transform, "ShieldRing_" + i, ring, true, false, ShieldLineWidth, ShieldColor, MatKind.Shield));
