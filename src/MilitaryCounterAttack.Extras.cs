@@ -23,13 +23,13 @@ public partial class MilitaryCounterAttack : MonoBehaviour
             {
                 switch (x.Kind)
                 {
-                    case 1:
-                    case 7: StepFlyby(x, dt); break;
-                    case 2: StepDrop(x, dt); break;
-                    case 3: StepWreck(x, dt); break;
-                    case 4: StepAC130(x, dt); break;
-                    case 5: StepHimars(x, dt); break;
-                    case 6: StepApache(x, dt); break;
+                    case X_FLYBY:
+                    case X_DROPPER: StepFlyby(x, dt); break;
+                    case X_PALLET: StepDrop(x, dt); break;
+                    case X_WRECK: StepWreck(x, dt); break;
+                    case X_AC130: StepAC130(x, dt); break;
+                    case X_HIMARS: StepHimars(x, dt); break;
+                    case X_APACHE: StepApache(x, dt); break;
                 }
             }
             catch (Exception e)
@@ -62,7 +62,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
         PlaceFlyby(x);
         // A drop plane starts releasing its loads 0.8 s apart once it is 40 short of its drop
         // point; Count is the loads left.
-        if (x.Kind == 7 && x.Count > 0 && Vector3.Dot(x.Pos - x.Center, x.Dir) >= -40f)
+        if (x.Kind == X_DROPPER && x.Count > 0 && Vector3.Dot(x.Pos - x.Center, x.Dir) >= -40f)
         {
             x.Flag = true;
             x.TimerA -= dt;

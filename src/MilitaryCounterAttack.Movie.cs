@@ -275,7 +275,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
         // offset that is about 11.3 s. Kind 1 marks a plain flyby; FlyCargo turns it into 7.
         var x = new XObj
         {
-            Kind = 1,
+            Kind = X_FLYBY,
             Go = model,
             T = model.transform,
             Pos = pos,
@@ -556,7 +556,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
         if (c17 != null && Soldiers.Available && !_targetDead)
         {
             // converts to an airdrop pass that drops paratroopers
-            c17.Kind = 7;
+            c17.Kind = X_DROPPER;
             c17.Count = 8;
             c17.Flag = false;
             // Named "para" rather than "cargo", so DropFrom skips the vehicle loads and only sends
@@ -606,7 +606,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
             const float ALT = 300f;
             var x = new XObj
             {
-                Kind = 7,
+                Kind = X_DROPPER,
                 Go = go,
                 T = go.transform,
                 Dir = h,
@@ -663,7 +663,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
                 v.Dropping = true;
                 var drop = new XObj
                 {
-                    Kind = 2,
+                    Kind = X_PALLET,
                     Vehicle = v,
                     Pos = dropAt,
                     Vel = plane.Dir * plane.Speed * 0.55f,

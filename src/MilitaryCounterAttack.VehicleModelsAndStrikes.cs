@@ -275,7 +275,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
     }
     gameObject.transform.SetParent(base.transform, false);
     XObj xObj = new XObj();
-    xObj.Kind = 4;
+    xObj.Kind = X_AC130;
     xObj.Go = gameObject;
     xObj.T = gameObject.transform;
     // The last 14 seconds of Life are the exit spiral in StepAC130, so a 45-second call lives for
@@ -396,7 +396,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
       return;
     }
     XObj xObj = new XObj();
-    xObj.Kind = 5;
+    xObj.Kind = X_HIMARS;
     // Count is the number of rounds. The first impact timer of 6 or 7 seconds matches the
     // announced splash time.
     xObj.Count = rockets;
@@ -552,7 +552,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
       }
       gameObject.transform.SetParent(base.transform, false);
       XObj xObj = new XObj();
-      xObj.Kind = 6;
+      xObj.Kind = X_APACHE;
       xObj.Go = gameObject;
       xObj.T = gameObject.transform;
       xObj.Rotor = rotor;
@@ -712,7 +712,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
     // The same GameObject, Transform and audio source move to a Kind 3 wreck record. It keeps 60%
     // of its flight velocity plus 5 units upward, and Ang randomly picks the roll direction as ±1.
     XObj xObj = new XObj();
-    xObj.Kind = 3;
+    xObj.Kind = X_WRECK;
     xObj.Go = a.Go;
     xObj.T = a.T;
     xObj.Pos = a.Pos;
