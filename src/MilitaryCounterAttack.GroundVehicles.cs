@@ -479,7 +479,7 @@ namespace Tripod_invasion
                 Vector3 aimPt = _lockedTripod.GetAimPoint();
                 float tof = Vector3.Distance(v.Turret.TransformPoint(v.GunPivot), aimPt) / Mathf.Max(1f, ShellSpeed);
                 aimPt += _lockedTripod.Forward * (_lockedTripod.CurrentSpeed * tof);
-                aimPt.y += 0.5f * 9.81f * tof * tof;
+                aimPt.y += 0.5f * Gravity * tof * tof;
                 Vector3 loc = v.T.InverseTransformPoint(aimPt) - v.Turret.localPosition;
                 float desiredYaw = Mathf.Atan2(loc.x, loc.z) * Mathf.Rad2Deg;
                 // NaN in the per-vehicle turret speed and gun limits means the class default or

@@ -734,7 +734,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
     {
       // While falling, gravity is scaled to 0.7 × 9.81 ≈ 6.87 and velocity loses 8% per second to
       // drag. The wreck rolls at 120° per second in the direction of Ang.
-      x.Vel += Vector3.down * 9.81f * 0.7f * dt;
+      x.Vel += Vector3.down * Gravity * 0.7f * dt;
       x.Vel *= 1f - 0.08f * dt;
       x.Pos += x.Vel * dt;
       x.RotorAng += x.Ang * 120f * dt;
