@@ -77,13 +77,12 @@ public partial class MilitaryCounterAttack : MonoBehaviour
       gameObject = new GameObject("Mil_" + name);
       gameObject.transform.SetParent(base.transform, false);
       gameObject.transform.position = new Vector3(vector2.x, num2, vector2.z);
-      MilVehicle milVehicle = new MilVehicle();
-      milVehicle.Go = gameObject;
-      milVehicle.T = gameObject.transform;
-      milVehicle.IsTank = role == 0;
-      milVehicle.IsAbrams = true;
-      milVehicle.Model = name;
-      MilVehicle v = milVehicle;
+      MilVehicle v = new MilVehicle();
+      v.Go = gameObject;
+      v.T = gameObject.transform;
+      v.IsTank = role == 0;
+      v.IsAbrams = true;
+      v.Model = name;
       // The body mesh is required: without it the half-built object is destroyed and the spawn
       // fails.
       if (ModelPart(v, vehicleDef, name + "Body.obj", gameObject.transform, Vector3.zero) == null)
@@ -285,9 +284,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
     xObj.Alt = 330f;
     xObj.Speed = 72f;
     xObj.Air = air;
-    XObj xObj2 = xObj;
-    Vector3 groundPosition = _lockedTripod.GroundPosition;
-    xObj2.Center = groundPosition;
+    xObj.Center = _lockedTripod.GroundPosition;
     // The orbit starts 1.2 radians around from the bearing of _basePlayerDir on the ground plane.
     xObj.Ang = Mathf.Atan2(_basePlayerDir.z, _basePlayerDir.x) + 1.2f;
     // Staggered first shots: heavy shell at 6 s, autocannon at 3.5 s, tracers at 9 s.
@@ -403,9 +400,8 @@ public partial class MilitaryCounterAttack : MonoBehaviour
     xObj.Life = 30f;
     xObj.Flag = artillery;
     xObj.TimerA = (artillery ? 7f : 6f);
-    XObj xObj2 = xObj;
     // Used as the battery's sound position only when the player's head position is unavailable.
-    xObj2.Center = _lockedTripod.GroundPosition + _basePlayerDir * 2500f;
+    xObj.Center = _lockedTripod.GroundPosition + _basePlayerDir * 2500f;
     try
     {
       GameObject gameObject = new GameObject(artillery ? "ArtilleryBattery" : "HimarsBattery");
@@ -418,7 +414,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
       }
       else
       {
-        gameObject.transform.position = xObj2.Center;
+        gameObject.transform.position = xObj.Center;
       }
       AudioSource audioSource = gameObject.AddComponent<AudioSource>();
       audioSource.spatialBlend = 1f;
@@ -434,14 +430,14 @@ public partial class MilitaryCounterAttack : MonoBehaviour
         audioSource.pitch = (artillery ? 0.8f : 1f);
         audioSource.Play();
       }
-      xObj2.Go = gameObject;
-      xObj2.T = gameObject.transform;
-      xObj2.Src = audioSource;
+      xObj.Go = gameObject;
+      xObj.T = gameObject.transform;
+      xObj.Src = audioSource;
     }
     catch
     {
     }
-    _x.Add(xObj2);
+    _x.Add(xObj);
     UberpodCage.Notify(artillery ? "ARTILLERY" : "HIMARS", artillery ? "155 mm artillery on the way. Splash in seven seconds." : "Rockets away. Splash in six seconds.");
     Radio.Say((!artillery) ? "radio_himars" : "radio_artillery", 20f);
   }
@@ -562,27 +558,26 @@ public partial class MilitaryCounterAttack : MonoBehaviour
       xObj.Alt = 35f;
       xObj.Count = 4;
       xObj.Life = 60f;
-      XObj xObj2 = xObj;
       // Both start 1300 units out along the base direction, 60 units apart side by side, 35 units
       // above the ground.
-      xObj2.Pos = groundPosition + _basePlayerDir * 1300f + vector2 * ((i == 0) ? (-30f) : 30f);
-      xObj2.Pos.y = GroundAt(xObj2.Pos, out var _) + xObj2.Alt;
-      xObj2.Dir = vector;
+      xObj.Pos = groundPosition + _basePlayerDir * 1300f + vector2 * ((i == 0) ? (-30f) : 30f);
+      xObj.Pos.y = GroundAt(xObj.Pos, out var _) + xObj.Alt;
+      xObj.Dir = vector;
       // Step holds the index, 0 or 1, which stays below the egress value of 10. TimerA delays the
       // second helicopter's first missile by 0.6 s.
-      xObj2.Step = i;
-      xObj2.TimerA = 0.6f * (float)i;
-      xObj2.Src = MakeAircraftAudio(gameObject, "ApacheAudio");
+      xObj.Step = i;
+      xObj.TimerA = 0.6f * (float)i;
+      xObj.Src = MakeAircraftAudio(gameObject, "ApacheAudio");
       AudioClip clip = AssetLoader.GetClip("rotor");
-      if (xObj2.Src != null && clip != null)
+      if (xObj.Src != null && clip != null)
       {
-        xObj2.Src.clip = clip;
-        xObj2.Src.loop = true;
-        xObj2.Src.minDistance = 45f;
-        xObj2.Src.maxDistance = 1400f;
-        xObj2.Src.Play();
+        xObj.Src.clip = clip;
+        xObj.Src.loop = true;
+        xObj.Src.minDistance = 45f;
+        xObj.Src.maxDistance = 1400f;
+        xObj.Src.Play();
       }
-      _x.Add(xObj2);
+      _x.Add(xObj);
     }
     UberpodCage.Notify("APACHES", "Two Apaches coming in low for a Hellfire run.");
     Radio.Say("radio_apache_run", 15f);
