@@ -57,10 +57,10 @@ public partial class MilitaryCounterAttack : MonoBehaviour
     }
     // Tanks (role 0) stop at TankStopDistance, and every other role stops 25 units short of
     // TruckStopDistance. The same value goes to FindDrySpot and is stored as StopDist.
-    float num = ((role == 0) ? TankStopDistance : (TruckStopDistance - 25f));
+    float stopDist = ((role == 0) ? TankStopDistance : (TruckStopDistance - 25f));
     // FindDrySpot can change angleDeg and distance through ref, so the spawn point and the stance
     // side below use the adjusted values. A false result means no vehicle is built.
-    if (!FindDrySpot(tripodGround, ref angleDeg, ref distance, num))
+    if (!FindDrySpot(tripodGround, ref angleDeg, ref distance, stopDist))
     {
       return false;
     }
@@ -69,14 +69,14 @@ public partial class MilitaryCounterAttack : MonoBehaviour
     {
       // The spoke is _basePlayerDir turned about the vertical axis by angleDeg, so an angle of 90
       // places the vehicle a quarter turn around from the base direction.
-      Vector3 vector = Quaternion.Euler(0f, angleDeg, 0f) * _basePlayerDir;
-      Vector3 vector2 = tripodGround + vector * distance;
+      Vector3 spoke = Quaternion.Euler(0f, angleDeg, 0f) * _basePlayerDir;
+      Vector3 spawnPos = tripodGround + spoke * distance;
       // The ground height sets the vehicle's y position, and the normal is used later to tilt the
       // vehicle onto the slope.
-      float num2 = GroundAt(vector2, out var normal);
+      float groundY = GroundAt(spawnPos, out var normal);
       gameObject = new GameObject("Mil_" + name);
       gameObject.transform.SetParent(base.transform, false);
-      gameObject.transform.position = new Vector3(vector2.x, num2, vector2.z);
+      gameObject.transform.position = new Vector3(spawnPos.x, groundY, spawnPos.z);
       MilVehicle v = new MilVehicle();
       v.Go = gameObject;
       v.T = gameObject.transform;
@@ -95,20 +95,20 @@ public partial class MilitaryCounterAttack : MonoBehaviour
       v.Turret = (vehicleDef.HasTurret ? ModelPart(v, vehicleDef, name + "Turret.obj", gameObject.transform, vehicleDef.Turret) : null);
       if (v.Turret == null)
       {
-        GameObject gameObject2 = new GameObject("TurretPivot");
-        gameObject2.transform.SetParent(gameObject.transform, false);
-        gameObject2.transform.localPosition = vehicleDef.Turret;
-        v.Turret = gameObject2.transform;
+        GameObject turretPivot = new GameObject("TurretPivot");
+        turretPivot.transform.SetParent(gameObject.transform, false);
+        turretPivot.transform.localPosition = vehicleDef.Turret;
+        v.Turret = turretPivot.transform;
       }
       // The gun is parented to the turret so it follows the turret's yaw. When its mesh is
       // missing, an empty pivot is used in the same way as for the turret.
       v.Gun = (vehicleDef.HasGun ? ModelPart(v, vehicleDef, name + "Gun.obj", v.Turret, vehicleDef.Gun) : null);
       if (v.Gun == null)
       {
-        GameObject gameObject3 = new GameObject("GunPivot");
-        gameObject3.transform.SetParent(v.Turret, false);
-        gameObject3.transform.localPosition = vehicleDef.Gun;
-        v.Gun = gameObject3.transform;
+        GameObject gunPivot = new GameObject("GunPivot");
+        gunPivot.transform.SetParent(v.Turret, false);
+        gunPivot.transform.localPosition = vehicleDef.Gun;
+        v.Gun = gunPivot.transform;
       }
       v.GunPivot = vehicleDef.Gun;
       v.MuzzleLocal = vehicleDef.Muzzle;
@@ -116,9 +116,9 @@ public partial class MilitaryCounterAttack : MonoBehaviour
       v.GunMax = vehicleDef.GunMax;
       v.TurretSpeed = vehicleDef.TurretSpeed;
       v.Weapon = vehicleDef.Weapon;
-      List<Transform> list = new List<Transform>();
-      List<float> list2 = new List<float>();
-      List<bool> list3 = new List<bool>();
+      List<Transform> wheels = new List<Transform>();
+      List<float> radii = new List<float>();
+      List<bool> left = new List<bool>();
       // A wheel is kept only if its mesh file exists and loads, and the three lists grow together
       // so the same index refers to one wheel in each. A radius of 0 is raised to 0.05. A wheel is
       // marked left when its x offset is negative.
@@ -128,16 +128,16 @@ public partial class MilitaryCounterAttack : MonoBehaviour
         Transform transform = (AssetLoader.HasFile(abramsWheelDef.Mesh + ".obj") ? ModelPart(v, vehicleDef, abramsWheelDef.Mesh + ".obj", gameObject.transform, abramsWheelDef.Pos) : null);
         if (!(transform == null))
         {
-          list.Add(transform);
-          list2.Add(Mathf.Max(0.05f, abramsWheelDef.Radius));
-          list3.Add(abramsWheelDef.Pos.x < 0f);
+          wheels.Add(transform);
+          radii.Add(Mathf.Max(0.05f, abramsWheelDef.Radius));
+          left.Add(abramsWheelDef.Pos.x < 0f);
         }
       }
-      v.Wheels = list.ToArray();
-      v.WheelRadius = list2.ToArray();
-      v.WheelLeft = list3.ToArray();
+      v.Wheels = wheels.ToArray();
+      v.WheelRadius = radii.ToArray();
+      v.WheelLeft = left.ToArray();
       // One spin angle per kept wheel, each starting at zero.
-      v.WheelAngle = new float[list.Count];
+      v.WheelAngle = new float[wheels.Count];
       // A fully 3D source with no Doppler, audible from 30 up to 1500 units.
       AudioSource audioSource = gameObject.AddComponent<AudioSource>();
       audioSource.playOnAwake = false;
@@ -148,15 +148,15 @@ public partial class MilitaryCounterAttack : MonoBehaviour
       audioSource.dopplerLevel = 0f;
       v.Src = audioSource;
       v.Speed = ((role == 0) ? TankSpeed : TruckSpeed);
-      v.StopDist = num;
+      v.StopDist = stopDist;
       // The first shot is delayed by a random 2 to 4.5 seconds, so vehicles spawned together do
       // not fire in unison.
       v.FireTimer = UnityEngine.Random.Range(2f, 4.5f);
       v.BasePos = gameObject.transform.position;
-      Vector3 vector3 = tripodGround - vector2;
+      Vector3 toTarget = tripodGround - spawnPos;
       // Heading in degrees (57.29578 is 180/π) from the spawn point toward the target's ground
       // point. A target lying straight along +X gives atan2(1, 0) = 90°.
-      v.Yaw = Mathf.Atan2(vector3.x, vector3.z) * 57.29578f;
+      v.Yaw = Mathf.Atan2(toTarget.x, toTarget.z) * 57.29578f;
       // The sign follows the side of the spoke, so a negative angle gives a negative stance. The
       // size is AbramsStanceAngle for tanks and 15° for the other roles.
       v.StanceYaw = ((angleDeg < 0f) ? (-1f) : 1f) * ((role == 0) ? AbramsStanceAngle : 15f);
@@ -168,10 +168,10 @@ public partial class MilitaryCounterAttack : MonoBehaviour
       _vehicles.Add(v);
       return true;
     }
-    catch (System.Exception arg)
+    catch (System.Exception ex)
     {
       // The partial object is destroyed, so a failed spawn leaves nothing in the scene.
-      MelonLogger.Warning("[Military] " + name + " failed: " + arg.Message);
+      MelonLogger.Warning("[Military] " + name + " failed: " + ex.Message);
       if (gameObject != null)
       {
         UnityEngine.Object.Destroy(gameObject);
@@ -321,43 +321,43 @@ public partial class MilitaryCounterAttack : MonoBehaviour
     }
     // Angular speed is speed divided by radius, 72/650 ≈ 0.111 rad/s, so one full circle takes
     // about 57 seconds.
-    float num = x.Speed / x.Radius;
-    x.Ang += num * dt;
+    float angSpeed = x.Speed / x.Radius;
+    x.Ang += angSpeed * dt;
     bool flag = x.Age > x.Life - 14f;
     // During the exit the radius grows 120 units per second, from 650 to 650 + 14 × 120 = 2330 by
     // the end of Life.
-    float num2 = (flag ? (x.Radius + (x.Age - (x.Life - 14f)) * 120f) : x.Radius);
+    float radius = (flag ? (x.Radius + (x.Age - (x.Life - 14f)) * 120f) : x.Radius);
     float ground = GroundAt(x.Center, out var _);
-    x.Pos = new Vector3(x.Center.x + Mathf.Cos(x.Ang) * num2, ground + x.Alt, x.Center.z + Mathf.Sin(x.Ang) * num2);
+    x.Pos = new Vector3(x.Center.x + Mathf.Cos(x.Ang) * radius, ground + x.Alt, x.Center.z + Mathf.Sin(x.Ang) * radius);
     // Tangent of the circle at angle Ang, used as the flight heading. The model is then banked 22°
     // about it.
-    Vector3 vector = new Vector3(0f - Mathf.Sin(x.Ang), 0f, Mathf.Cos(x.Ang));
+    Vector3 tangent = new Vector3(0f - Mathf.Sin(x.Ang), 0f, Mathf.Cos(x.Ang));
     x.T.position = x.Pos;
-    x.T.rotation = Quaternion.LookRotation(vector) * Quaternion.Euler(0f, 0f, 22f);
+    x.T.rotation = Quaternion.LookRotation(tangent) * Quaternion.Euler(0f, 0f, 22f);
     // Firing happens only before the exit phase and while the target is alive.
     if (!(flag || _targetDead))
     {
       Vector3 aimPoint = _lockedTripod.GetAimPoint();
-      // (vector.z, 0, -vector.x) points outward from the orbit, so subtracting 3 of it puts the
+      // (tangent.z, 0, -tangent.x) points outward from the orbit, so subtracting 3 of it puts the
       // gun port on the inner side, 2 units below the hull.
-      Vector3 vector2 = x.Pos - new Vector3(vector.z, 0f, 0f - vector.x) * 3f + Vector3.down * 2f;
+      Vector3 gunPort = x.Pos - new Vector3(tangent.z, 0f, 0f - tangent.x) * 3f + Vector3.down * 2f;
       x.TimerA -= dt;
       if (x.TimerA <= 0f)
       {
         // Heavy shells fire every 3.78 to 4.83 seconds (4.2 × 0.9 to 4.2 × 1.15), aimed with lead
         // at 420 units per second.
         x.TimerA = 4.2f * UnityEngine.Random.Range(0.9f, 1.15f);
-        Vector3 vector3 = LeadPoint(vector2, 420f, true, 6f);
-        SpawnProjectile(ProjectileKind.TankShell, vector2, (vector3 - vector2).normalized * 420f, 6f, 260f, 22f, new Vector3(1f, 1f, 4f), _matShell, 1.1f, 0.6f, new Color(1f, 0.75f, 0.4f));
-        BattleFX.MuzzleBlast(vector2, vector3 - vector2, 1.2f, false, float.NaN);
+        Vector3 shellAim = LeadPoint(gunPort, 420f, true, 6f);
+        SpawnProjectile(ProjectileKind.TankShell, gunPort, (shellAim - gunPort).normalized * 420f, 6f, 260f, 22f, new Vector3(1f, 1f, 4f), _matShell, 1.1f, 0.6f, new Color(1f, 0.75f, 0.4f));
+        BattleFX.MuzzleBlast(gunPort, shellAim - gunPort, 1.2f, false, float.NaN);
         PlayClip(x.Src, AssetLoader.GetClip("tankfire"), 0.9f, 0.75f);
       }
       x.TimerB -= dt;
       if (x.TimerB <= 0f)
       {
         x.Count++;
-        Vector3 vector4 = LeadPoint(vector2, 500f, true, 9f);
-        SpawnProjectile(ProjectileKind.TankShell, vector2, (vector4 - vector2).normalized * 500f, 5f, 45f, 9f, new Vector3(0.5f, 0.5f, 2.5f), _matShell, 0.6f, 0.4f, new Color(1f, 0.8f, 0.4f));
+        Vector3 cannonAim = LeadPoint(gunPort, 500f, true, 9f);
+        SpawnProjectile(ProjectileKind.TankShell, gunPort, (cannonAim - gunPort).normalized * 500f, 5f, 45f, 9f, new Vector3(0.5f, 0.5f, 2.5f), _matShell, 0.6f, 0.4f, new Color(1f, 0.8f, 0.4f));
         // Count increases before this check, so shots 1 to 4 of each group are 0.22 s apart and
         // the fifth is followed by a 2.4 s pause. The sound plays on every second shot.
         x.TimerB = ((x.Count % 5 == 0) ? 2.4f : 0.22f);
@@ -379,8 +379,8 @@ public partial class MilitaryCounterAttack : MonoBehaviour
         x.TimerC = 7f;
         return;
       }
-      Vector3 vector5 = aimPoint + UnityEngine.Random.insideUnitSphere * 7f;
-      SpawnProjectile(ProjectileKind.Cannon, vector2, (vector5 - vector2).normalized * 700f, 3f, 6f, 0f, new Vector3(0.2f, 0.2f, 6f), _matTracer, 0.35f, 0.1f, new Color(1f, 0.9f, 0.35f));
+      Vector3 tracerAim = aimPoint + UnityEngine.Random.insideUnitSphere * 7f;
+      SpawnProjectile(ProjectileKind.Cannon, gunPort, (tracerAim - gunPort).normalized * 700f, 3f, 6f, 0f, new Vector3(0.2f, 0.2f, 6f), _matTracer, 0.35f, 0.1f, new Color(1f, 0.9f, 0.35f));
     }
   }
 
@@ -499,18 +499,18 @@ public partial class MilitaryCounterAttack : MonoBehaviour
         // Rounds start 260 units out along the base direction and 520 units up from the aim point,
         // jittered within 30 units, and fly toward a point scattered by 18 (artillery) or 10
         // (rockets).
-        Vector3 vector = aimPoint + _basePlayerDir * 260f + Vector3.up * 520f + UnityEngine.Random.insideUnitSphere * 30f;
-        Vector3 vector2 = aimPoint + UnityEngine.Random.insideUnitSphere * (x.Flag ? 18f : 10f) - vector;
-        Vector3 value = vector2.normalized * 260f;
+        Vector3 start = aimPoint + _basePlayerDir * 260f + Vector3.up * 520f + UnityEngine.Random.insideUnitSphere * 30f;
+        Vector3 toAim = aimPoint + UnityEngine.Random.insideUnitSphere * (x.Flag ? 18f : 10f) - start;
+        Vector3 value = toAim.normalized * 260f;
         if (x.Flag)
         {
           // Artillery shells have no speed or turn settings and keep their 260 initial velocity.
-          SpawnProjectile(ProjectileKind.DumbBomb, vector, value, 6f, 200f, 24f, new Vector3(0.6f, 0.6f, 1.6f), _matBomb, 0.5f, 0.4f, new Color(0.9f, 0.9f, 0.9f));
+          SpawnProjectile(ProjectileKind.DumbBomb, start, value, 6f, 200f, 24f, new Vector3(0.6f, 0.6f, 1.6f), _matBomb, 0.5f, 0.4f, new Color(0.9f, 0.9f, 0.9f));
           return;
         }
         // Rockets start at 260 and accelerate at 60 units per second² toward a 320 cap, with a
         // Turn value of 0.8.
-        MilProjectile milProjectile = SpawnProjectile(ProjectileKind.Rocket, vector, value, 6f, 150f, 16f, new Vector3(0.7f, 0.7f, 4f), _matRocket, 1f, 1f, new Color(0.92f, 0.92f, 0.95f));
+        MilProjectile milProjectile = SpawnProjectile(ProjectileKind.Rocket, start, value, 6f, 150f, 16f, new Vector3(0.7f, 0.7f, 4f), _matRocket, 1f, 1f, new Color(0.92f, 0.92f, 0.95f));
         if (milProjectile != null)
         {
           milProjectile.Speed = 260f;
@@ -531,10 +531,10 @@ public partial class MilitaryCounterAttack : MonoBehaviour
       return;
     }
     Vector3 groundPosition = _lockedTripod.GroundPosition;
-    // The helicopters fly back along -_basePlayerDir. vector2 is perpendicular to that on the
+    // The helicopters fly back along -_basePlayerDir. side is perpendicular to that on the
     // ground and separates the two.
-    Vector3 vector = -_basePlayerDir;
-    Vector3 vector2 = new Vector3(vector.z, 0f, 0f - vector.x);
+    Vector3 heading = -_basePlayerDir;
+    Vector3 side = new Vector3(heading.z, 0f, 0f - heading.x);
     for (int i = 0; i < 2; i++)
     {
       AircraftKind air = AircraftKind.AH60;
@@ -560,9 +560,9 @@ public partial class MilitaryCounterAttack : MonoBehaviour
       xObj.Life = 60f;
       // Both start 1300 units out along the base direction, 60 units apart side by side, 35 units
       // above the ground.
-      xObj.Pos = groundPosition + _basePlayerDir * 1300f + vector2 * ((i == 0) ? (-30f) : 30f);
+      xObj.Pos = groundPosition + _basePlayerDir * 1300f + side * ((i == 0) ? (-30f) : 30f);
       xObj.Pos.y = GroundAt(xObj.Pos, out var _) + xObj.Alt;
-      xObj.Dir = vector;
+      xObj.Dir = heading;
       // Step holds the index, 0 or 1, which stays below the egress value of 10. TimerA delays the
       // second helicopter's first missile by 0.6 s.
       xObj.Step = i;
@@ -587,15 +587,15 @@ public partial class MilitaryCounterAttack : MonoBehaviour
   private void StepApache(XObj x, float dt)
   {
     // With no locked target the helicopter's own position is used, so the distance is zero.
-    Vector3 vector = ((_lockedTripod != null) ? _lockedTripod.GroundPosition : x.Pos);
-    float magnitude = new Vector2(vector.x - x.Pos.x, vector.z - x.Pos.z).magnitude;
+    Vector3 target = ((_lockedTripod != null) ? _lockedTripod.GroundPosition : x.Pos);
+    float magnitude = new Vector2(target.x - x.Pos.x, target.z - x.Pos.z).magnitude;
     // Within 650 units the helicopter slows toward 6 at 18 units per second² and turns toward the
     // target at 1.2 rad/s. Outside that range, before egress, it holds its speed and heading.
     if (x.Step < 10 && magnitude < 650f && !_targetDead)
     {
       x.Speed = Mathf.MoveTowards(x.Speed, 6f, 18f * dt);
-      Vector3 vector2 = new Vector3(vector.x - x.Pos.x, 0f, vector.z - x.Pos.z).normalized;
-      x.Dir = Vector3.RotateTowards(x.Dir, vector2, 1.2f * dt, 0f);
+      Vector3 toTarget = new Vector3(target.x - x.Pos.x, 0f, target.z - x.Pos.z).normalized;
+      x.Dir = Vector3.RotateTowards(x.Dir, toTarget, 1.2f * dt, 0f);
       x.TimerA -= dt;
       // Missiles fire only once speed is below 20, about 2.3 seconds of braking from 62, and then
       // every 0.7 s.
@@ -604,12 +604,12 @@ public partial class MilitaryCounterAttack : MonoBehaviour
         x.TimerA = 0.7f;
         // Launch sides alternate by Count parity: counts 4 and 2 fire from +2.3 on local x, counts
         // 3 and 1 from -2.3.
-        float num = ((x.Count % 2 == 0) ? 1f : (-1f));
-        Vector3 from = x.T.TransformPoint(new Vector3(num * 2.3f, -0.6f, 1f));
-        Vector3 vector3 = x.T.forward * 45f + Vector3.down * 4f;
+        float side = ((x.Count % 2 == 0) ? 1f : (-1f));
+        Vector3 from = x.T.TransformPoint(new Vector3(side * 2.3f, -0.6f, 1f));
+        Vector3 launchVel = x.T.forward * 45f + Vector3.down * 4f;
         // Each missile launches at 45 along the nose, slightly downward, then accelerates at 160
         // toward 240.
-        MilProjectile milProjectile = SpawnProjectile(ProjectileKind.Rocket, from, vector3, 10f, AH60MissileDamage * 1.4f, AH60MissileRadius, new Vector3(0.5f, 0.5f, 3.4f), _matRocket, 0.9f, 0.8f, new Color(0.95f, 0.95f, 1f));
+        MilProjectile milProjectile = SpawnProjectile(ProjectileKind.Rocket, from, launchVel, 10f, AH60MissileDamage * 1.4f, AH60MissileRadius, new Vector3(0.5f, 0.5f, 3.4f), _matRocket, 0.9f, 0.8f, new Color(0.95f, 0.95f, 1f));
         if (milProjectile != null)
         {
           milProjectile.Speed = 45f;
@@ -630,12 +630,12 @@ public partial class MilitaryCounterAttack : MonoBehaviour
     else if (x.Step >= 10)
     {
       x.TimerB += dt;
-      Vector3 vector4 = new Vector3(x.Pos.x - vector.x, 0f, x.Pos.z - vector.z).normalized;
+      Vector3 away = new Vector3(x.Pos.x - target.x, 0f, x.Pos.z - target.z).normalized;
       // The escape heading blends straight away from the target with a sideways component, which
       // is 45° off the direct line. The side depends on the parity of the record's hash code for
       // AH60 aircraft and is -1 for any other.
-      Vector3 vector5 = new Vector3(vector4.z, 0f, 0f - vector4.x) * ((x.Air == AircraftKind.AH60 && (x.GetHashCode() & 1) == 0) ? 1f : (-1f));
-      x.Dir = Vector3.RotateTowards(x.Dir, (vector4 + vector5).normalized, 0.9f * dt, 0f);
+      Vector3 sideways = new Vector3(away.z, 0f, 0f - away.x) * ((x.Air == AircraftKind.AH60 && (x.GetHashCode() & 1) == 0) ? 1f : (-1f));
+      x.Dir = Vector3.RotateTowards(x.Dir, (away + sideways).normalized, 0.9f * dt, 0f);
       x.Speed = Mathf.MoveTowards(x.Speed, 65f, 12f * dt);
       // The record is finished 20 seconds after its last missile.
       if (x.TimerB > 20f)
@@ -644,10 +644,10 @@ public partial class MilitaryCounterAttack : MonoBehaviour
       }
     }
     x.Pos += x.Dir * x.Speed * dt;
-    float num2 = GroundAt(x.Pos, out var _);
+    float ground = GroundAt(x.Pos, out var _);
     // Height eases toward ground plus Alt by a factor of 1 − e^(−2·dt), which is about 3.2% per
     // frame at 60 fps.
-    x.Pos.y = Mathf.Lerp(x.Pos.y, num2 + x.Alt, 1f - Mathf.Exp(-2f * dt));
+    x.Pos.y = Mathf.Lerp(x.Pos.y, ground + x.Alt, 1f - Mathf.Exp(-2f * dt));
     x.T.position = x.Pos;
     // Nose pitch grows with speed at 0.18° per unit, clamped to 0–11°. At 62 it gives 11.16,
     // clamped to 11, and at 6 it gives 1.08.
