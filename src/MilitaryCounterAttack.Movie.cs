@@ -262,7 +262,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
         float groundY = GroundAt(center, out g);
         Vector3 pos = center - dir * (HALF + back) + right * lateral;
         pos.y = groundY + altitude;
-        GameObject model = BuildAircraftModel(kind, out Transform rot, out Transform rot2);
+        GameObject model = BuildAircraftModel(kind, out Transform rotor, out Transform tail);
         // A missing model adds nothing and returns null, and callers such as FlyCargo check for
         // that.
         if (model == null)
@@ -284,8 +284,8 @@ public partial class MilitaryCounterAttack : MonoBehaviour
             Alt = altitude,
             Life = (HALF * 2f + back) / speed,
             Air = kind,
-            Rotor = rot,
-            Tail = rot2
+            Rotor = rotor,
+            Tail = tail
         };
         if (withSound)
         {
@@ -592,7 +592,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
             var pg = dropPoint;
             float gy = GroundAt(dropPoint, out pg);
             var h = Quaternion.Euler(0f, heading, 0f) * Vector3.forward;
-            GameObject go = BuildAircraftModel(AircraftKind.C17, out var rot, out var rot2);
+            GameObject go = BuildAircraftModel(AircraftKind.C17, out var rotor, out var tail);
             if (go == null)
             {
                 // A plane without a model is skipped; the rest still come.
