@@ -1848,9 +1848,9 @@ public static class Battleships
                     m.Target.TakeDamage(TomahawkDamage, false);
                 }
                 // The object is hidden and kept 3.5 s so its trail can fade, then destroyed.
-                var m2 = m.Go.GetComponent<TrailRenderer>(); var mr = m.Go.GetComponent<MeshRenderer>();
+                var trail = m.Go.GetComponent<TrailRenderer>(); var mr = m.Go.GetComponent<MeshRenderer>();
                 if (mr != null) mr.enabled = false;
-                if (m2 != null) m2.emitting = false;
+                if (trail != null) trail.emitting = false;
                 UnityEngine.Object.Destroy(m.Go, 3.5f);
                 Missiles.RemoveAt(i);
             }

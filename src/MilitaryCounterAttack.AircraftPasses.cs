@@ -26,8 +26,8 @@ namespace Tripod_invasion
         private void FireRocket(MilVehicle v)
         {
             Vector3 muzzle = v.T.position + v.T.up * 6f;
-            Vector3 v2 = v.T.right * Random.Range(-9f, 9f);
-            Vector3 vel = Vector3.up * 70f + v.T.forward * 30f + v2;
+            Vector3 sideways = v.T.right * Random.Range(-9f, 9f);
+            Vector3 vel = Vector3.up * 70f + v.T.forward * 30f + sideways;
             MilProjectile r = SpawnProjectile(ProjectileKind.Rocket, muzzle, vel, 12f,
                 RocketDamage, RocketRadius, new Vector3(0.9f, 0.9f, 5.5f),
                 _matRocket, 1.3f, 1.2f, new Color(0.9f, 0.9f, 0.95f));

@@ -463,9 +463,9 @@ namespace Tripod_invasion
             float r2 = v.RecoilT * v.RecoilT;
             Vector3 fwd2 = new Vector3(Mathf.Sin(v.Yaw * Mathf.Deg2Rad), 0f, Mathf.Cos(v.Yaw * Mathf.Deg2Rad));
             v.T.position = pos - fwd2 * (0.25f * r2);
-            Quaternion target2 = UnityEngine.Quaternion.FromToRotation(Vector3.up, normal)
+            Quaternion targetRot = UnityEngine.Quaternion.FromToRotation(Vector3.up, normal)
                 * UnityEngine.Quaternion.Euler(-1.6f * r2, v.Yaw, 0f);
-            v.T.rotation = Quaternion.Slerp(v.T.rotation, target2, 1f - Mathf.Exp(-6f * dt));
+            v.T.rotation = Quaternion.Slerp(v.T.rotation, targetRot, 1f - Mathf.Exp(-6f * dt));
 
             // aim: turret → the tripod's leading point, gun pitch → its height at the engagement
             // range (elevation stops hold low shots at close range and raise them for a far tripod)
@@ -569,9 +569,9 @@ namespace Tripod_invasion
             // The recoil jolt is scaled by VehicleScale and is larger than on the Abrams: up to
             // 0.9 back and 3° of pitch.
             v.T.position = pos - fwd2 * (0.9f * r2 * VehicleScale);
-            Quaternion target2 = UnityEngine.Quaternion.FromToRotation(Vector3.up, normal)
+            Quaternion targetRot = UnityEngine.Quaternion.FromToRotation(Vector3.up, normal)
                 * UnityEngine.Quaternion.Euler(-3f * r2, v.Yaw + VehicleYawOffset, 0f);
-            v.T.rotation = Quaternion.Slerp(v.T.rotation, target2, 1f - Mathf.Exp(-6f * dt));
+            v.T.rotation = Quaternion.Slerp(v.T.rotation, targetRot, 1f - Mathf.Exp(-6f * dt));
 
             if (_targetDead || dist > FireRange) return;
             // Tanks fire whenever the reload runs out, with no alignment check, and FireTank does

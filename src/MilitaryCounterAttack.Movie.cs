@@ -941,11 +941,11 @@ public partial class MilitaryCounterAttack : MonoBehaviour
             var away = new Vector3(v.BasePos.x - tpos.x, 0f, v.BasePos.z - tpos.z);
             // Distance of BasePos from the tripod, moved by -40 to +30 and held between 160 and
             // 280.
-            float outware = Mathf.Clamp(away.magnitude + UnityEngine.Random.Range(-40f, 30f), 160f, 280f);
+            float exitDist = Mathf.Clamp(away.magnitude + UnityEngine.Random.Range(-40f, 30f), 160f, 280f);
             float sign = i % 2 == 0 ? 1f : -1f;
             // Turn angles in order: +18, -18, +30, -30, +42, and so on.
             float fan = sign * (18f + 12f * (i / 2));
-            var exit = tpos + (Quaternion.Euler(0f, fan, 0f) * away.normalized) * outware;
+            var exit = tpos + (Quaternion.Euler(0f, fan, 0f) * away.normalized) * exitDist;
             if (InWater(exit))
             {
                 // An exit point in water is swapped for BasePos.

@@ -154,14 +154,14 @@ namespace Tripod_invasion
                         // Without a live target, the load drifts toward the stored p.Target
                         // instead.
                         Vector3 aimAt = haveTarget ? _lockedTripod.GroundPosition : p.Target;
-                        Vector3 toit = new Vector3(aimAt.x - p.Pos.x, 0f, aimAt.z - p.Pos.z);
+                        Vector3 toAim = new Vector3(aimAt.x - p.Pos.x, 0f, aimAt.z - p.Pos.z);
                         // ttg estimates the seconds left at steady descent, at least 1. The wanted
                         // horizontal speed closes the remaining gap in that time, capped at 30: a
                         // 120-unit gap with a 200-unit drop at 20 units/s gives ttg 10 and 12
                         // units/s. The current drift then moves toward it at 12 units/s per
                         // second.
                         float ttg = Mathf.Max(1f, (p.Pos.y - aimAt.y) / MoabDescent);
-                        Vector3 wantH = Vector3.ClampMagnitude(toit / ttg, 30f);
+                        Vector3 wantH = Vector3.ClampMagnitude(toAim / ttg, 30f);
                         Vector3 curH = new Vector3(p.Vel.x, 0f, p.Vel.z);
                         Vector3 newH = Vector3.MoveTowards(curH, wantH, 12f * dt);
                         p.Vel = new Vector3(newH.x, p.Vel.y, newH.z);
