@@ -17,7 +17,7 @@ using UnityEngine;
 
 namespace Tripod_invasion
 {
-    // Plan B — "the United States launches a military counterattack" (tanks and trucks).
+    // "The United States launches a military counterattack" (tanks and trucks).
     public partial class MilitaryCounterAttack : UnityEngine.MonoBehaviour
     {
         /// <summary>
@@ -284,7 +284,7 @@ namespace Tripod_invasion
             finally { UnityEngine.Object.Destroy(holder); }
         }
 
-        // can the counterattack paint split-blade helis? Used by Plan A's heli selection
+        // can the counterattack paint split-blade helis? Used when picking helicopter models
         public static bool SplitHelisAvailable()
         {
             // True only when both helicopter kinds have a definition.
