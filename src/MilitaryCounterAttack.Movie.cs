@@ -750,9 +750,9 @@ public partial class MilitaryCounterAttack : MonoBehaviour
         try
         {
             // The material is made on first use and then shared by every canopy and rope.
-            if (_matChuteX == null)
+            if (_matCargoChute == null)
             {
-                _matChuteX = MakeSolidMat(new Color(0.34f, 0.35f, 0.26f), "Mil_CargoChute");
+                _matCargoChute = MakeSolidMat(new Color(0.34f, 0.35f, 0.26f), "Mil_CargoChute");
             }
 
             var sphere = GameObject.CreatePrimitive(PrimitiveType.Sphere);
@@ -772,7 +772,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
             var r = sphere.GetComponent<MeshRenderer>();
             if (r != null)
             {
-                r.sharedMaterial = _matChuteX;
+                r.sharedMaterial = _matCargoChute;
                 r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             }
 
@@ -785,7 +785,7 @@ public partial class MilitaryCounterAttack : MonoBehaviour
             rope.positionCount = 2;
             rope.startWidth = 0.08f;
             rope.endWidth = 0.08f;
-            rope.sharedMaterial = _matChuteX;
+            rope.sharedMaterial = _matCargoChute;
             return sphere;
         }
         catch

@@ -145,7 +145,7 @@ namespace Tripod_invasion
         private bool _breakSaid;
         private int _convoyId;
         private Vector3 _modeCenter;
-        private static Material _matChuteX;
+        private static Material _matCargoChute;
         private int _airWave;
         /// <summary>
         /// Counted by ManualUpdate: a strike or an AirAssault cannot end while it still holds
