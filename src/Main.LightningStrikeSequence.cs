@@ -377,7 +377,7 @@ namespace Tripod_invasion
             b.GroundLight.range = 220f;
             b.GroundLight.shadows = LightShadows.None;
             b.GroundLight.intensity = 0f;
-            b.ImpactGo = MakeSphere("BoltImpact", strike + Vector3.up * BoltLife, new Color(0.85f, 0.92f, 1f), false);
+            b.ImpactGo = MakeSphere("BoltImpact", strike + Vector3.up * 0.3f, new Color(0.85f, 0.92f, 1f), false);
 
             // Scorch decal.
             AddScorch(strike, last ? 3.2f : 1.3f, index);
