@@ -524,8 +524,7 @@ namespace Tripod_invasion
             float reduce = ReduceFlashing ? 0.45f : 1f;
             // Example: a sheet peak of 0.8 gives 4.8, and a full bolt gives 12. ReduceFlashing
             // scales that 12 to 5.4.
-            float intensity = Mathf.Max(sheet * 6f, boltBrightness * boltBrightness * 12f) * reduce * FlashIntensityScale;
-            _skyLight.intensity = intensity;
+            _skyLight.intensity = Mathf.Max(sheet * 6f, boltBrightness * boltBrightness * 12f) * reduce * FlashIntensityScale;
         }
 
         private static List<Vector3> BuildJagged(Vector3 a, Vector3 b, int generations, float displacement)
