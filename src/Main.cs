@@ -387,8 +387,8 @@ namespace Tripod_invasion
             _frameSum += dt * 1000.0; _perfFrames++; _perfT += dt;
             if (_perfT < 60f) return;
             // A one-minute line is printed only when something was actually happening.
-            bool tripodAlive = ActiveTripods.Count > 0 || ActiveMilitary.Count > 0 || _perfSum / Math.Max(1, _perfFrames) > 0.5;
-            if (PerfReport && tripodAlive)
+            bool busy = ActiveTripods.Count > 0 || ActiveMilitary.Count > 0 || _perfSum / Math.Max(1, _perfFrames) > 0.5;
+            if (PerfReport && busy)
                 MelonLogger.Msg("[Perf] last minute: game frame " + (_frameSum / _perfFrames).ToString("F1") +
                     " ms avg; Tripod Invasion's own work " + (_perfSum / _perfFrames).ToString("F2") +
                     " ms avg, " + _perfMax.ToString("F1") + " ms max; Tripods " + ActiveTripods.Count +
