@@ -182,7 +182,7 @@ namespace Tripod_invasion
             if (!EnsureBuilt()) return;
             if (Far(pos)) return;                       // the trail lingers after the origin is gone, so check each emit
             // Euler(-90, 0, 0) turns the emitter's forward from +Z to straight up, so cone shapes
-            // puff upward; the code calls this rotation flat elsewhere.
+            // puff upward.
             Emit(_lightSmoke, pos, Quaternion.Euler(-90, 0, 0), 1, 0.9f * scale, 1.6f * scale, 0.2f, 0.8f, 3.5f, 6f, 0.1f);
             Emit(_fire, pos, Quaternion.Euler(-90, 0, 0), 1, 0.35f * scale, 0.6f * scale, 0f, 0.2f, 0.06f, 0.12f, 0.05f);
         }
@@ -261,8 +261,8 @@ namespace Tripod_invasion
             if (!nuke && Far(pos)) return;
             // Radius clamped to 1–60 m; every size, speed and count below is a multiple of R.
             float R = Mathf.Clamp(radius, 1f, 60f);
-            // Despite its name, flat points each cone straight up.
-            Quaternion flat = Quaternion.Euler(-90, 0, 0);
+            // Points each cone straight up.
+            Quaternion up = Quaternion.Euler(-90, 0, 0);
             // A detonation in a body of water becomes a steam bloom and a column lifting off the surface.
             bool dryLand = !float.IsNaN(groundY) && pos.y - groundY < R * 1.5f;
             // Fluid boundary: over lava a small charge boils the surface too; over SAFE water this is an underwater
@@ -279,7 +279,7 @@ namespace Tripod_invasion
             }
 
             // Flash: one soft bloom, decays while immediately swelling into smoke.
-            Emit(_flash, pos, flat, 1, R * (nuke ? 5.0f : 2.6f), R * (nuke ? 6.0f : 3.2f), 0f, 0f,
+            Emit(_flash, pos, up, 1, R * (nuke ? 5.0f : 2.6f), R * (nuke ? 6.0f : 3.2f), 0f, 0f,
                  0.14f, nuke ? 0.35f : 0.20f, 0.2f);
 
             // Fire core.
@@ -289,11 +289,11 @@ namespace Tripod_invasion
             if (_sheets) fireN = Mathf.Max(6, fireN / 2);     // real sprites read at a fraction of the count
             // With flipbooks each fire particle is 0.7–1.5 R instead of 0.45–1.05 R and lives
             // longer, making up for the halved count.
-            Emit(_fire, pos, flat, fireN, R * (_sheets ? 0.70f : 0.45f), R * (_sheets ? 1.50f : 1.05f), R * 0.50f, R * 1.6f,
+            Emit(_fire, pos, up, fireN, R * (_sheets ? 0.70f : 0.45f), R * (_sheets ? 1.50f : 1.05f), R * 0.50f, R * 1.6f,
                  _sheets ? 0.9f : 0.6f, nuke ? 2.8f : _sheets ? 2.0f : 1.4f, R * 0.3f);
 
             // Immediate spark burst: viscous shrapnel arcing away from the impact point.
-            Emit(_sparks, pos, flat, Mathf.Min(60, 14 + Mathf.RoundToInt(R)), 0.15f, 0.4f,
+            Emit(_sparks, pos, up, Mathf.Min(60, 14 + Mathf.RoundToInt(R)), 0.15f, 0.4f,
                  R * 2f, R * 4.5f, 0.4f, 1.1f, R * 0.2f);
 
             // Chunks flung out from the blast at random tilts.
@@ -345,7 +345,7 @@ namespace Tripod_invasion
                 // from 0 to 1, so the puffs form a short rising trail.
                 AddJob(0.15f, smokeDur * 2f, 0.12f, k =>
                 {
-                    Emit(_smoke, pos + Vector3.up * (R * 0.4f + k * R * 1.6f), flat, 1,
+                    Emit(_smoke, pos + Vector3.up * (R * 0.4f + k * R * 1.6f), up, 1,
                          R * 0.8f, R * 1.6f, R * 0.3f, R * 0.7f, 8f, 14f, R * 0.3f);
                 });
                 // Secondary flare-ups for R of 4 or more: for 1.1 s, fire and sparks at random
@@ -356,8 +356,8 @@ namespace Tripod_invasion
                     {
                         // Abs on y keeps each flare-up at or above blast height.
                         Vector3 o = UnityEngine.Random.insideUnitSphere * R * 0.6f; o.y = Mathf.Abs(o.y);
-                        Emit(_fire, pos + o, flat, 3, R * 0.3f, R * 0.6f, R * 0.3f, R * 0.8f, 0.5f, 1.1f, R * 0.1f);
-                        Emit(_sparks, pos + o, flat, 8, 0.1f, 0.3f, R * 1.5f, R * 3f, 0.4f, 1.0f, R * 0.1f);
+                        Emit(_fire, pos + o, up, 3, R * 0.3f, R * 0.6f, R * 0.3f, R * 0.8f, 0.5f, 1.1f, R * 0.1f);
+                        Emit(_sparks, pos + o, up, 8, 0.1f, 0.3f, R * 1.5f, R * 3f, 0.4f, 1.0f, R * 0.1f);
                     });
                 }
             }
@@ -410,7 +410,7 @@ namespace Tripod_invasion
         /// </summary>
         private static void Nuke(Vector3 pos, float R, float groundY)
         {
-            Quaternion flat = Quaternion.Euler(-90, 0, 0);
+            Quaternion up = Quaternion.Euler(-90, 0, 0);
             Vector3 ground = new Vector3(pos.x, groundY, pos.z);
             // Seven times R, so the largest R of 60 gives a 420 m stem; the cap sits at and just
             // above it.
@@ -454,7 +454,7 @@ namespace Tripod_invasion
                 // widens from 0.8 R to 2.2 R; fire is added only during the first 60% of the job.
                 Vector3 top = ground + Vector3.up * (stemHeight * (1f + 0.15f * k));
                 EmitFlat(_smoke, top, 2, R * 1.4f, R * 2.4f, R * 0.4f, R * 0.9f, 22f, 32f, R * (0.8f + 1.4f * k));
-                if (k < 0.6f) Emit(_fire, top, flat, 1, R * 0.9f, R * 1.4f, R * 0.1f, R * 0.3f, 1f, 2f, R * 0.8f);
+                if (k < 0.6f) Emit(_fire, top, up, 1, R * 0.9f, R * 1.4f, R * 0.1f, R * 0.3f, 1f, 2f, R * 0.8f);
             });
 
             // Afterglow smoke that refuses to let go.
@@ -510,10 +510,10 @@ namespace Tripod_invasion
         {
             if (!EnsureBuilt()) return;
             if (Far(pos)) return;
-            Quaternion flat = Quaternion.Euler(90f, 0f, 0f);   // sprites sheet toward the ground
+            Quaternion down = Quaternion.Euler(90f, 0f, 0f);   // sprites sheet toward the ground
             // spread is the shape radius, so the streams start anywhere across it.
-            Emit(_debris, pos, flat, 3, 0.2f, 0.8f, 0.5f, 3f, 1.5f, 3.0f, spread);
-            Emit(_dust, pos, flat, 1, 2f, 4f, 0.5f, 2f, 2f, 3.5f, spread);
+            Emit(_debris, pos, down, 3, 0.2f, 0.8f, 0.5f, 3f, 1.5f, 3.0f, spread);
+            Emit(_dust, pos, down, 1, 2f, 4f, 0.5f, 2f, 2f, 3.5f, spread);
         }
 
 
@@ -566,12 +566,12 @@ namespace Tripod_invasion
             // liquid last used them.
             TintWater(kind);
             Vector3 top = surface + Vector3.up * 0.15f;
-            Quaternion flat = Quaternion.Euler(-90, 0, 0);
+            Quaternion up = Quaternion.Euler(-90, 0, 0);
             // A wide 38° spout and a narrow 8° core; EmitCone puts the angle back to 25° after
             // each.
-            EmitCone(_spray, 38f, top, flat, Mathf.RoundToInt(24 * s), 0.35f * s, 0.9f * s,
+            EmitCone(_spray, 38f, top, up, Mathf.RoundToInt(24 * s), 0.35f * s, 0.9f * s,
                      4f * dropScale, 10f * dropScale, 0.8f, 1.7f, 1.4f * s);      // the spout
-            EmitCone(_spray, 8f, top, flat, Mathf.RoundToInt(8 * s), 0.5f * s, 1.2f * s,
+            EmitCone(_spray, 8f, top, up, Mathf.RoundToInt(8 * s), 0.5f * s, 1.2f * s,
                      8f * dropScale, 13f * dropScale, 1.2f, 2.2f, 0.6f * s);      // the upward core
             EmitFlat(_mist, top + Vector3.up * 0.4f, Mathf.RoundToInt(14 * s), 1.2f * s, 2.6f * s, 2.5f * s, 5f * s,
                      1.6f, 3.0f, 1.2f * s);                                       // the low hanging mist
@@ -609,13 +609,13 @@ namespace Tripod_invasion
             float top = speed * speed / 21.6f;
             TintWater(kind);
             Vector3 base0 = surface + Vector3.up * 0.3f;
-            Quaternion flat = Quaternion.Euler(-90, 0, 0);
+            Quaternion up = Quaternion.Euler(-90, 0, 0);
             // The near-vertical 7° core carries full speed and lives 0.12–0.2 × speed seconds: for
             // speed 26, 3.1–5.2 s against about 2.4 s to reach the top, so drops rise and fall
             // back.
-            EmitCone(_spray, 7f, base0, flat, Mathf.Min(80, 16 + Mathf.RoundToInt(R * 3f)), R * 0.25f,
+            EmitCone(_spray, 7f, base0, up, Mathf.Min(80, 16 + Mathf.RoundToInt(R * 3f)), R * 0.25f,
                      Mathf.Min(12f, R * 0.6f), speed * 0.55f, speed, speed * 0.12f, speed * 0.2f, R * 0.25f);     // the rising core
-            EmitCone(_spray, 40f, base0, flat, Mathf.Min(60, 12 + Mathf.RoundToInt(R * 2f)), R * 0.15f,
+            EmitCone(_spray, 40f, base0, up, Mathf.Min(60, 12 + Mathf.RoundToInt(R * 2f)), R * 0.15f,
                      Mathf.Min(8f, R * 0.4f), speed * 0.3f, speed * 0.6f, speed * 0.08f, speed * 0.13f, R * 0.4f);   // thinner trailing strands
             EmitFlat(_mist, base0 + Vector3.up * 0.5f, Mathf.Min(60, 14 + Mathf.RoundToInt(R * 2f)), R * 0.35f,
                      R * 0.7f, R * 0.9f, R * 1.8f, 2.0f, 3.6f, R * 0.3f);                                            // mist around the base
@@ -635,13 +635,13 @@ namespace Tripod_invasion
         {
             if (!EnsureBuilt()) return;
             if (Far(pos)) return;
-            Quaternion flat = Quaternion.Euler(90f, 0f, 0f);
+            Quaternion down = Quaternion.Euler(90f, 0f, 0f);
             // Lava drips become three falling sparks instead of spray.
-            if (kind == LiquidKind.Lava) { Emit(_sparks, pos, flat, 3, 0.2f, 0.5f, 0.5f, 2f, 0.8f, 1.6f, spread); return; }
+            if (kind == LiquidKind.Lava) { Emit(_sparks, pos, down, 3, 0.2f, 0.5f, 0.5f, 2f, 0.8f, 1.6f, spread); return; }
             TintWater(kind);
-            Emit(_spray, pos, flat, 3, 0.25f, 0.7f, 0.3f, 2f, 0.6f, 1.3f, spread);
+            Emit(_spray, pos, down, 3, 0.25f, 0.7f, 0.3f, 2f, 0.6f, 1.3f, spread);
             // About a third of the calls add a mist puff.
-            if (UnityEngine.Random.value < 0.35f) Emit(_mist, pos, flat, 1, 0.8f, 1.8f, 0.2f, 0.8f, 1.0f, 2.0f, spread);
+            if (UnityEngine.Random.value < 0.35f) Emit(_mist, pos, down, 1, 0.8f, 1.8f, 0.2f, 0.8f, 1.0f, 2.0f, spread);
         }
 
         /// <summary>A small spout of spray from a propulsion wake at the surface.</summary>
@@ -663,17 +663,17 @@ namespace Tripod_invasion
             if (!EnsureBuilt()) return;
             if (Far(surface)) return;
             float s = Mathf.Clamp(scale, 0.2f, 5f);
-            Quaternion flat = Quaternion.Euler(-90, 0, 0);
+            Quaternion up = Quaternion.Euler(-90, 0, 0);
             // Over lava: one smoke puff and one low flame, no water tint.
             if (kind == LiquidKind.Lava)
             {
-                Emit(_smoke, surface + Vector3.up * 1.0f, flat, 1, 2.0f * s, 4.0f * s, 1f, 3f, 4f, 7f, 1.0f * s);
-                Emit(_fire, surface + Vector3.up * 0.4f, flat, 1, 0.8f * s, 1.6f * s, 0.5f, 2f, 0.3f, 0.6f, 1.0f * s);
+                Emit(_smoke, surface + Vector3.up * 1.0f, up, 1, 2.0f * s, 4.0f * s, 1f, 3f, 4f, 7f, 1.0f * s);
+                Emit(_fire, surface + Vector3.up * 0.4f, up, 1, 0.8f * s, 1.6f * s, 0.5f, 2f, 0.3f, 0.6f, 1.0f * s);
                 return;
             }
             TintWater(kind);
-            EmitCone(_mist, 20f, surface + Vector3.up * 0.6f, flat, 2, 2.2f * s, 4.5f * s, 1.5f * s, 4f * s, 2.5f, 5f, 1.2f * s);
-            EmitCone(_spray, 30f, surface + Vector3.up * 0.1f, flat, Mathf.RoundToInt(4 * s), 0.2f * s, 0.6f * s,
+            EmitCone(_mist, 20f, surface + Vector3.up * 0.6f, up, 2, 2.2f * s, 4.5f * s, 1.5f * s, 4f * s, 2.5f, 5f, 1.2f * s);
+            EmitCone(_spray, 30f, surface + Vector3.up * 0.1f, up, Mathf.RoundToInt(4 * s), 0.2f * s, 0.6f * s,
                      3f, 8f, 0.5f, 1.2f, 1.0f * s);
         }
 
@@ -683,10 +683,10 @@ namespace Tripod_invasion
             // No build or distance check here; each caller has done both before handing off.
             // Counts grow with s, spark speeds with its square root.
             float s = Mathf.Clamp(size, 0.2f, 6f);
-            Quaternion flat = Quaternion.Euler(-90, 0, 0);
-            Emit(_sparks, surface, flat, Mathf.RoundToInt(18 * s), 0.25f * s, 0.6f * s, 3f * Mathf.Sqrt(s), 8f * Mathf.Sqrt(s), 0.8f, 1.6f, 1.0f * s);
-            Emit(_fire, surface + Vector3.up * 0.5f, flat, Mathf.RoundToInt(4 * s), 0.8f * s, 1.6f * s, 0.5f, 2f, 0.4f, 0.8f, 1.0f * s);
-            Emit(_smoke, surface + Vector3.up * 1.0f, flat, 1, 2.0f * s, 4.0f * s, 1f, 3f, 4f, 7f, 1.0f * s);
+            Quaternion up = Quaternion.Euler(-90, 0, 0);
+            Emit(_sparks, surface, up, Mathf.RoundToInt(18 * s), 0.25f * s, 0.6f * s, 3f * Mathf.Sqrt(s), 8f * Mathf.Sqrt(s), 0.8f, 1.6f, 1.0f * s);
+            Emit(_fire, surface + Vector3.up * 0.5f, up, Mathf.RoundToInt(4 * s), 0.8f * s, 1.6f * s, 0.5f, 2f, 0.4f, 0.8f, 1.0f * s);
+            Emit(_smoke, surface + Vector3.up * 1.0f, up, 1, 2.0f * s, 4.0f * s, 1f, 3f, 4f, 7f, 1.0f * s);
         }
 
         /// <summary>Fluid lab: recolour the water sprites for this surface's liquid.</summary>
