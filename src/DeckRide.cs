@@ -347,14 +347,14 @@ namespace Tripod_invasion
             var bodies = RigBodies(pr.transform);
             for (var i = 0; i < bodies.Length; i++)
             {
-                var ufb = bodies[i];
-                if (ufb == null || ufb.isKinematic)
+                var rb = bodies[i];
+                if (rb == null || rb.isKinematic)
                 {
                     continue;
                 }
                 // Setting Rigidbody.position moves the body directly to the new spot without
                 // changing its velocity. Kinematic parts are left to whatever drives them.
-                ufb.position = ufb.position + delta;
+                rb.position = rb.position + delta;
             }
             // The dt floor keeps the division finite.
             _lastDeckVel = delta / Mathf.Max(dt, 0.0001f);
