@@ -210,11 +210,11 @@ namespace Tripod_invasion
                 Transform g = _gates[i];
                 _gateUp.Add(g.rotation);
                 Vector3 gp = g.position;
-                Vector3 dirToPlayer = Flat(crestA - pc).normalized;
+                Vector3 spawnToCrest = Flat(crestA - pc).normalized;
                 // Projects the gate onto the line from the player spawn toward the first hill
                 // crest, so across points horizontally from the gate to its nearest point on that
                 // line.
-                Vector3 playerSide = pc + dirToPlayer * Vector3.Dot(gp - pc, dirToPlayer);
+                Vector3 playerSide = pc + spawnToCrest * Vector3.Dot(gp - pc, spawnToCrest);
                 Vector3 across = Flat(playerSide - gp).normalized;
                 _gateDown.Add(GateDownRotation(g, across));
             }
@@ -681,12 +681,12 @@ namespace Tripod_invasion
             if (dist > 0.5f)
             {
                 Vector3 dir = to / dist;
-                float want2 = Vector3.SignedAngle(Flat(_ferryHomeRot * Vector3.forward), dir, Vector3.up);
+                float wantYaw = Vector3.SignedAngle(Flat(_ferryHomeRot * Vector3.forward), dir, Vector3.up);
                 // Folds the angle into plus or minus 90 degrees, so a target at 150 degrees gives
                 // -30 and the hull travels end-first instead of turning round.
-                if (want2 > 90f) want2 -= 180f; else if (want2 < -90f) want2 += 180f;
+                if (wantYaw > 90f) wantYaw -= 180f; else if (wantYaw < -90f) wantYaw += 180f;
                 // Yaw turns 2.5 degrees a second toward the wanted angle.
-                _ferryYaw = Mathf.MoveTowardsAngle(_ferryYaw, want2, dt * 2.5f);
+                _ferryYaw = Mathf.MoveTowardsAngle(_ferryYaw, wantYaw, dt * 2.5f);
                 // The position always moves straight at the target; yaw only sets how the hull is
                 // oriented.
                 _ferryPos += dir * _ferrySpeedNow * dt;
