@@ -264,15 +264,15 @@ namespace Tripod_invasion
         /// </summary>
         public static float LargestWaterSpan()
         {
-            float larg = 0f;
+            float largest = 0f;
             for (int i = 0; i < Volumes.Count; i++)
             {
                 if (Volumes[i].Kind != LiquidKind.Water)
                     continue;
                 Vector3 sz = Volumes[i].Box.size;
-                larg = Mathf.Max(larg, Mathf.Max(sz.x, sz.z));
+                largest = Mathf.Max(largest, Mathf.Max(sz.x, sz.z));
             }
-            return larg;
+            return largest;
         }
 
         /// <summary>
