@@ -196,7 +196,7 @@ namespace Tripod_invasion
         private static float _wreckLift = 0.7f;
 
         // ----- patrol -----
-        private static TripodController _orbitT;
+        private static TripodController _orbitTarget;
         /// <summary>
         /// The bearing in radians around the orbit centre, measured in the x-z plane from +x toward
         /// +z.
@@ -1050,9 +1050,9 @@ namespace Tripod_invasion
             float alt = OrbitAltitude();
             Vector3 goal = new Vector3(_pos.x, alt, _pos.z);
 
-            if (_phaseT > 2.5f && _orbitT != null)
+            if (_phaseT > 2.5f && _orbitTarget != null)
             {
-                Vector3 c = _orbitT.GroundPosition;
+                Vector3 c = _orbitTarget.GroundPosition;
                 goal = new Vector3(c.x + Mathf.Cos(_orbitAng) * OrbitRadius, alt,
                     c.z + Mathf.Sin(_orbitAng) * OrbitRadius);
             }
@@ -1080,8 +1080,8 @@ namespace Tripod_invasion
             _rideT += dt;
             PickOrbitTarget(false);
 
-            Vector3 c = _orbitT != null ? _orbitT.GroundPosition : _lz;
-            if (_orbitT == null) _noTargetT += dt; else _noTargetT = 0f;
+            Vector3 c = _orbitTarget != null ? _orbitTarget.GroundPosition : _lz;
+            if (_orbitTarget == null) _noTargetT += dt; else _noTargetT = 0f;
 
             float alt = OrbitAltitude();
 
@@ -1095,13 +1095,13 @@ namespace Tripod_invasion
             FlyToward(goal, OrbitSpeed, 7f, dt, !_chinook);
             if (_chinook)
             {
-                Vector3 toT = new Vector3(_pos.x - c.x, 0f, _pos.z - c.z);
-                if (toT.sqrMagnitude > 1f)
+                Vector3 away = new Vector3(_pos.x - c.x, 0f, _pos.z - c.z);
+                if (away.sqrMagnitude > 1f)
                 {
                     // Points the nose straight away from the orbit centre, turning at 35 degrees
                     // per second.
                     _yaw = Mathf.MoveTowardsAngle(_yaw,
-                        Mathf.Atan2(toT.x, toT.z) * Mathf.Rad2Deg, 35f * dt);
+                        Mathf.Atan2(away.x, away.z) * Mathf.Rad2Deg, 35f * dt);
                 }
             }
             KeepAboveGround(20f, dt);
@@ -1534,7 +1534,7 @@ namespace Tripod_invasion
         private static void PickOrbitTarget(bool force)
         {
             _retargetT -= Time.deltaTime;
-            if (!force && _retargetT > 0f && _orbitT != null && !_orbitT.IsDead) return;
+            if (!force && _retargetT > 0f && _orbitTarget != null && !_orbitTarget.IsDead) return;
             _retargetT = 5f;
 
             // Cover the Tripod nearest the helicopter.
@@ -1550,12 +1550,12 @@ namespace Tripod_invasion
 
             // The orbit bearing is reset only when the target changes, so the circle starts from
             // where the helicopter already is.
-            if (best != _orbitT && best != null)
+            if (best != _orbitTarget && best != null)
             {
                 Vector3 from = new Vector3(_pos.x - best.GroundPosition.x, 0f, _pos.z - best.GroundPosition.z);
                 _orbitAng = Mathf.Atan2(from.z, from.x);
             }
-            _orbitT = best;
+            _orbitTarget = best;
         }
 
         /// <summary>
@@ -1564,12 +1564,12 @@ namespace Tripod_invasion
         private static float OrbitAltitude()
         {
             Vector3 n;
-            float ground = GroundAt(_pos, out n) + 40f;
-            if (_orbitT != null && _orbitT.Parts != null && _orbitT.Parts.HoodPivot != null)
+            float alt = GroundAt(_pos, out n) + 40f;
+            if (_orbitTarget != null && _orbitTarget.Parts != null && _orbitTarget.Parts.HoodPivot != null)
             {
-                ground = Mathf.Max(ground, _orbitT.Parts.HoodPivot.position.y + OrbitAboveHood);
+                alt = Mathf.Max(alt, _orbitTarget.Parts.HoodPivot.position.y + OrbitAboveHood);
             }
-            return ground;
+            return alt;
         }
 
         /// <summary>
@@ -1600,7 +1600,7 @@ namespace Tripod_invasion
             _ramp = null; _planks = null; _rampDoor = null;
             _rampOpen = 0f; _rampWant = false; _doorMsgShown = false;
             _phase = Phase.None;
-            _orbitT = null;
+            _orbitTarget = null;
             _explodeAt = -1f;
         }
 
