@@ -951,12 +951,12 @@ namespace Tripod_invasion
                     Vector3 doorW = _ht.TransformPoint(_lDoor);
 
                     // The player's feet or head at the door is enough to board.
-                    bool onSeat = (pFeet - doorW).sqrMagnitude < BoardDistance * BoardDistance;
+                    bool feetAtDoor = (pFeet - doorW).sqrMagnitude < BoardDistance * BoardDistance;
                     bool inDoor = (pHead - doorW).sqrMagnitude < BoardDistance * BoardDistance;
                     // Boarding puts the player under a hold at the cabin seat, re-aimed every
                     // frame at the end of TickHeli. If nobody boards within 150 s, the helicopter
                     // leaves.
-                    if (onSeat || inDoor)
+                    if (feetAtDoor || inDoor)
                     {
                         Hold(_ht.TransformPoint(_lCabin), Vector3.zero, 14f);
                         Radio.Say("radio_got_you", 20f);
