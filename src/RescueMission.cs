@@ -1174,11 +1174,11 @@ namespace Tripod_invasion
                 }
                 Vector3 hook = HookPos();
                 // The grab: head, feet or a hand at the hook
-                bool aboard = _hookLen > 2f && ((head - hook).sqrMagnitude < 2.6f * 2.6f
+                bool grabbed = _hookLen > 2f && ((head - hook).sqrMagnitude < 2.6f * 2.6f
                     || (feet - hook).sqrMagnitude < 2.6f * 2.6f || HandNear(hook, 1.4f));
                 // A grab needs more than 2 m of cable out, and then the head or feet within 2.6 m
                 // of the hook, or a hand within 1.4 m.
-                if (aboard)
+                if (grabbed)
                 {
                     SetPhase(Phase.HeliWinch);
                     Radio.Say("radio_got_you", 20f);
