@@ -44,7 +44,7 @@ namespace Tripod_invasion
         public static float Cooldown = 45f;
         /// <summary>
         /// Largest flat distance from the player's head at which TryStart considers a Tripod; a
-        /// Tripod whose Alert is None must also be within 75.
+        /// Tripod whose Alert is Patrolling must also be within 75.
         /// </summary>
         public static float Range = 120f;
 
