@@ -337,9 +337,10 @@ namespace Tripod_invasion
             // for the scheduled smoke, the stem puffs and the cap at 1.7 s (inside 4.2 s).
             _scheduleEnd = nuke ? 4.2f : 1f;
             // _lifetime covers at least the sound, so the object and its AudioSource are not
-            // destroyed mid-playback. This relies on SetupAudio having already set _audioEnd, so
-            // SetupAudio must stay above this line in Begin.
-            _lifetime = Mathf.Max(Mathf.Max(visualLife, _audioEnd), _hasGround ? (nuke ? 30f : 14f) : 0f);
+            // destroyed mid-playback, and on ground the scorch's whole life. This relies on
+            // SetupAudio having already set _audioEnd, so SetupAudio must stay above this line in
+            // Begin.
+            _lifetime = Mathf.Max(Mathf.Max(visualLife, _audioEnd), _hasGround ? ScorchLife : 0f);
 
             if (Verbose)
                 MelonLoader.MelonLogger.Msg("[ExplosionVFX] " + (nuke ? "NUKE" : "blast") +
@@ -982,6 +983,9 @@ namespace Tripod_invasion
             }
         }
 
+        /// <summary>Seconds the ground scorch of this blast lasts.</summary>
+        private float ScorchLife => _nuke ? 30f : 14f;
+
         private void EmitScorch()
         {
             if (!_hasGround)
@@ -990,7 +994,7 @@ namespace Tripod_invasion
             var p = Emit(false,
                 new Vector3(_origin.x, _groundY + 0.03f, _origin.z),
                 Vector3.zero,
-                life: _nuke ? 30f : 14f,
+                life: ScorchLife,
                 s0: 0f,
                 sPeak: r * (_nuke ? 1.3f : 1.1f),
                 peakAt: 0.02f,
