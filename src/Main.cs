@@ -780,8 +780,8 @@ namespace Tripod_invasion
         /// <summary>
         /// The guards run in order: nuke used, client blocked, sequence already running, types
         /// missing. A map-supplied point is preferred over a random far point. If neither is found,
-        /// InvasionActive and the periodic timer go back to what they were. If lightning can't start, the tripod spawns at once,
-        /// so the sequence never stalls in Storm.
+        /// InvasionActive and the periodic timer go back to what they were. If lightning can't
+        /// start, the tripod spawns at once, so the sequence never stalls in Storm.
         /// </summary>
         private static void StartFullSequence()
         {
